@@ -134,7 +134,7 @@ namespace InputStitch
   {
    // Null counts as valid, meaning "no hotkey". Otherwise only a virtual key in 1..254 that is not
    // a modifier key is accepted.
-   return key==null||(key.Kind==TriggerKind.VirtualKey&&key.VirtualKey>0&&key.VirtualKey<255&&!ModifierSafetyPolicy.IsModifierVirtualKey(key.VirtualKey));
+   return key==null||(key.Kind==InputKind.Keyboard&&key.VirtualKey>0&&key.VirtualKey<255&&!ModifierSafetyPolicy.IsModifierVirtualKey(key.VirtualKey));
   }
  }
 

@@ -226,7 +226,7 @@ namespace InputStitch
         /// </summary>
         private static bool ValidHotkey(TriggerSpec key)
         {
-            return key==null||(key.Kind==TriggerKind.Key && key.VirtualKey>0 && key.VirtualKey<255
+            return key==null||(key.Kind==InputKind.Keyboard && key.VirtualKey>0 && key.VirtualKey<255
                 && !ModifierSafetyPolicy.IsModifierVirtualKey(key.VirtualKey));
         }
     }
