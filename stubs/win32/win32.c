@@ -1,0 +1,1106 @@
+/*
+ * Stand-in for the Windows DLLs InputStitch calls through DllImport (user32, kernel32, xinput1_4),
+ * for running the program and its tests under Mono on Linux. A Mono dllmap (InputStitch.dll.config
+ * beside this file) maps those DLL names to this library. It exports exactly the entry names the
+ * declarations ask for and keeps the state Windows would keep: the installed low-level hooks, the
+ * asynchronous key state, the windows of other programs and the foreground window, raw keyboard
+ * registration, the four XInput slots and loaded libraries.
+ *
+ * Physical input comes from outside the process through one channel: lines written to the FIFO
+ * named by INPUTSTITCH_INPUT_FIFO (created when missing). Each line is one event:
+ *   key down|up <vk> [scan <code>] [ext]      a key by virtual-key code (hex 0x41 or decimal)
+ *   mouse down|up left|right|middle|x1|x2 [<x> <y>]
+ *   wheel up|down [<steps>]
+ *   foreground <pid> <image> <class> <title...>   another program's window comes to the front
+ *   foreground 0                               nothing is in front
+ *   pad <slot> connect|disconnect              a physical XInput pad in slot 0..3
+ *   pad <slot> button <a|b|x|y|lb|rb|back|start|ls|rs|guide|up|down|left|right> down|up
+ *   pad <slot> trigger left|right <0..255>
+ *   pad <slot> stick left|right <x> <y>        -32768..32767, +y is up
+ *   sync <token>                               logs "sync <token>" once every earlier line is done
+ * Keys and buttons go through the installed low-level hooks, newest first, as Windows calls them;
+ * a hook that returns non-zero swallows the event, which then reaches no later hook, no raw input
+ * and no program. The asynchronous key state follows the keys as they are pressed, swallowed or
+ * not, and is updated after the hooks have run, so GetAsyncKeyState inside a hook still shows the
+ * state before the event.
+ *
+ * What the program sends goes to the log file named by INPUTSTITCH_OUTPUT_LOG, one line an event:
+ * SendInput's keys, buttons and wheel steps (which also pass through the hooks marked injected),
+ * the fate of each physical event, foreground changes, raw input records and virtual gamepad
+ * reports (written by the ViGEm stand-in through StandIn_Log).
+ *
+ * Raw input: Windows posts WM_INPUT to the registered window, but Mono's windows do not run
+ * through user32, so no message can be posted into them from here. Each raw record is logged with
+ * its HRAWINPUT handle instead; GetRawInputData answers for it as Windows would.
+ */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <fcntl.h>
+#include <pthread.h>
+#include <stdarg.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <time.h>
+#include <unistd.h>
+
+typedef uint16_t WCHAR;
+typedef intptr_t (*HOOKPROC)(int code, intptr_t wParam, intptr_t lParam);
+
+#define WH_KEYBOARD_LL 13
+#define WH_MOUSE_LL 14
+#define HC_ACTION 0
+#define WM_KEYDOWN 0x0100
+#define WM_KEYUP 0x0101
+#define WM_SYSKEYDOWN 0x0104
+#define WM_SYSKEYUP 0x0105
+#define WM_LBUTTONDOWN 0x0201
+#define WM_LBUTTONUP 0x0202
+#define WM_RBUTTONDOWN 0x0204
+#define WM_RBUTTONUP 0x0205
+#define WM_MBUTTONDOWN 0x0207
+#define WM_MBUTTONUP 0x0208
+#define WM_MOUSEWHEEL 0x020A
+#define WM_XBUTTONDOWN 0x020B
+#define WM_XBUTTONUP 0x020C
+#define LLKHF_EXTENDED 0x01
+#define LLKHF_INJECTED 0x10
+#define LLMHF_INJECTED 0x01
+#define INPUT_MOUSE 0
+#define INPUT_KEYBOARD 1
+#define KEYEVENTF_EXTENDEDKEY 0x0001
+#define KEYEVENTF_KEYUP 0x0002
+#define KEYEVENTF_SCANCODE 0x0008
+#define MOUSEEVENTF_LEFTDOWN 0x0002
+#define MOUSEEVENTF_LEFTUP 0x0004
+#define MOUSEEVENTF_RIGHTDOWN 0x0008
+#define MOUSEEVENTF_RIGHTUP 0x0010
+#define MOUSEEVENTF_MIDDLEDOWN 0x0020
+#define MOUSEEVENTF_MIDDLEUP 0x0040
+#define MOUSEEVENTF_XDOWN 0x0080
+#define MOUSEEVENTF_XUP 0x0100
+#define MOUSEEVENTF_WHEEL 0x0800
+#define RIDEV_REMOVE 0x01
+#define RID_INPUT 0x10000003
+#define RIM_TYPEKEYBOARD 1
+#define RI_KEY_BREAK 1
+#define RI_KEY_E0 2
+#define ERROR_SUCCESS 0
+#define ERROR_DEVICE_NOT_CONNECTED 1167
+
+/* Windows structures, laid out as on 64-bit Windows. */
+typedef struct { int32_t x, y; } POINT;
+typedef struct { uint32_t vkCode, scanCode, flags, time; uintptr_t dwExtraInfo; } KBDLLHOOKSTRUCT;
+typedef struct { POINT pt; uint32_t mouseData, flags, time; uintptr_t dwExtraInfo; } MSLLHOOKSTRUCT;
+typedef struct { int32_t dx, dy; uint32_t mouseData, dwFlags, time; uintptr_t dwExtraInfo; } MOUSEINPUT;
+typedef struct { uint16_t wVk, wScan; uint32_t dwFlags, time; uintptr_t dwExtraInfo; } KEYBDINPUT;
+typedef struct { uint32_t type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
+typedef struct { uint16_t usUsagePage, usUsage; uint32_t dwFlags; uintptr_t hwndTarget; } RAWINPUTDEVICE;
+typedef struct { uint32_t dwType, dwSize; uintptr_t hDevice; uintptr_t wParam; } RAWINPUTHEADER;
+typedef struct { uint16_t MakeCode, Flags, Reserved, VKey; uint32_t Message, ExtraInformation; } RAWKEYBOARD;
+typedef struct { RAWINPUTHEADER header; union { RAWKEYBOARD keyboard; uint8_t mouse[24]; } data; } RAWINPUT;
+typedef struct { uint16_t wButtons; uint8_t bLeftTrigger, bRightTrigger; int16_t sThumbLX, sThumbLY, sThumbRX, sThumbRY; } XINPUT_GAMEPAD;
+typedef struct { uint32_t dwPacketNumber; XINPUT_GAMEPAD Gamepad; } XINPUT_STATE;
+
+static pthread_mutex_t state_lock = PTHREAD_MUTEX_INITIALIZER;
+
+/* ---------------------------------------------------------------- log */
+
+static pthread_mutex_t log_lock = PTHREAD_MUTEX_INITIALIZER;
+
+static void log_line(const char *format, ...)
+{
+    const char *path = getenv("INPUTSTITCH_OUTPUT_LOG");
+    if (path == NULL || path[0] == 0) return;
+    char line[1024];
+    va_list args;
+    va_start(args, format);
+    int length = vsnprintf(line, sizeof line - 1, format, args);
+    va_end(args);
+    if (length < 0) return;
+    if (length > (int)sizeof line - 2) length = (int)sizeof line - 2;
+    line[length++] = '\n';
+    pthread_mutex_lock(&log_lock);
+    int fd = open(path, O_WRONLY | O_CREAT | O_APPEND, 0644);
+    if (fd >= 0)
+    {
+        ssize_t ignored = write(fd, line, (size_t)length);
+        (void)ignored;
+        close(fd);
+    }
+    pthread_mutex_unlock(&log_lock);
+}
+
+void StandIn_Log(const char *line)
+{
+    log_line("%s", line == NULL ? "" : line);
+}
+
+static uint32_t tick_ms(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    return (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000);
+}
+
+/* ---------------------------------------------------------------- keys and scan codes */
+
+/* Scan code set 1 of a US keyboard: virtual key, scan code, extended. */
+static const struct { uint8_t vk, scan, ext; } scan_table[] = {
+    {0x08, 0x0E, 0}, {0x09, 0x0F, 0}, {0x0D, 0x1C, 0}, {0x13, 0x45, 0}, {0x14, 0x3A, 0}, {0x1B, 0x01, 0},
+    {0x20, 0x39, 0}, {0x21, 0x49, 1}, {0x22, 0x51, 1}, {0x23, 0x4F, 1}, {0x24, 0x47, 1}, {0x25, 0x4B, 1},
+    {0x26, 0x48, 1}, {0x27, 0x4D, 1}, {0x28, 0x50, 1}, {0x2C, 0x37, 1}, {0x2D, 0x52, 1}, {0x2E, 0x53, 1},
+    {0x30, 0x0B, 0}, {0x31, 0x02, 0}, {0x32, 0x03, 0}, {0x33, 0x04, 0}, {0x34, 0x05, 0}, {0x35, 0x06, 0},
+    {0x36, 0x07, 0}, {0x37, 0x08, 0}, {0x38, 0x09, 0}, {0x39, 0x0A, 0},
+    {0x41, 0x1E, 0}, {0x42, 0x30, 0}, {0x43, 0x2E, 0}, {0x44, 0x20, 0}, {0x45, 0x12, 0}, {0x46, 0x21, 0},
+    {0x47, 0x22, 0}, {0x48, 0x23, 0}, {0x49, 0x17, 0}, {0x4A, 0x24, 0}, {0x4B, 0x25, 0}, {0x4C, 0x26, 0},
+    {0x4D, 0x32, 0}, {0x4E, 0x31, 0}, {0x4F, 0x18, 0}, {0x50, 0x19, 0}, {0x51, 0x10, 0}, {0x52, 0x13, 0},
+    {0x53, 0x1F, 0}, {0x54, 0x14, 0}, {0x55, 0x16, 0}, {0x56, 0x2F, 0}, {0x57, 0x11, 0}, {0x58, 0x2D, 0},
+    {0x59, 0x15, 0}, {0x5A, 0x2C, 0}, {0x5B, 0x5B, 1}, {0x5C, 0x5C, 1}, {0x5D, 0x5D, 1},
+    {0x60, 0x52, 0}, {0x61, 0x4F, 0}, {0x62, 0x50, 0}, {0x63, 0x51, 0}, {0x64, 0x4B, 0}, {0x65, 0x4C, 0},
+    {0x66, 0x4D, 0}, {0x67, 0x47, 0}, {0x68, 0x48, 0}, {0x69, 0x49, 0}, {0x6A, 0x37, 0}, {0x6B, 0x4E, 0},
+    {0x6D, 0x4A, 0}, {0x6E, 0x53, 0}, {0x6F, 0x35, 1},
+    {0x70, 0x3B, 0}, {0x71, 0x3C, 0}, {0x72, 0x3D, 0}, {0x73, 0x3E, 0}, {0x74, 0x3F, 0}, {0x75, 0x40, 0},
+    {0x76, 0x41, 0}, {0x77, 0x42, 0}, {0x78, 0x43, 0}, {0x79, 0x44, 0}, {0x7A, 0x57, 0}, {0x7B, 0x58, 0},
+    {0x7C, 0x64, 0}, {0x7D, 0x65, 0}, {0x7E, 0x66, 0}, {0x7F, 0x67, 0}, {0x80, 0x68, 0}, {0x81, 0x69, 0},
+    {0x82, 0x6A, 0}, {0x83, 0x6B, 0}, {0x84, 0x6C, 0}, {0x85, 0x6D, 0}, {0x86, 0x6E, 0}, {0x87, 0x76, 0},
+    {0x90, 0x45, 1}, {0x91, 0x46, 0},
+    {0xA0, 0x2A, 0}, {0xA1, 0x36, 0}, {0xA2, 0x1D, 0}, {0xA3, 0x1D, 1}, {0xA4, 0x38, 0}, {0xA5, 0x38, 1},
+    {0xBA, 0x27, 0}, {0xBB, 0x0D, 0}, {0xBC, 0x33, 0}, {0xBD, 0x0C, 0}, {0xBE, 0x34, 0}, {0xBF, 0x35, 0},
+    {0xC0, 0x29, 0}, {0xDB, 0x1A, 0}, {0xDC, 0x2B, 0}, {0xDD, 0x1B, 0}, {0xDE, 0x28, 0}, {0xE2, 0x56, 0},
+};
+
+/* A keyboard reports the left key for the generic Shift, Ctrl and Alt codes. */
+static int sided_vk(int vk)
+{
+    if (vk == 0x10) return 0xA0;
+    if (vk == 0x11) return 0xA2;
+    if (vk == 0x12) return 0xA4;
+    return vk;
+}
+
+static int vk_to_scan(int vk, int *ext)
+{
+    vk = sided_vk(vk);
+    for (size_t i = 0; i < sizeof scan_table / sizeof scan_table[0]; i++)
+    {
+        if (scan_table[i].vk == vk)
+        {
+            if (ext != NULL) *ext = scan_table[i].ext;
+            return scan_table[i].scan;
+        }
+    }
+    if (ext != NULL) *ext = 0;
+    return 0;
+}
+
+static int scan_to_vk(int scan, int ext)
+{
+    for (size_t i = 0; i < sizeof scan_table / sizeof scan_table[0]; i++)
+    {
+        if (scan_table[i].scan == scan && scan_table[i].ext == ext) return scan_table[i].vk;
+    }
+    /* An extended prefix on a key that has none is ignored, as the keyboard driver does. */
+    if (ext) return scan_to_vk(scan, 0);
+    return 0;
+}
+
+/* MAPVK_VK_TO_VSC (0) and MAPVK_VSC_TO_VK_EX (3). */
+uint32_t MapVirtualKeyW(uint32_t code, uint32_t map_type)
+{
+    if (map_type == 0) return (uint32_t)vk_to_scan((int)code, NULL);
+    if (map_type == 3) return (uint32_t)scan_to_vk((int)(code & 0xFF), (code & 0xE000) == 0xE000);
+    return 0;
+}
+
+/* 0x80 marks a key or button that is down. */
+static volatile uint8_t key_state[256];
+
+static int key_down(int vk)
+{
+    return (key_state[vk & 0xFF] & 0x80) != 0;
+}
+
+short GetAsyncKeyState(int vk)
+{
+    int down;
+    if (vk == 0x10) down = key_down(0xA0) || key_down(0xA1);
+    else if (vk == 0x11) down = key_down(0xA2) || key_down(0xA3);
+    else if (vk == 0x12) down = key_down(0xA4) || key_down(0xA5);
+    else down = key_down(vk);
+    return down ? (short)0x8000 : 0;
+}
+
+/* ---------------------------------------------------------------- hooks */
+
+#define MAX_HOOKS 32
+
+typedef struct { intptr_t handle; int type; HOOKPROC proc; } Hook;
+
+static Hook hooks[MAX_HOOKS];
+static int hook_count;
+static intptr_t next_hook_handle = 0x7000;
+
+/* The chain a thread is walking, so CallNextHookEx knows which hook comes next. */
+typedef struct Chain { Hook hooks[MAX_HOOKS]; int count; struct Chain *outer; } Chain;
+static __thread Chain *current_chain;
+
+static void ensure_reader(void);
+
+intptr_t SetWindowsHookEx(int type, HOOKPROC proc, intptr_t module, uint32_t thread)
+{
+    (void)module;
+    ensure_reader();
+    if ((type != WH_KEYBOARD_LL && type != WH_MOUSE_LL) || proc == NULL || thread != 0)
+    {
+        errno = 87; /* ERROR_INVALID_PARAMETER */
+        return 0;
+    }
+    pthread_mutex_lock(&state_lock);
+    if (hook_count == MAX_HOOKS)
+    {
+        pthread_mutex_unlock(&state_lock);
+        errno = 1428; /* ERROR_HOOK_NOT_INSTALLED */
+        return 0;
+    }
+    /* The newest hook is called first. */
+    memmove(&hooks[1], &hooks[0], sizeof(Hook) * (size_t)hook_count);
+    hooks[0].handle = next_hook_handle++;
+    hooks[0].type = type;
+    hooks[0].proc = proc;
+    hook_count++;
+    intptr_t handle = hooks[0].handle;
+    pthread_mutex_unlock(&state_lock);
+    return handle;
+}
+
+int UnhookWindowsHookEx(intptr_t handle)
+{
+    int found = 0;
+    pthread_mutex_lock(&state_lock);
+    for (int i = 0; i < hook_count; i++)
+    {
+        if (hooks[i].handle == handle)
+        {
+            memmove(&hooks[i], &hooks[i + 1], sizeof(Hook) * (size_t)(hook_count - i - 1));
+            hook_count--;
+            found = 1;
+            break;
+        }
+    }
+    pthread_mutex_unlock(&state_lock);
+    return found;
+}
+
+static intptr_t call_from(Chain *chain, int index, int code, intptr_t wParam, intptr_t lParam)
+{
+    if (index >= chain->count) return 0;
+    return chain->hooks[index].proc(code, wParam, lParam);
+}
+
+intptr_t CallNextHookEx(intptr_t handle, int code, intptr_t wParam, intptr_t lParam)
+{
+    Chain *chain = current_chain;
+    if (chain == NULL) return 0;
+    for (int i = 0; i < chain->count; i++)
+    {
+        if (chain->hooks[i].handle == handle) return call_from(chain, i + 1, code, wParam, lParam);
+    }
+    return 0;
+}
+
+/* Calls the hooks of one type, newest first; non-zero means the event was swallowed. */
+static intptr_t run_hooks(int type, intptr_t wParam, void *data)
+{
+    Chain chain;
+    chain.count = 0;
+    pthread_mutex_lock(&state_lock);
+    for (int i = 0; i < hook_count; i++)
+    {
+        if (hooks[i].type == type) chain.hooks[chain.count++] = hooks[i];
+    }
+    pthread_mutex_unlock(&state_lock);
+    chain.outer = current_chain;
+    current_chain = &chain;
+    intptr_t result = call_from(&chain, 0, HC_ACTION, wParam, (intptr_t)data);
+    current_chain = chain.outer;
+    return result;
+}
+
+intptr_t GetModuleHandle(const void *name)
+{
+    (void)name;
+    return (intptr_t)0x400000;
+}
+
+/* ---------------------------------------------------------------- windows */
+
+#define MAX_WINDOWS 64
+
+typedef struct { uintptr_t hwnd; uint32_t pid; char image[260]; char cls[128]; char title[256]; } Window;
+
+static Window windows[MAX_WINDOWS];
+static int window_count;
+static uintptr_t foreground;
+static POINT cursor;
+
+/* Windows of this process are not in the table: Mono creates them without user32. */
+static Window *find_window(uintptr_t hwnd)
+{
+    for (int i = 0; i < window_count; i++)
+    {
+        if (windows[i].hwnd == hwnd) return &windows[i];
+    }
+    return NULL;
+}
+
+uintptr_t GetForegroundWindow(void)
+{
+    ensure_reader();
+    return foreground;
+}
+
+int SetForegroundWindow(uintptr_t hwnd)
+{
+    if (hwnd == 0) return 0;
+    foreground = hwnd;
+    log_line("foreground hwnd=0x%lx", (unsigned long)hwnd);
+    return 1;
+}
+
+uint32_t GetWindowThreadProcessId(uintptr_t hwnd, uint32_t *pid)
+{
+    uint32_t owner = 0;
+    if (hwnd != 0)
+    {
+        pthread_mutex_lock(&state_lock);
+        Window *window = find_window(hwnd);
+        owner = window != NULL ? window->pid : (uint32_t)getpid();
+        pthread_mutex_unlock(&state_lock);
+    }
+    if (pid != NULL) *pid = owner;
+    return owner;
+}
+
+/* Each program's window fills the screen, so the pointer is over the window in front. */
+uintptr_t WindowFromPoint(POINT point)
+{
+    (void)point;
+    return foreground;
+}
+
+uintptr_t GetAncestor(uintptr_t hwnd, uint32_t flags)
+{
+    (void)flags;
+    return hwnd;
+}
+
+static int copy_wide(const char *text, WCHAR *buffer, int capacity)
+{
+    if (buffer == NULL || capacity <= 0) return 0;
+    int length = 0;
+    /* The texts fed in are ASCII or UTF-8; UTF-8 sequences become UTF-16 units. */
+    const unsigned char *p = (const unsigned char *)text;
+    while (*p && length < capacity - 1)
+    {
+        uint32_t c = *p++;
+        if (c >= 0xC0)
+        {
+            int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : 1;
+            c &= 0x3F >> extra;
+            while (extra-- > 0 && (*p & 0xC0) == 0x80) c = (c << 6) | (*p++ & 0x3F);
+        }
+        if (c >= 0x10000)
+        {
+            if (length >= capacity - 2) break;
+            c -= 0x10000;
+            buffer[length++] = (WCHAR)(0xD800 + (c >> 10));
+            buffer[length++] = (WCHAR)(0xDC00 + (c & 0x3FF));
+        }
+        else
+        {
+            buffer[length++] = (WCHAR)c;
+        }
+    }
+    buffer[length] = 0;
+    return length;
+}
+
+static int window_text(uintptr_t hwnd, int title, WCHAR *buffer, int capacity)
+{
+    char text[256] = "";
+    pthread_mutex_lock(&state_lock);
+    Window *window = find_window(hwnd);
+    if (window != NULL) strcpy(text, title ? window->title : window->cls);
+    pthread_mutex_unlock(&state_lock);
+    return copy_wide(text, buffer, capacity);
+}
+
+int GetWindowTextW(uintptr_t hwnd, WCHAR *buffer, int capacity)
+{
+    return window_text(hwnd, 1, buffer, capacity);
+}
+
+int GetClassNameW(uintptr_t hwnd, WCHAR *buffer, int capacity)
+{
+    return window_text(hwnd, 0, buffer, capacity);
+}
+
+intptr_t SendMessage(uintptr_t hwnd, int message, intptr_t wParam, intptr_t lParam)
+{
+    /* No window of this process runs through user32, so no message has a receiver here. */
+    (void)hwnd; (void)message; (void)wParam; (void)lParam;
+    return 0;
+}
+
+/* ---------------------------------------------------------------- processes */
+
+#define PROCESS_HANDLE_TAG 0x50000000
+
+intptr_t OpenProcess(uint32_t access, int inherit, uint32_t pid)
+{
+    (void)access; (void)inherit;
+    if (pid == 0)
+    {
+        errno = 87;
+        return 0;
+    }
+    return (intptr_t)PROCESS_HANDLE_TAG | (intptr_t)pid;
+}
+
+int CloseHandle(intptr_t handle)
+{
+    return handle != 0;
+}
+
+/* This process runs as "mono <program>.exe": the program is its image. */
+static void own_image(char *image, size_t capacity)
+{
+    char arguments[4096];
+    image[0] = 0;
+    int fd = open("/proc/self/cmdline", O_RDONLY);
+    if (fd >= 0)
+    {
+        ssize_t length = read(fd, arguments, sizeof arguments - 1);
+        close(fd);
+        for (ssize_t start = 0; length > 0 && start < length; start += (ssize_t)strlen(arguments + start) + 1)
+        {
+            arguments[length] = 0;
+            size_t size = strlen(arguments + start);
+            if (size > 4 && strcasecmp(arguments + start + size - 4, ".exe") == 0)
+            {
+                snprintf(image, capacity, "%s", arguments + start);
+                return;
+            }
+        }
+    }
+    ssize_t size = readlink("/proc/self/exe", image, capacity - 1);
+    image[size > 0 ? size : 0] = 0;
+}
+
+int QueryFullProcessImageNameW(intptr_t process, uint32_t flags, WCHAR *buffer, uint32_t *size)
+{
+    (void)flags;
+    if ((process & PROCESS_HANDLE_TAG) == 0 || size == NULL)
+    {
+        errno = 6; /* ERROR_INVALID_HANDLE */
+        return 0;
+    }
+    uint32_t pid = (uint32_t)(process & ~(intptr_t)PROCESS_HANDLE_TAG);
+    char image[4096] = "";
+    if (pid == (uint32_t)getpid())
+    {
+        own_image(image, sizeof image);
+    }
+    else
+    {
+        pthread_mutex_lock(&state_lock);
+        for (int i = 0; i < window_count; i++)
+        {
+            if (windows[i].pid == pid)
+            {
+                strcpy(image, windows[i].image);
+                break;
+            }
+        }
+        pthread_mutex_unlock(&state_lock);
+    }
+    if (image[0] == 0)
+    {
+        errno = 87;
+        return 0;
+    }
+    if (strlen(image) + 1 > *size)
+    {
+        errno = 122; /* ERROR_INSUFFICIENT_BUFFER */
+        return 0;
+    }
+    *size = (uint32_t)copy_wide(image, buffer, (int)*size);
+    return 1;
+}
+
+/* ---------------------------------------------------------------- raw input */
+
+#define RAW_RING 64
+
+static uintptr_t raw_keyboard_target;
+static int raw_keyboard_registered;
+static RAWINPUT raw_ring[RAW_RING];
+static uintptr_t raw_handles[RAW_RING];
+static uintptr_t next_raw_handle = 0x10001;
+
+int RegisterRawInputDevices(const RAWINPUTDEVICE *devices, uint32_t count, uint32_t size)
+{
+    if (devices == NULL || size != sizeof(RAWINPUTDEVICE))
+    {
+        errno = 87;
+        return 0;
+    }
+    pthread_mutex_lock(&state_lock);
+    for (uint32_t i = 0; i < count; i++)
+    {
+        if (devices[i].usUsagePage != 1 || devices[i].usUsage != 6) continue;
+        raw_keyboard_registered = (devices[i].dwFlags & RIDEV_REMOVE) == 0;
+        raw_keyboard_target = raw_keyboard_registered ? devices[i].hwndTarget : 0;
+    }
+    pthread_mutex_unlock(&state_lock);
+    return 1;
+}
+
+static void raw_keyboard(int vk, int scan, int ext, int down, int injected)
+{
+    pthread_mutex_lock(&state_lock);
+    if (!raw_keyboard_registered)
+    {
+        pthread_mutex_unlock(&state_lock);
+        return;
+    }
+    uintptr_t handle = next_raw_handle++;
+    int slot = (int)(handle % RAW_RING);
+    RAWINPUT *raw = &raw_ring[slot];
+    memset(raw, 0, sizeof *raw);
+    raw->header.dwType = RIM_TYPEKEYBOARD;
+    raw->header.dwSize = sizeof(RAWINPUT);
+    /* Injected input comes from no device. */
+    raw->header.hDevice = injected ? 0 : 0xD0001;
+    raw->data.keyboard.MakeCode = (uint16_t)scan;
+    raw->data.keyboard.Flags = (uint16_t)((down ? 0 : RI_KEY_BREAK) | (ext ? RI_KEY_E0 : 0));
+    raw->data.keyboard.VKey = (uint16_t)vk;
+    raw->data.keyboard.Message = down ? WM_KEYDOWN : WM_KEYUP;
+    raw_handles[slot] = handle;
+    uintptr_t target = raw_keyboard_target;
+    pthread_mutex_unlock(&state_lock);
+    log_line("rawinput hwnd=0x%lx handle=0x%lx vk=0x%02x %s", (unsigned long)target, (unsigned long)handle, vk, down ? "down" : "up");
+}
+
+uint32_t GetRawInputData(uintptr_t handle, uint32_t command, void *data, uint32_t *size, uint32_t header_size)
+{
+    if (command != RID_INPUT || size == NULL || header_size != sizeof(RAWINPUTHEADER))
+    {
+        errno = 87;
+        return (uint32_t)-1;
+    }
+    if (data == NULL)
+    {
+        *size = sizeof(RAWINPUT);
+        return 0;
+    }
+    if (*size < sizeof(RAWINPUT))
+    {
+        errno = 122;
+        return (uint32_t)-1;
+    }
+    pthread_mutex_lock(&state_lock);
+    int slot = (int)(handle % RAW_RING);
+    int known = raw_handles[slot] == handle;
+    if (known) memcpy(data, &raw_ring[slot], sizeof(RAWINPUT));
+    pthread_mutex_unlock(&state_lock);
+    if (!known)
+    {
+        errno = 6;
+        return (uint32_t)-1;
+    }
+    return sizeof(RAWINPUT);
+}
+
+/* ---------------------------------------------------------------- keyboard and mouse events */
+
+/* Runs one key event through the hooks, then the key state; what passes reaches raw input. */
+static int key_event(int vk, int scan, int ext, int down, int injected)
+{
+    vk = sided_vk(vk);
+    int alt = key_down(0xA4) || key_down(0xA5) || vk == 0xA4 || vk == 0xA5;
+    KBDLLHOOKSTRUCT data;
+    data.vkCode = (uint32_t)vk;
+    data.scanCode = (uint32_t)scan;
+    data.flags = (ext ? LLKHF_EXTENDED : 0) | (injected ? LLKHF_INJECTED : 0) | (down ? 0 : 0x80);
+    data.time = tick_ms();
+    data.dwExtraInfo = 0;
+    intptr_t message = down ? (alt ? WM_SYSKEYDOWN : WM_KEYDOWN) : (alt ? WM_SYSKEYUP : WM_KEYUP);
+    int swallowed = run_hooks(WH_KEYBOARD_LL, message, &data) != 0;
+    if (down) key_state[vk & 0xFF] |= 0x80;
+    else key_state[vk & 0xFF] &= (uint8_t)~0x80;
+    if (swallowed) return 0;
+    raw_keyboard(vk, scan, ext, down, injected);
+    return 1;
+}
+
+static const char *button_names[] = {"left", "right", "middle", "x1", "x2"};
+static const int button_vks[] = {0x01, 0x02, 0x04, 0x05, 0x06};
+static const int button_down_messages[] = {WM_LBUTTONDOWN, WM_RBUTTONDOWN, WM_MBUTTONDOWN, WM_XBUTTONDOWN, WM_XBUTTONDOWN};
+
+/* button is 0..4 as in button_names, or -1 for the wheel with delta. */
+static int mouse_event(int button, int down, int delta, int injected)
+{
+    MSLLHOOKSTRUCT data;
+    data.pt = cursor;
+    data.flags = injected ? LLMHF_INJECTED : 0;
+    data.time = tick_ms();
+    data.dwExtraInfo = 0;
+    intptr_t message;
+    if (button < 0)
+    {
+        message = WM_MOUSEWHEEL;
+        data.mouseData = ((uint32_t)(uint16_t)(int16_t)delta) << 16;
+    }
+    else
+    {
+        message = button_down_messages[button] + (down ? 0 : 1);
+        data.mouseData = button >= 3 ? (uint32_t)(button - 2) << 16 : 0;
+    }
+    int swallowed = run_hooks(WH_MOUSE_LL, message, &data) != 0;
+    if (button >= 0)
+    {
+        if (down) key_state[button_vks[button]] |= 0x80;
+        else key_state[button_vks[button]] &= (uint8_t)~0x80;
+    }
+    return !swallowed;
+}
+
+uint32_t SendInput(uint32_t count, const INPUT *inputs, int size)
+{
+    if (inputs == NULL || size != (int)sizeof(INPUT))
+    {
+        errno = 87;
+        return 0;
+    }
+    for (uint32_t i = 0; i < count; i++)
+    {
+        const INPUT *input = &inputs[i];
+        if (input->type == INPUT_KEYBOARD)
+        {
+            const KEYBDINPUT *key = &input->u.ki;
+            int down = (key->dwFlags & KEYEVENTF_KEYUP) == 0;
+            int ext = (key->dwFlags & KEYEVENTF_EXTENDEDKEY) != 0;
+            int vk, scan;
+            if (key->dwFlags & KEYEVENTF_SCANCODE)
+            {
+                scan = key->wScan;
+                vk = scan_to_vk(scan, ext);
+            }
+            else
+            {
+                int table_ext;
+                vk = key->wVk;
+                scan = key->wScan != 0 ? key->wScan : vk_to_scan(vk, &table_ext);
+                if (key->wScan == 0) ext |= table_ext;
+            }
+            int passed = key_event(vk, scan, ext, down, 1);
+            log_line("sendinput key %s vk=0x%02x scan=0x%02x ext=%d by=%s%s", down ? "down" : "up", sided_vk(vk), scan, ext,
+                (key->dwFlags & KEYEVENTF_SCANCODE) ? "scancode" : "vk", passed ? "" : " swallowed");
+        }
+        else if (input->type == INPUT_MOUSE)
+        {
+            const MOUSEINPUT *mouse = &input->u.mi;
+            uint32_t flags = mouse->dwFlags;
+            if (flags & MOUSEEVENTF_WHEEL)
+            {
+                int delta = (int32_t)mouse->mouseData;
+                int passed = mouse_event(-1, 1, delta, 1);
+                log_line("sendinput wheel %s delta=%d%s", delta > 0 ? "up" : "down", delta, passed ? "" : " swallowed");
+            }
+            static const uint32_t downs[] = {MOUSEEVENTF_LEFTDOWN, MOUSEEVENTF_RIGHTDOWN, MOUSEEVENTF_MIDDLEDOWN, MOUSEEVENTF_XDOWN};
+            static const uint32_t ups[] = {MOUSEEVENTF_LEFTUP, MOUSEEVENTF_RIGHTUP, MOUSEEVENTF_MIDDLEUP, MOUSEEVENTF_XUP};
+            for (int b = 0; b < 4; b++)
+            {
+                for (int down = 1; down >= 0; down--)
+                {
+                    if ((flags & (down ? downs[b] : ups[b])) == 0) continue;
+                    int button = b < 3 ? b : (mouse->mouseData == 2 ? 4 : 3);
+                    int passed = mouse_event(button, down, 0, 1);
+                    log_line("sendinput mouse %s %s%s", down ? "down" : "up", button_names[button], passed ? "" : " swallowed");
+                }
+            }
+        }
+        else
+        {
+            errno = 87;
+            return i;
+        }
+    }
+    return count;
+}
+
+/* ---------------------------------------------------------------- XInput */
+
+typedef struct { int connected, is_virtual; XINPUT_STATE state; } Pad;
+
+static Pad pads[4];
+
+uint32_t XInputGetState(uint32_t slot, XINPUT_STATE *state)
+{
+    ensure_reader();
+    if (slot > 3 || state == NULL) return 87;
+    pthread_mutex_lock(&state_lock);
+    int connected = pads[slot].connected;
+    if (connected) *state = pads[slot].state;
+    pthread_mutex_unlock(&state_lock);
+    return connected ? ERROR_SUCCESS : ERROR_DEVICE_NOT_CONNECTED;
+}
+
+/* The ViGEm stand-in's Xbox 360 target takes the next free slot, as the bus driver's pad does. */
+int StandIn_PlugVirtualPad(void)
+{
+    int slot = -1;
+    pthread_mutex_lock(&state_lock);
+    for (int i = 0; i < 4; i++)
+    {
+        if (!pads[i].connected)
+        {
+            memset(&pads[i], 0, sizeof pads[i]);
+            pads[i].connected = 1;
+            pads[i].is_virtual = 1;
+            slot = i;
+            break;
+        }
+    }
+    pthread_mutex_unlock(&state_lock);
+    return slot;
+}
+
+void StandIn_UnplugVirtualPad(int slot)
+{
+    if (slot < 0 || slot > 3) return;
+    pthread_mutex_lock(&state_lock);
+    if (pads[slot].is_virtual) memset(&pads[slot], 0, sizeof pads[slot]);
+    pthread_mutex_unlock(&state_lock);
+}
+
+void StandIn_SetVirtualPadState(int slot, uint16_t buttons, uint8_t left_trigger, uint8_t right_trigger,
+    int16_t left_x, int16_t left_y, int16_t right_x, int16_t right_y)
+{
+    if (slot < 0 || slot > 3) return;
+    pthread_mutex_lock(&state_lock);
+    if (pads[slot].is_virtual)
+    {
+        XINPUT_GAMEPAD *pad = &pads[slot].state.Gamepad;
+        pad->wButtons = buttons;
+        pad->bLeftTrigger = left_trigger;
+        pad->bRightTrigger = right_trigger;
+        pad->sThumbLX = left_x;
+        pad->sThumbLY = left_y;
+        pad->sThumbRX = right_x;
+        pad->sThumbRY = right_y;
+        pads[slot].state.dwPacketNumber++;
+    }
+    pthread_mutex_unlock(&state_lock);
+}
+
+static const struct { const char *name; uint16_t bit; } pad_buttons[] = {
+    {"up", 0x0001}, {"down", 0x0002}, {"left", 0x0004}, {"right", 0x0008}, {"start", 0x0010}, {"back", 0x0020},
+    {"ls", 0x0040}, {"rs", 0x0080}, {"lb", 0x0100}, {"rb", 0x0200}, {"guide", 0x0400}, {"a", 0x1000},
+    {"b", 0x2000}, {"x", 0x4000}, {"y", 0x8000},
+};
+
+/* ---------------------------------------------------------------- kernel32 libraries */
+
+static char *narrow(const WCHAR *text)
+{
+    size_t length = 0;
+    while (text[length]) length++;
+    char *result = malloc(length * 3 + 1);
+    size_t out = 0;
+    for (size_t i = 0; i < length; i++)
+    {
+        uint32_t c = text[i];
+        if (c >= 0xD800 && c < 0xDC00 && i + 1 < length)
+        {
+            c = 0x10000 + ((c - 0xD800) << 10) + (text[++i] - 0xDC00);
+        }
+        if (c < 0x80) result[out++] = (char)c;
+        else if (c < 0x800) { result[out++] = (char)(0xC0 | (c >> 6)); result[out++] = (char)(0x80 | (c & 0x3F)); }
+        else if (c < 0x10000) { result[out++] = (char)(0xE0 | (c >> 12)); result[out++] = (char)(0x80 | ((c >> 6) & 0x3F)); result[out++] = (char)(0x80 | (c & 0x3F)); }
+        else { result[out++] = (char)(0xF0 | (c >> 18)); result[out++] = (char)(0x80 | ((c >> 12) & 0x3F)); result[out++] = (char)(0x80 | ((c >> 6) & 0x3F)); result[out++] = (char)(0x80 | (c & 0x3F)); }
+    }
+    result[out] = 0;
+    return result;
+}
+
+void *LoadLibraryW(const WCHAR *name)
+{
+    if (name == NULL)
+    {
+        errno = 87;
+        return NULL;
+    }
+    char *path = narrow(name);
+    void *module = dlopen(path, RTLD_NOW | RTLD_LOCAL);
+    free(path);
+    if (module == NULL) errno = 126; /* ERROR_MOD_NOT_FOUND */
+    return module;
+}
+
+void *GetProcAddress(void *module, const char *name)
+{
+    void *address = module == NULL || name == NULL ? NULL : dlsym(module, name);
+    if (address == NULL) errno = 127; /* ERROR_PROC_NOT_FOUND */
+    return address;
+}
+
+int FreeLibrary(void *module)
+{
+    return module != NULL && dlclose(module) == 0;
+}
+
+/* ---------------------------------------------------------------- the input channel */
+
+static int parse_number(const char *text, long *value)
+{
+    if (text == NULL) return 0;
+    char *end;
+    errno = 0;
+    *value = strtol(text, &end, 0);
+    return errno == 0 && end != text && *end == 0;
+}
+
+static void feed_foreground(char *rest)
+{
+    char *save = NULL;
+    char *pid_text = strtok_r(rest, " ", &save);
+    long pid;
+    if (!parse_number(pid_text, &pid)) return;
+    if (pid == 0)
+    {
+        foreground = 0;
+        log_line("foreground none");
+        return;
+    }
+    char *image = strtok_r(NULL, " ", &save);
+    char *cls = strtok_r(NULL, " ", &save);
+    char *title = strtok_r(NULL, "", &save);
+    if (image == NULL || cls == NULL) return;
+    pthread_mutex_lock(&state_lock);
+    Window *window = NULL;
+    for (int i = 0; i < window_count; i++)
+    {
+        if (windows[i].pid == (uint32_t)pid && strcmp(windows[i].cls, cls) == 0) window = &windows[i];
+    }
+    if (window == NULL && window_count < MAX_WINDOWS)
+    {
+        window = &windows[window_count];
+        window->hwnd = 0x20010 + (uintptr_t)window_count * 0x10;
+        window_count++;
+    }
+    if (window != NULL)
+    {
+        window->pid = (uint32_t)pid;
+        snprintf(window->image, sizeof window->image, "%s", image);
+        snprintf(window->cls, sizeof window->cls, "%s", cls);
+        snprintf(window->title, sizeof window->title, "%s", title == NULL ? "" : title);
+        foreground = window->hwnd;
+        log_line("foreground hwnd=0x%lx pid=%ld image=%s class=%s title=%s", (unsigned long)window->hwnd, pid, image, cls, window->title);
+    }
+    pthread_mutex_unlock(&state_lock);
+}
+
+static void feed_pad(char **words, int count)
+{
+    long slot;
+    if (count < 3 || !parse_number(words[1], &slot) || slot < 0 || slot > 3) return;
+    pthread_mutex_lock(&state_lock);
+    Pad *pad = &pads[slot];
+    XINPUT_GAMEPAD *state = &pad->state.Gamepad;
+    int changed = 1;
+    if (strcmp(words[2], "connect") == 0)
+    {
+        if (pad->connected) changed = 0;
+        else
+        {
+            memset(pad, 0, sizeof *pad);
+            pad->connected = 1;
+        }
+    }
+    else if (strcmp(words[2], "disconnect") == 0)
+    {
+        if (pad->is_virtual) changed = 0;
+        else memset(pad, 0, sizeof *pad);
+    }
+    else if (!pad->connected || pad->is_virtual)
+    {
+        changed = 0;
+    }
+    else if (strcmp(words[2], "button") == 0 && count >= 5)
+    {
+        changed = 0;
+        for (size_t i = 0; i < sizeof pad_buttons / sizeof pad_buttons[0]; i++)
+        {
+            if (strcmp(pad_buttons[i].name, words[3]) != 0) continue;
+            if (strcmp(words[4], "down") == 0) state->wButtons |= pad_buttons[i].bit;
+            else state->wButtons &= (uint16_t)~pad_buttons[i].bit;
+            changed = 1;
+        }
+    }
+    else if (strcmp(words[2], "trigger") == 0 && count >= 5)
+    {
+        long value;
+        changed = parse_number(words[4], &value);
+        if (changed)
+        {
+            value = value < 0 ? 0 : value > 255 ? 255 : value;
+            if (strcmp(words[3], "left") == 0) state->bLeftTrigger = (uint8_t)value;
+            else state->bRightTrigger = (uint8_t)value;
+        }
+    }
+    else if (strcmp(words[2], "stick") == 0 && count >= 6)
+    {
+        long x, y;
+        changed = parse_number(words[4], &x) && parse_number(words[5], &y);
+        if (changed)
+        {
+            x = x < -32768 ? -32768 : x > 32767 ? 32767 : x;
+            y = y < -32768 ? -32768 : y > 32767 ? 32767 : y;
+            if (strcmp(words[3], "left") == 0) { state->sThumbLX = (int16_t)x; state->sThumbLY = (int16_t)y; }
+            else { state->sThumbRX = (int16_t)x; state->sThumbRY = (int16_t)y; }
+        }
+    }
+    else
+    {
+        changed = 0;
+    }
+    if (changed) pad->state.dwPacketNumber++;
+    pthread_mutex_unlock(&state_lock);
+    if (changed) log_line("physical pad %ld %s%s%s", slot, words[2], count > 3 ? " " : "", count > 3 ? words[3] : "");
+}
+
+static void feed_line(char *line)
+{
+    char copy[1024];
+    snprintf(copy, sizeof copy, "%s", line);
+    char *words[8];
+    int count = 0;
+    char *save = NULL;
+    for (char *word = strtok_r(line, " \t", &save); word != NULL && count < 8; word = strtok_r(NULL, " \t", &save))
+    {
+        words[count++] = word;
+    }
+    if (count == 0) return;
+    if (strcmp(words[0], "sync") == 0)
+    {
+        log_line("sync %s", count > 1 ? words[1] : "");
+    }
+    else if (strcmp(words[0], "key") == 0 && count >= 3)
+    {
+        long vk, scan = -1;
+        if (!parse_number(words[2], &vk) || vk <= 0 || vk > 255) return;
+        int ext = 0;
+        for (int i = 3; i < count; i++)
+        {
+            if (strcmp(words[i], "scan") == 0 && i + 1 < count) parse_number(words[++i], &scan);
+            else if (strcmp(words[i], "ext") == 0) ext = 1;
+        }
+        int table_ext;
+        if (scan < 0) scan = vk_to_scan((int)vk, &table_ext), ext |= table_ext;
+        int down = strcmp(words[1], "down") == 0;
+        int passed = key_event((int)vk, (int)scan, ext, down, 0);
+        log_line("physical key %s vk=0x%02x scan=0x%02lx ext=%d %s", down ? "down" : "up", sided_vk((int)vk), scan, ext, passed ? "passed" : "swallowed");
+    }
+    else if (strcmp(words[0], "mouse") == 0 && count >= 3)
+    {
+        int button = -1;
+        for (int i = 0; i < 5; i++)
+        {
+            if (strcmp(words[2], button_names[i]) == 0) button = i;
+        }
+        if (button < 0) return;
+        long x, y;
+        if (count >= 5 && parse_number(words[3], &x) && parse_number(words[4], &y))
+        {
+            cursor.x = (int32_t)x;
+            cursor.y = (int32_t)y;
+        }
+        int down = strcmp(words[1], "down") == 0;
+        int passed = mouse_event(button, down, 0, 0);
+        log_line("physical mouse %s %s %s", down ? "down" : "up", button_names[button], passed ? "passed" : "swallowed");
+    }
+    else if (strcmp(words[0], "wheel") == 0 && count >= 2)
+    {
+        long steps = 1;
+        if (count >= 3) parse_number(words[2], &steps);
+        int delta = strcmp(words[1], "up") == 0 ? 120 : -120;
+        for (long i = 0; i < steps; i++)
+        {
+            int passed = mouse_event(-1, 1, delta, 0);
+            log_line("physical wheel %s %s", words[1], passed ? "passed" : "swallowed");
+        }
+    }
+    else if (strcmp(words[0], "foreground") == 0)
+    {
+        feed_foreground(copy + strlen("foreground"));
+    }
+    else if (strcmp(words[0], "pad") == 0)
+    {
+        feed_pad(words, count);
+    }
+}
+
+static void *reader_main(void *argument)
+{
+    const char *path = argument;
+    for (;;)
+    {
+        FILE *channel = fopen(path, "r");
+        if (channel == NULL)
+        {
+            sleep(1);
+            continue;
+        }
+        char *line = NULL;
+        size_t capacity = 0;
+        ssize_t length;
+        while ((length = getline(&line, &capacity, channel)) >= 0)
+        {
+            while (length > 0 && (line[length - 1] == '\n' || line[length - 1] == '\r')) line[--length] = 0;
+            feed_line(line);
+        }
+        free(line);
+        fclose(channel);
+    }
+    return NULL;
+}
+
+static pthread_mutex_t reader_lock = PTHREAD_MUTEX_INITIALIZER;
+static int reader_started;
+
+/* The channel is opened on the first call that needs it, so a test can name it beforehand. */
+static void ensure_reader(void)
+{
+    if (reader_started) return;
+    const char *path = getenv("INPUTSTITCH_INPUT_FIFO");
+    if (path == NULL || path[0] == 0) return;
+    pthread_mutex_lock(&reader_lock);
+    if (!reader_started)
+    {
+        struct stat info;
+        if (stat(path, &info) != 0) mkfifo(path, 0600);
+        pthread_t thread;
+        if (pthread_create(&thread, NULL, reader_main, strdup(path)) == 0)
+        {
+            pthread_detach(thread);
+            reader_started = 1;
+        }
+    }
+    pthread_mutex_unlock(&reader_lock);
+}
