@@ -435,7 +435,7 @@ namespace InputStitch {
                 // HasNaturalDelay is true when any step waits a positive time or taps a holdable
                 // input for a positive hold.
                 int delay = step.RandomDelay ? Math.Max(step.RandomDelayMinMs, step.RandomDelayMaxMs) : step.DelayMs;
-                if (delay > 0 || (prepared.Holdable && step.Action == MacroStepAction.Tap && step.HoldMs > 0)) HasNaturalDelay = true;
+                if (delay > 0 || (prepared.Holdable && step.Action == MacroAction.Tap && step.HoldMs > 0)) HasNaturalDelay = true;
             }
         }
         internal static InputSpec ConvertInput(MacroStep step) {
