@@ -74,16 +74,17 @@ namespace InputStitch
         private string measuredText;
         private int selectedTextWidth;
         private Font scaleFont;
-        private int scaleDpi;
+        private float scaleHeight;
         private float measuredScale;
         private string tooltipText;
         private float LayoutScale()
         {
-            // Recomputed only for a new Font object or a DPI change.
-            if (!ReferenceEquals(scaleFont, Font) || scaleDpi != DeviceDpi)
+            // Recomputed only for a new Font object or a DPI change, seen as a new pixel height
+            // of the font (Mono's controls have no DeviceDpi).
+            if (!ReferenceEquals(scaleFont, Font) || scaleHeight != Font.GetHeight())
             {
                 scaleFont = Font;
-                scaleDpi = DeviceDpi;
+                scaleHeight = Font.GetHeight();
                 // Takes the larger of the DPI ratio and Font.Size / 10.5, so a larger font also
                 // widens the limits; a 14 pt font at 96 DPI gives 1.33.
                 measuredScale = Math.Max(Font.GetHeight() / Font.GetHeight(96), Font.Size / 10.5f);
