@@ -85,7 +85,7 @@ namespace InputStitch
         {
             // Null means no shortcut and is valid; otherwise a single non-modifier key with
             // virtual key code 1 to 254.
-            return key == null || (key.Kind == TriggerKind.Key && key.VirtualKey > 0 && key.VirtualKey < 255 && !ModifierSafetyPolicy.IsModifierVirtualKey(key.VirtualKey));
+            return key == null || (key.Kind == InputKind.Keyboard && key.VirtualKey > 0 && key.VirtualKey < 255 && !ModifierSafetyPolicy.IsModifierVirtualKey(key.VirtualKey));
         }
         internal static TriggerSpec PickHotkey(IWin32Window owner, TriggerSpec value, string title)
         {
