@@ -32,7 +32,7 @@ namespace InputStitch {
         private readonly Label fixedDelayLabel;
         private readonly Label randomDelayLabel;
         private InputSpec selectedInput;
-        private readonly MainForm ownerMain;
+        private readonly IStepInputCapture ownerMain;
         private readonly Label stepPreviewText;
         private readonly EditorKeyPreview keyPreview;
         private readonly MouseInputDiagram mousePreview;
@@ -43,7 +43,7 @@ namespace InputStitch {
         public MacroStep ResultStep;
         public List<MacroStep> ResultSteps;
 
-        public StepEditDialog(MainForm owner, MacroStep source) {
+        internal StepEditDialog(IStepInputCapture owner, MacroStep source) {
             SuspendLayout();
             ownerMain = owner;
             Text = source == null ? "添加宏步骤" : "编辑宏步骤";
@@ -97,11 +97,14 @@ namespace InputStitch {
             triggerValueLabel=MakeInlineLabel(Localizer.T("扳机力度："));triggerValueBox=MakeNumberBox(0,100,100,5);triggerValueBox.ValueChanged+=TriggerValueChanged;triggerField=InlineField(triggerValueLabel,triggerValueBox);gamepadPanel.Controls.Add(triggerField);
             root.Controls.Add(gamepadPanel,1,3);root.SetColumnSpan(gamepadPanel,2);
 
-            gamepadPreview=new GamepadPreviewControl();gamepadPreview.Dock=DockStyle.Fill;gamepadPreview.Margin=new Padding(16,0,0,8);root.Controls.Add(gamepadPreview,3,0);root.SetRowSpan(gamepadPreview,7);
-            keyPreview=new EditorKeyPreview{Dock=DockStyle.Fill,Margin=new Padding(16,0,0,8)};root.Controls.Add(keyPreview,3,0);root.SetRowSpan(keyPreview,7);
+            // The three previews share one cell through a panel: Mono's table, unlike .NET's, gives hidden
+            // controls a cell of their own and would push two of them out of the column.
+            Panel previewCell=new Panel{Dock=DockStyle.Fill,Margin=new Padding(16,0,0,8)};root.Controls.Add(previewCell,3,0);root.SetRowSpan(previewCell,7);
+            gamepadPreview=new GamepadPreviewControl();gamepadPreview.Dock=DockStyle.Fill;gamepadPreview.Margin=new Padding(16,0,0,8);previewCell.Controls.Add(gamepadPreview);
+            keyPreview=new EditorKeyPreview{Dock=DockStyle.Fill,Margin=new Padding(16,0,0,8)};previewCell.Controls.Add(keyPreview);
             // Choosing a mouse button on the diagram cancels any pending capture and drops the
             // chord, so the diagram's choice cannot be overwritten afterwards.
-            mousePreview=new MouseInputDiagram{Dock=DockStyle.Fill,Margin=new Padding(16,0,0,8)};mousePreview.InputSelected+=kind=>{if(ownerMain!=null)ownerMain.CancelCapture();selectedInputs=null;selectedInput=new InputSpec{Kind=kind,VirtualKey=0};RefreshInputText();UpdateHoldEnabled();};root.Controls.Add(mousePreview,3,0);root.SetRowSpan(mousePreview,7);
+            mousePreview=new MouseInputDiagram{Dock=DockStyle.Fill,Margin=new Padding(16,0,0,8)};mousePreview.InputSelected+=kind=>{if(ownerMain!=null)ownerMain.CancelCapture();selectedInputs=null;selectedInput=new InputSpec{Kind=kind,VirtualKey=0};RefreshInputText();UpdateHoldEnabled();};previewCell.Controls.Add(mousePreview);
 
             holdLabel=new Label{Text="按住时长：",Dock=DockStyle.Fill,MinimumSize=new Size(0,36),TextAlign=ContentAlignment.MiddleLeft};root.Controls.Add(holdLabel,0,4);
             FlowLayoutPanel holdPanel=new FlowLayoutPanel();holdPanel.SuspendLayout();holdPanel.Dock=DockStyle.Fill;holdPanel.AutoSize=true;holdPanel.WrapContents=true;holdPanel.Margin=new Padding(0);

@@ -21,7 +21,7 @@ internal sealed class StepTimingEdit {
 
 internal static class StepTimingEditor {
     internal static bool SupportsHold(MacroStep step) {
-        return step != null && step.Action == MacroAction.Press &&
+        return step != null && step.Action == MacroAction.Tap &&
             step.Kind != InputKind.WheelUp && step.Kind != InputKind.WheelDown;
     }
 
