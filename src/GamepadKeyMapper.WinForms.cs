@@ -147,7 +147,7 @@ namespace InputStitch {
             save.Click += (_, __) => { Changed(); if (!save.Enabled) return; Result = CaptureOptions(); DialogResult = DialogResult.OK; Close(); };
             var cancel = EditorDialogs.Button(Localizer.T("取消"), DialogResult.Cancel);
             AcceptButton = save; CancelButton = cancel;
-            EditorDialogs.Frame(this, root, EditorDialogs.Actions(save, cancel), T("选择样式并调整位置，保存后下次自动恢复。", "Choose a style and position. Save to restore on next launch."));
+            EditorDialogs.Frame(this, root, EditorDialogs.Actions(save, cancel), T("选择样式并调整位置，保存后下次自动恢复。", "Choose a style and position. Save to restore on next launch."), null);
             // Handlers are attached only after LoadDraft, and the loading flag covers the load, so
             // filling the controls fires no preview or validation.
             LoadDraft();
@@ -242,7 +242,7 @@ namespace InputStitch {
             // A hotkey that is not a virtual key, or is only a modifier, is rejected locally
             // before the external validator is consulted; with no validator and a valid hotkey,
             // the error is empty.
-            string error = draft.Hotkey != null && (draft.Hotkey.Kind != TriggerKind.VirtualKey || ModifierSafetyPolicy.IsModifierVirtualKey(draft.Hotkey.VirtualKey))
+            string error = draft.Hotkey != null && (draft.Hotkey.Kind != InputKind.Keyboard || ModifierSafetyPolicy.IsModifierVirtualKey(draft.Hotkey.VirtualKey))
                 ? T("快捷键需包含一个普通键，例如 Ctrl + Alt + F10。", "Include a regular key, for example Ctrl + Alt + F10.")
                 : validate == null ? "" : validate(result);
             feedback.ForeColor = error.Length > 0 ? Color.Firebrick : EditorTheme.Muted;
