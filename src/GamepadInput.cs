@@ -69,15 +69,6 @@ namespace InputStitch
         private const int PressPercent = 80;
         private const int ReleasePercent = 70;
 
-        /// <summary>XInput's button bits and the control each stands for.</summary>
-        private static readonly ushort[] ButtonMasks = { 0x1000, 0x2000, 0x4000, 0x8000, 0x0001, 0x0002, 0x0004, 0x0008, 0x0100, 0x0200, 0x0020, 0x0010, 0x0040, 0x0080, 0x0400 };
-        private static readonly GamepadControl[] ButtonControls =
-        {
-            GamepadControl.South, GamepadControl.East, GamepadControl.West, GamepadControl.North,
-            GamepadControl.DPadUp, GamepadControl.DPadDown, GamepadControl.DPadLeft, GamepadControl.DPadRight,
-            GamepadControl.LeftShoulder, GamepadControl.RightShoulder, GamepadControl.Back, GamepadControl.Start,
-            GamepadControl.LeftThumb, GamepadControl.RightThumb, GamepadControl.Guide
-        };
         private static readonly GamepadControl[] AnalogControls = { GamepadControl.LeftTrigger, GamepadControl.RightTrigger, GamepadControl.LeftStick, GamepadControl.RightStick };
 
         [StructLayout(LayoutKind.Sequential)]
@@ -228,17 +219,17 @@ namespace InputStitch
             if (!states[slot].Connected) return false;
             int analog = Array.IndexOf(AnalogControls, control);
             if (analog >= 0) return analogDown[slot, analog];
-            int button = Array.IndexOf(ButtonControls, control);
-            return button >= 0 && (states[slot].Buttons & ButtonMasks[button]) != 0;
+            int button = Array.IndexOf(Sdl3InputProvider.EdgeControls, control);
+            return button >= 0 && (states[slot].Buttons & Sdl3InputProvider.EdgeMasks[button]) != 0;
         }
 
         private void CollectEdges(int slot, XInputPadState previous, XInputPadState current, List<InputEventInfo> downs, List<InputEventInfo> ups)
         {
-            for (int i = 0; i < ButtonMasks.Length; i++)
+            for (int i = 0; i < Sdl3InputProvider.EdgeMasks.Length; i++)
             {
-                bool was = (previous.Buttons & ButtonMasks[i]) != 0;
-                bool now = (current.Buttons & ButtonMasks[i]) != 0;
-                if (was != now) (now ? downs : ups).Add(Edge(slot, ButtonControls[i]));
+                bool was = (previous.Buttons & Sdl3InputProvider.EdgeMasks[i]) != 0;
+                bool now = (current.Buttons & Sdl3InputProvider.EdgeMasks[i]) != 0;
+                if (was != now) (now ? downs : ups).Add(Edge(slot, Sdl3InputProvider.EdgeControls[i]));
             }
             for (int i = 0; i < AnalogControls.Length; i++)
             {

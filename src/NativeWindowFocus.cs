@@ -25,7 +25,7 @@ namespace InputStitch
         private static extern bool SetForegroundWindow(IntPtr window);
 
         [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+        internal static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
 
         [DllImport("user32.dll")]
         private static extern IntPtr WindowFromPoint(POINT point);
@@ -80,9 +80,6 @@ namespace InputStitch
         internal string Title = "";
         internal string ClassName = "";
 
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
-
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int GetWindowTextW(IntPtr window, StringBuilder text, int capacity);
 
@@ -105,7 +102,7 @@ namespace InputStitch
         {
             if (window == IntPtr.Zero) return null;
             uint processId;
-            GetWindowThreadProcessId(window, out processId);
+            NativeWindowFocus.GetWindowThreadProcessId(window, out processId);
             string image = ProcessImage(processId);
             if (image == null) return null;
             StringBuilder text = new StringBuilder(512);

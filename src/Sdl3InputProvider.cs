@@ -21,8 +21,8 @@ namespace InputStitch {
  private readonly List<int> removedDevices=new List<int>();
  private string status="not-initialized";
  private int readyDeviceCount=-1;
- private static readonly ushort[] EdgeMasks=new ushort[]{1,2,4,8,16,32,64,128,256,512,1024,0x1000,0x2000,0x4000,0x8000};
- private static readonly GamepadControl[] EdgeControls=new GamepadControl[]{GamepadControl.DPadUp,GamepadControl.DPadDown,GamepadControl.DPadLeft,GamepadControl.DPadRight,GamepadControl.Start,GamepadControl.Back,GamepadControl.LeftThumb,GamepadControl.RightThumb,GamepadControl.LeftShoulder,GamepadControl.RightShoulder,GamepadControl.Guide,GamepadControl.South,GamepadControl.East,GamepadControl.West,GamepadControl.North};
+ internal static readonly ushort[] EdgeMasks=new ushort[]{1,2,4,8,16,32,64,128,256,512,1024,0x1000,0x2000,0x4000,0x8000};
+ internal static readonly GamepadControl[] EdgeControls=new GamepadControl[]{GamepadControl.DPadUp,GamepadControl.DPadDown,GamepadControl.DPadLeft,GamepadControl.DPadRight,GamepadControl.Start,GamepadControl.Back,GamepadControl.LeftThumb,GamepadControl.RightThumb,GamepadControl.LeftShoulder,GamepadControl.RightShoulder,GamepadControl.Guide,GamepadControl.South,GamepadControl.East,GamepadControl.West,GamepadControl.North};
  private static readonly int[] EmptyDeviceIds=new int[0];
  public Sdl3InputProvider(ISdl3Api api,bool suppressXboxFamily){if(api==null)throw new ArgumentNullException("api");this.api=api;this.suppressXboxFamily=suppressXboxFamily;}
  public Sdl3InputProvider(ISdl3Api api):this(api,true){}
