@@ -281,7 +281,7 @@ namespace InputStitch
                 if (s == null) continue;
                 // Hold time applies only to taps. Wheel steps have no press duration, so they show
                 // a dash.
-                string hold = s.Action == InputAction.Tap && s.Kind != InputKind.WheelUp && s.Kind != InputKind.WheelDown ? s.HoldMs.ToString() : "—";
+                string hold = s.Action == MacroAction.Tap && s.Kind != InputKind.WheelUp && s.Kind != InputKind.WheelDown ? s.HoldMs.ToString() : "—";
                 // The range is shown low to high regardless of stored order. For example, min 200
                 // and max 50 display as "50～200".
                 string delay = s.RandomDelay

@@ -9,22 +9,6 @@ namespace InputStitch
 {
     public partial class MainForm : Form
     {
-        private MacroConfig config;
-        private IdleGamepadService idleGamepad;
-        private IGamepadInputProvider gamepadInput;
-        private RouterSourcePolicyEvaluator routerSourcePolicyEvaluator;
-        private GamepadRouterService gamepadRouter;
-        private IPnpDeviceControl pnpDeviceControl;
-        private XInputSlotAcquisitionCoordinator slotAcquisition;
-        private ControlledReplacementCoordinator controlledReplacement;
-        private ControlledTakeoverPipeline controlledTakeoverPipeline;
-        private ControlledReplacementHealthMonitor controlledReplacementHealthMonitor;
-        private string controlledReplacementHealthStatus;
-        private string virtualGamepadHotplugStatus;
-        private int[] replacementExpectedControllerSlots;
-        private readonly OutputOwnershipManager outputOwnership;
-        private readonly RuntimeTrace runtimeTrace;
-
         private ControlledReplacementResult BeginControlledReplacement(IEnumerable<GamingDeviceDescriptor> selectedDevices)
         {
             if (controlledReplacement == null)

@@ -52,12 +52,12 @@ namespace InputStitch
         /// Keys the raw keyboard fallback currently sees as held; used to turn repeated key-downs
         /// into single edges.
         /// </summary>
-        private readonly HashSet<int> rawKeyboardKeysDown;
+        private readonly HashSet<int> rawKeyboardKeysDown = new HashSet<int>();
         /// <summary>
         /// Keys whose handling the raw fallback has taken over, so the hook path does not process
         /// the same key twice.
         /// </summary>
-        private readonly HashSet<int> rawFallbackOwnedKeys;
+        private readonly HashSet<int> rawFallbackOwnedKeys = new HashSet<int>();
         private int rawKeyboardFallbackEdgeCount;
         private int rawKeyboardSuppressionUnavailableCount;
         private int keyboardHookRecoveryCount;
@@ -77,11 +77,11 @@ namespace InputStitch
         /// </summary>
         private long nextHookRecoveryAttemptTimestamp;
         private string startupWarning;
-        private readonly ConfigStore configStore;
+        private readonly ConfigStore configStore = new ConfigStore();
 
         // Per-editing-session undo/redo history and the optional save-failure
         // banner. saveFailure is null when the current config is persisted.
-        private readonly StepHistory stepHistory;
+        private readonly StepHistory stepHistory = new StepHistory();
         private Button undoStepsButton;
         private Button redoStepsButton;
         private LinkLabel saveWarning;
@@ -143,8 +143,8 @@ namespace InputStitch
         private ContextMenuStrip trayMenu;
         // Control text and tooltip text are runtime display data, not UI-theme
         // metadata. Keep their source strings out of WinForms serialization.
-        private readonly Dictionary<Control, string> localizableControlTexts;
-        private readonly Dictionary<Control, string> toolTipSourceTexts;
+        private readonly Dictionary<Control, string> localizableControlTexts = new Dictionary<Control, string>();
+        private readonly Dictionary<Control, string> toolTipSourceTexts = new Dictionary<Control, string>();
         // Lifecycle status text may originate on inline/worker threads. The
         // UI thread alone updates this guard and the Label.
         private bool translatingStatusText;
@@ -152,7 +152,7 @@ namespace InputStitch
         // Controls that change how input runs or what behavior macros execute.
         // Edits are refused while any modal is open or while the UI has been
         // declared unsafe.
-        private readonly Dictionary<Control, string> uiSafetyControls;
+        private readonly Dictionary<Control, string> uiSafetyControls = new Dictionary<Control, string>();
         /// <summary>
         /// Volatile because input threads read these while the UI thread sets them; edits of safety
         /// controls are refused while the pause is requested or the depth is above zero.
@@ -177,10 +177,10 @@ namespace InputStitch
         {
             None,
             StepInput,
-            PressModifierTrigger,
-            PressTrigger,
-            PressLayerSwitchKey,
-            PressQuickTrigger
+            PanicTrigger,
+            Trigger,
+            LayerSwitch,
+            QuickTrigger
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace InputStitch
         private MacroDefinition nameEditingMacro;
 
         private System.Windows.Forms.Timer foregroundTimer;
-        private readonly List<IntPtr> recentExternalForegrounds;
+        private readonly List<IntPtr> recentExternalForegrounds = new List<IntPtr>();
         private IntPtr lastObservedForeground;
         private int lastLoggedInputStateRepairCount;
         private int pendingInputStateRepairLogCount;
@@ -259,7 +259,7 @@ namespace InputStitch
         /// Guards the pending status text and queued flag; many threads may post status, but only
         /// the latest text is dispatched, in one UI call.
         /// </summary>
-        private readonly object statusDispatchLock;
+        private readonly object statusDispatchLock = new object();
         private string pendingStatusText;
         private bool statusDispatchQueued;
         /// <summary>
@@ -270,33 +270,33 @@ namespace InputStitch
         /// Guards recordedEvents and recordingInputsDown, which hook threads append to while
         /// recording runs.
         /// </summary>
-        private readonly object recordingLock;
-        private readonly List<RecordedInputEvent> recordedEvents;
+        private readonly object recordingLock = new object();
+        private readonly List<RecordedInputEvent> recordedEvents = new List<RecordedInputEvent>();
         /// <summary>
         /// Inputs held during recording, so releases whose press was recorded can be matched and
         /// held inputs found when recording stops.
         /// </summary>
-        private readonly HashSet<string> recordingInputsDown;
+        private readonly HashSet<string> recordingInputsDown = new HashSet<string>();
         private Stopwatch recordingStopwatch;
         private volatile bool recordingActive;
         private MacroDefinition recordingTargetMacro;
         private bool recordingReplaceMode;
         private readonly OutputOwnershipManager outputOwnership;
-        private readonly Dictionary<MacroDefinition, HeldMappingRuntime> activeParallelHeldMappings;
-        private readonly HashSet<MacroDefinition> layerBlockedUntilRelease;
+        private readonly Dictionary<MacroDefinition, HeldMappingRuntime> activeParallelHeldMappings = new Dictionary<MacroDefinition, HeldMappingRuntime>();
+        private readonly HashSet<MacroDefinition> layerBlockedUntilRelease = new HashSet<MacroDefinition>();
         /// <summary>
         /// Grows for each new output source, giving every source a distinct order for ownership.
         /// </summary>
         private long outputSourceSequence;
-        private readonly TickCadenceStats gamepadTickStats;
-        private readonly TickCadenceStats foregroundTickStats;
-        private readonly RuntimeTrace runtimeTrace;
-        private readonly ActivatorRuntimeEngine activatorEngine;
+        private readonly TickCadenceStats gamepadTickStats = new TickCadenceStats();
+        private readonly TickCadenceStats foregroundTickStats = new TickCadenceStats();
+        private readonly RuntimeTrace runtimeTrace = new RuntimeTrace();
+        private readonly ActivatorRuntimeEngine activatorEngine = new ActivatorRuntimeEngine();
         /// <summary>
         /// Guards the foreground identity cache fields, which are read from input paths and the
         /// timer alike.
         /// </summary>
-        private readonly object foregroundIdentityCacheSync;
+        private readonly object foregroundIdentityCacheSync = new object();
         private TargetWindowIdentity foregroundIdentityCache;
         private bool foregroundIdentityCacheValid;
         private IntPtr foregroundIdentityCacheHandle;
@@ -308,21 +308,21 @@ namespace InputStitch
         private string lastUiSafetyHint;
 
         // Macro run state.
-        private readonly object runLock;
+        private readonly object runLock = new object();
         private readonly MacroRunCoordinator runCoordinator;
         private readonly MacroExecutor macroExecutor;
-        private readonly MacroWorkerPool macroWorkers;
+        private readonly MacroWorkerPool macroWorkers = new MacroWorkerPool(LogMacroWorkerDispatchFailure);
 
         // Effective mapping layer. Persistent selection is the toolbar/tray
         // value; momentary holds are the layer-switch keys currently down.
         // activeMappingLayerId is a volatile cache of the effective layer id
         // read by the hot input path.
-        private volatile string activeMappingLayerId;
+        private volatile string activeMappingLayerId = "";
         // Toolbar-selected mapping layer. Empty string == the implicit
         // default layer.
-        private string persistentMappingLayerId;
+        private string persistentMappingLayerId = "";
         // Each element is one currently-active momentary layer-switch hold.
-        private readonly List<MomentaryLayerHold> momentaryLayerHolds;
+        private readonly List<MomentaryLayerHold> momentaryLayerHolds = new List<MomentaryLayerHold>();
         /// <summary>
         /// Evaluates layer conditions against the current context; replaceable so layer selection
         /// can be tested without live windows.
@@ -352,7 +352,7 @@ namespace InputStitch
         /// Serializes changes to held outputs so a release and a new press for the same output do
         /// not interleave.
         /// </summary>
-        private readonly object heldOutputGate;
+        private readonly object heldOutputGate = new object();
         private System.Windows.Forms.Button crosshairButton;
         private CrosshairController crosshairController;
         internal Func<TriggerSpec, bool> ActivatorPhysicalProbe;
@@ -360,7 +360,7 @@ namespace InputStitch
         // Low-frequency utility windows.
         private TimerController timerController;
         private NetworkController networkController;
-        private NetworkStateSounds networkStateSounds;
+        private NetworkStateSounds networkStateSounds = new NetworkStateSounds(NetworkSounds.Play);
         private System.Windows.Forms.Button timerButton;
         private System.Windows.Forms.ToolStripMenuItem networkMenuItem;
         private System.Windows.Forms.ToolStripMenuItem restoreNetworkMenuItem;
@@ -370,7 +370,7 @@ namespace InputStitch
         // Single-flight guard for the restore path: 0 idle, 1 a restore is
         // pending.
         private int networkRestorePending;
-        private readonly object screenToolsGate;
+        private readonly object screenToolsGate = new object();
         /// <summary>
         /// Set once screen tools are disposed, under screenToolsGate, so late callbacks do not
         /// recreate or use them.
