@@ -192,6 +192,8 @@ namespace InputStitch
                 stepsHintLabel.Text = steps == 0
                     ? EditorDialogs.T("还没有步骤", "No steps yet")
                     : (Localizer.IsEnglish ? steps + " step(s) · double-click to edit" : steps + " 个步骤 · 双击可编辑");
+            // The list's second line shows the step count.
+            if (macroList != null) macroList.Invalidate();
             if (emptyStepsPanel != null) emptyStepsPanel.Visible = macro != null && steps == 0 && !recordingActive;
             bool editable = macro != null && !recordingActive;
             if (addStepButton != null) addStepButton.Enabled = editable;
@@ -226,7 +228,6 @@ namespace InputStitch
             else
                 triggerButton.Text = InputNames.FormatTrigger(macro.Trigger);
             triggerButton.Enabled = macro != null;
-            EditorTheme.Primary(triggerButton, captureMode == CaptureMode.Trigger);
         }
 
         /// <summary>
