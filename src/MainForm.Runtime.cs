@@ -294,6 +294,11 @@ namespace InputStitch
                 StopParallelHeldMapping(pair.Key, reason);
         }
 
+        private void CountDangerousShortcutAvoidance()
+        {
+            Interlocked.Increment(ref dangerousShortcutAvoidanceCount);
+        }
+
         /// <summary>
         /// The form as the executor's host: status goes to the status line, and every wait ends
         /// early on a stop, pauses while the editor is unsafe to type into, and holds a step back
@@ -407,7 +412,7 @@ namespace InputStitch
                     if (!counted)
                     {
                         counted = true;
-                        Interlocked.Increment(ref form.dangerousShortcutAvoidanceCount);
+                        form.CountDangerousShortcutAvoidance();
                         form.SetStatusSafe(Localizer.IsEnglish
                             ? "Waiting for physical modifier keys to be released before the next step..."
                             : "等待松开实际按住的修饰键后再执行下一步…");

@@ -21,7 +21,7 @@ namespace InputStitch
                 return;
             }
             string reason = "";
-            if (!shutdownStarted && !isolatedUiHost)
+            if (!shutdownStarted)
             {
                 if (uiSafetyModalDepth > 0)
                 {
