@@ -140,6 +140,7 @@ namespace InputStitch
             { "批量修改步骤间隔", "Batch editing step timing" },
             { "导入与备份", "Import & backup" },
             { "打开工具菜单", "Opening the tools menu" },
+            { "对话框已打开", "A dialog is open" },
             { "选择宏", "Selecting a macro" },
             { "新增宏", "Adding a macro" },
             { "复制宏", "Copying a macro" },

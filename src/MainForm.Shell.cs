@@ -110,7 +110,7 @@ namespace InputStitch
             pendingModifierCapture = null;
             if (panicMenuItem != null)
                 panicMenuItem.Text = EditorDialogs.T("请按新的紧急停止键…（Esc 取消）", "Press the new Emergency Stop hotkey… (Esc cancels)");
-            statusLabel.Text = "状态：请按下新的紧急停止键（Esc 取消）";
+            statusLabel.Text = EditorDialogs.T("状态：请按下新的紧急停止键（Esc 取消）", "Status: Press the new Emergency Stop hotkey (Esc cancels)");
             UpdateUiSafetyPauseState(false);
         }
 
