@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace InputStitch
 {
@@ -197,6 +198,20 @@ namespace InputStitch
     public class IdleGamepadOptions
     {
         public bool Enabled = false;
+        /// <summary>How long keyboard and mouse stay idle before the gamepad input starts.</summary>
+        public int IdleSeconds = 60;
+        /// <summary>
+        /// The window whose keyboard and mouse activity counts as use, as the settings dialog takes
+        /// it from a recent foreground window; an empty process name means any window.
+        /// </summary>
+        public string TargetProcessName = "";
+        public string TargetWindowTitle = "";
+        public string TargetWindowClass = "";
+
+        public IdleGamepadOptions Clone()
+        {
+            return (IdleGamepadOptions)MemberwiseClone();
+        }
     }
 
     /// <summary>
@@ -206,10 +221,14 @@ namespace InputStitch
     public class RouterSourcePolicyConfig
     {
         public string Mode = "AllVisible";
+        /// <summary>
+        /// The device keys (DeviceInventoryItem.DeviceKey) merged when Mode is "SelectedDevices".
+        /// </summary>
+        public List<string> DeviceKeys = new List<string>();
 
         public RouterSourcePolicyConfig Clone()
         {
-            return new RouterSourcePolicyConfig { Mode = Mode };
+            return new RouterSourcePolicyConfig { Mode = Mode, DeviceKeys = new List<string>(DeviceKeys ?? new List<string>()) };
         }
 
         public static void Normalize(RouterSourcePolicyConfig policy)
@@ -217,6 +236,10 @@ namespace InputStitch
             if (policy != null && string.IsNullOrWhiteSpace(policy.Mode))
             {
                 policy.Mode = "AllVisible";
+            }
+            if (policy != null && policy.DeviceKeys == null)
+            {
+                policy.DeviceKeys = new List<string>();
             }
         }
     }

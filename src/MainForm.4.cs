@@ -694,7 +694,7 @@ namespace InputStitch
             }
         }
 
-        internal void BeginQuickTriggerCapture(Action<TriggerSpec> callback)
+        public void BeginQuickTriggerCapture(Action<TriggerSpec> callback)
         {
             CancelCapture();
             captureMode = CaptureMode.QuickTrigger;
