@@ -69,7 +69,7 @@ namespace InputStitch
                     // Empty entries keep their row, so each row's index is the macro's position.
                     // Each row is its own object: Mono's list tells checked rows apart by equality,
                     // and two macros may share a name.
-                    macroList.Items.Add(new LayerChoice(index.ToString(), macro == null ? Localizer.T("（空宏）") : macro.Name),
+                    macroList.Items.Add(new LayerChoice(index.ToString(), macro == null ? T("（空宏）", "(empty macro)") : macro.Name),
                         macro != null && index == selectedIndex);
                 }
             }
