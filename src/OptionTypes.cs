@@ -76,6 +76,32 @@ namespace InputStitch
     }
 
     /// <summary>
+    /// Where a stopwatch run stands: not started (or reset), counting, or stopped part-way.
+    /// </summary>
+    public enum TimerRunState
+    {
+        Ready,
+        Running,
+        Paused
+    }
+
+    /// <summary>
+    /// What a built-in timer control mode does for one hotkey; TimerControls.Resolve splits it
+    /// into reset, run and visibility commands.
+    /// </summary>
+    public enum TimerControlAction
+    {
+        None,
+        ToggleRun,
+        Reset,
+        ToggleVisibility,
+        StartShow,
+        PauseShow,
+        ResetHide,
+        ToggleRunShow
+    }
+
+    /// <summary>
     /// What the network block cuts off: chosen programs, the whole computer, or the program in
     /// full screen. The settings dialog lists the first two in this order.
     /// </summary>

@@ -4,6 +4,14 @@ using Point=System.Drawing.Point;
 
 namespace InputStitch
 {
+    /// <summary>
+    /// A monotonic tick source: Timestamp counts ticks, Frequency is ticks per second.
+    /// </summary>
+    internal interface ITimerClock
+    {
+        long Timestamp{get;}
+        long Frequency{get;}
+    }
     internal sealed class TimerStopwatchClock:ITimerClock
     {
         public long Timestamp{get{return Stopwatch.GetTimestamp();}}

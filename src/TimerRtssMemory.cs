@@ -5,6 +5,19 @@ using System.Threading;
 using System.Runtime.InteropServices;
 
 namespace InputStitch {
+    /// <summary>
+    /// RTSS's shared memory as TimerRtss sees it: bounds-checked reads and writes at byte offsets,
+    /// and the synchronization bit that guards the entries.
+    /// </summary>
+    internal interface ITimerRtssMemory:IDisposable {
+        long Length{get;}
+        int ReadInt32(int offset);
+        void WriteInt32(int offset,int value);
+        byte[] Read(int offset,int count);
+        void Write(int offset,byte[] bytes);
+        bool TryAcquire();
+        void Release();
+    }
     /// <summary>Named mapping view used with the shared RTSS synchronization bit.</summary>
     internal sealed class TimerRtssMemory:ITimerRtssMemory,IDisposable {
         private delegate int CompareExchange(IntPtr address,int value,int comparand);

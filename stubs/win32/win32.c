@@ -471,8 +471,11 @@ intptr_t OpenProcess(uint32_t access, int inherit, uint32_t pid)
     return (intptr_t)PROCESS_HANDLE_TAG | (intptr_t)pid;
 }
 
+static int close_mapping(intptr_t handle);
+
 int CloseHandle(intptr_t handle)
 {
+    if (close_mapping(handle)) return 1;
     return handle != 0;
 }
 
@@ -1103,4 +1106,525 @@ static void ensure_reader(void)
         }
     }
     pthread_mutex_unlock(&reader_lock);
+}
+
+/* ================================================================ screen timer (issue 12)
+ * gdi32 and user32 for the timer's layered overlay window, and kernel32's named file mappings
+ * for RivaTuner's shared memory.
+ *
+ * Device contexts and DIB sections live in real memory. Each frame UpdateLayeredWindow receives
+ * is written, with its per-pixel alpha scaled by the blend alpha, as a PNG to
+ * $INPUTSTITCH_FRAME_DIR/overlay-<hwnd>.png (replaced each frame; nothing is written while the
+ * variable is unset) and logged as
+ *   overlay frame hwnd=0x.. n=<frame> x= y= w= h= alpha=<0..255> file=<path>
+ * ShowWindow and SetWindowPos show and hide the window as Windows does, logged as
+ * "overlay show|hide hwnd=0x..", and IsWindowVisible answers from that state.
+ *
+ * A named mapping is the file <name> in $INPUTSTITCH_SHM_DIR (default /dev/shm), so another
+ * program, such as the RTSS stand-in (stubs/RTSS), shares it by creating that file; the part of
+ * the name before a backslash ("Local\") is dropped. OpenFileMapping fails with error 2 when the
+ * file is missing and 5 when it may not be opened.
+ */
+#include <sys/mman.h>
+
+#define GDI_DC 1
+#define GDI_BITMAP 2
+#define MAX_GDI 64
+#define MAX_OVERLAYS 16
+#define MAX_MAPPINGS 16
+#define MAPPING_HANDLE_TAG 0x60000000
+
+typedef struct { int32_t cx, cy; } SIZE_;
+typedef struct { uint8_t op, flags, alpha, format; } BLENDFUNCTION;
+typedef struct { uint32_t size; int32_t width, height; uint16_t planes, bits; uint32_t compression, image_size;
+    int32_t x_resolution, y_resolution; uint32_t colors_used, colors_important; } BITMAPINFOHEADER;
+typedef struct { uintptr_t base, allocation_base; uint32_t allocation_protect; uintptr_t region_size;
+    uint32_t state, protect, type; } MEMORY_BASIC_INFORMATION;
+
+/* A DC holds the object selected into it; a bitmap holds top-down 32-bit BGRA rows. */
+typedef struct { int used, kind; uintptr_t selected; int32_t width, height; uint8_t *pixels; } GdiObject;
+typedef struct { uintptr_t hwnd; int visible; int32_t x, y, width, height; unsigned long frames; } Overlay;
+typedef struct { int used, fd; void *view; size_t length; } Mapping;
+
+static GdiObject gdi[MAX_GDI];
+static Overlay overlays[MAX_OVERLAYS];
+static Mapping mappings[MAX_MAPPINGS];
+static pthread_mutex_t gdi_lock = PTHREAD_MUTEX_INITIALIZER;
+/* A memory DC starts with a 1x1 stock bitmap selected, which SelectObject hands back. */
+static const uintptr_t stock_bitmap = 0x7F000001;
+static const uintptr_t screen_dc = 0x7F000002;
+
+static GdiObject *gdi_find(uintptr_t handle, int kind)
+{
+    if (handle < 0x7E000001 || handle > 0x7E000000 + MAX_GDI) return NULL;
+    GdiObject *object = &gdi[handle - 0x7E000001];
+    return object->used && object->kind == kind ? object : NULL;
+}
+
+static uintptr_t gdi_new(int kind)
+{
+    for (int i = 0; i < MAX_GDI; i++)
+    {
+        if (!gdi[i].used)
+        {
+            memset(&gdi[i], 0, sizeof gdi[i]);
+            gdi[i].used = 1;
+            gdi[i].kind = kind;
+            return 0x7E000001 + (uintptr_t)i;
+        }
+    }
+    return 0;
+}
+
+uintptr_t GetDC(uintptr_t hwnd)
+{
+    (void)hwnd;
+    return screen_dc;
+}
+
+int ReleaseDC(uintptr_t hwnd, uintptr_t dc)
+{
+    (void)hwnd;
+    return dc == screen_dc;
+}
+
+uintptr_t CreateCompatibleDC(uintptr_t dc)
+{
+    (void)dc;
+    pthread_mutex_lock(&gdi_lock);
+    uintptr_t handle = gdi_new(GDI_DC);
+    if (handle != 0) gdi_find(handle, GDI_DC)->selected = stock_bitmap;
+    pthread_mutex_unlock(&gdi_lock);
+    return handle;
+}
+
+int DeleteDC(uintptr_t dc)
+{
+    pthread_mutex_lock(&gdi_lock);
+    GdiObject *object = gdi_find(dc, GDI_DC);
+    if (object != NULL) object->used = 0;
+    pthread_mutex_unlock(&gdi_lock);
+    return object != NULL;
+}
+
+uintptr_t CreateDIBSection(uintptr_t dc, const BITMAPINFOHEADER *header, uint32_t usage, void **bits, uintptr_t section, uint32_t offset)
+{
+    (void)dc; (void)usage; (void)section; (void)offset;
+    if (bits != NULL) *bits = NULL;
+    if (header == NULL || header->bits != 32 || header->width <= 0 || header->height == 0 || header->width > 16384 || abs(header->height) > 16384)
+    {
+        errno = 87;
+        return 0;
+    }
+    uint8_t *pixels = calloc((size_t)header->width * (size_t)abs(header->height), 4);
+    if (pixels == NULL) return 0;
+    pthread_mutex_lock(&gdi_lock);
+    uintptr_t handle = gdi_new(GDI_BITMAP);
+    if (handle != 0)
+    {
+        GdiObject *object = gdi_find(handle, GDI_BITMAP);
+        object->width = header->width;
+        object->height = abs(header->height);
+        object->pixels = pixels;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    if (handle == 0) free(pixels);
+    else if (bits != NULL) *bits = pixels;
+    return handle;
+}
+
+uintptr_t SelectObject(uintptr_t dc, uintptr_t value)
+{
+    pthread_mutex_lock(&gdi_lock);
+    GdiObject *object = gdi_find(dc, GDI_DC);
+    uintptr_t previous = 0;
+    if (object != NULL && (value == stock_bitmap || gdi_find(value, GDI_BITMAP) != NULL))
+    {
+        previous = object->selected;
+        object->selected = value;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    return previous;
+}
+
+int DeleteObject(uintptr_t value)
+{
+    pthread_mutex_lock(&gdi_lock);
+    GdiObject *object = gdi_find(value, GDI_BITMAP);
+    if (object != NULL)
+    {
+        free(object->pixels);
+        object->used = 0;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    return object != NULL;
+}
+
+/* Called with gdi_lock held; a window is added on first use. */
+static Overlay *overlay_for(uintptr_t hwnd)
+{
+    Overlay *free_slot = NULL;
+    for (int i = 0; i < MAX_OVERLAYS; i++)
+    {
+        if (overlays[i].hwnd == hwnd) return &overlays[i];
+        if (overlays[i].hwnd == 0 && free_slot == NULL) free_slot = &overlays[i];
+    }
+    if (free_slot != NULL)
+    {
+        memset(free_slot, 0, sizeof *free_slot);
+        free_slot->hwnd = hwnd;
+    }
+    return free_slot;
+}
+
+static void overlay_visible(uintptr_t hwnd, int visible)
+{
+    pthread_mutex_lock(&gdi_lock);
+    Overlay *overlay = overlay_for(hwnd);
+    int changed = overlay != NULL && overlay->visible != visible;
+    if (changed) overlay->visible = visible;
+    pthread_mutex_unlock(&gdi_lock);
+    if (changed) log_line("overlay %s hwnd=0x%lx", visible ? "show" : "hide", (unsigned long)hwnd);
+}
+
+static uint32_t crc_table[256];
+
+static uint32_t crc32_update(uint32_t crc, const uint8_t *data, size_t length)
+{
+    if (crc_table[1] == 0)
+    {
+        for (uint32_t n = 0; n < 256; n++)
+        {
+            uint32_t c = n;
+            for (int k = 0; k < 8; k++) c = c & 1 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+            crc_table[n] = c;
+        }
+    }
+    for (size_t i = 0; i < length; i++) crc = crc_table[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
+    return crc;
+}
+
+static void put32(uint8_t *at, uint32_t value)
+{
+    at[0] = (uint8_t)(value >> 24); at[1] = (uint8_t)(value >> 16); at[2] = (uint8_t)(value >> 8); at[3] = (uint8_t)value;
+}
+
+static void png_chunk(FILE *file, const char *type, const uint8_t *data, size_t length)
+{
+    uint8_t head[8];
+    put32(head, (uint32_t)length);
+    memcpy(head + 4, type, 4);
+    uint32_t crc = crc32_update(0xFFFFFFFFu, head + 4, 4);
+    crc = crc32_update(crc, data, length) ^ 0xFFFFFFFFu;
+    uint8_t tail[4];
+    put32(tail, crc);
+    fwrite(head, 1, 8, file);
+    if (length > 0) fwrite(data, 1, length, file);
+    fwrite(tail, 1, 4, file);
+}
+
+/* An RGBA PNG whose zlib stream holds stored (uncompressed) blocks, so no library is needed. */
+static int write_png(const char *path, const uint8_t *rgba, int width, int height)
+{
+    size_t row = (size_t)width * 4 + 1, raw_length = row * (size_t)height;
+    size_t blocks = (raw_length + 65534) / 65535;
+    size_t length = 2 + raw_length + blocks * 5 + 4;
+    uint8_t *raw = malloc(raw_length), *zlib = malloc(length);
+    FILE *file = fopen(path, "wb");
+    if (raw == NULL || zlib == NULL || file == NULL)
+    {
+        free(raw); free(zlib);
+        if (file != NULL) fclose(file);
+        return 0;
+    }
+    for (int y = 0; y < height; y++)
+    {
+        raw[row * (size_t)y] = 0;
+        memcpy(raw + row * (size_t)y + 1, rgba + (size_t)width * 4 * (size_t)y, (size_t)width * 4);
+    }
+    size_t at = 0;
+    zlib[at++] = 0x78; zlib[at++] = 0x01;
+    uint32_t a = 1, b = 0;
+    for (size_t done = 0; done < raw_length;)
+    {
+        size_t part = raw_length - done > 65535 ? 65535 : raw_length - done;
+        zlib[at++] = done + part == raw_length;
+        zlib[at++] = (uint8_t)part; zlib[at++] = (uint8_t)(part >> 8);
+        zlib[at++] = (uint8_t)~part; zlib[at++] = (uint8_t)(~part >> 8);
+        memcpy(zlib + at, raw + done, part);
+        for (size_t i = 0; i < part; i++)
+        {
+            a = (a + raw[done + i]) % 65521;
+            b = (b + a) % 65521;
+        }
+        at += part;
+        done += part;
+    }
+    put32(zlib + at, (b << 16) | a);
+    at += 4;
+    static const uint8_t signature[8] = {0x89, 'P', 'N', 'G', '\r', '\n', 0x1A, '\n'};
+    uint8_t header[13];
+    put32(header, (uint32_t)width);
+    put32(header + 4, (uint32_t)height);
+    header[8] = 8; header[9] = 6; header[10] = 0; header[11] = 0; header[12] = 0;
+    fwrite(signature, 1, 8, file);
+    png_chunk(file, "IHDR", header, 13);
+    png_chunk(file, "IDAT", zlib, at);
+    png_chunk(file, "IEND", NULL, 0);
+    int ok = fclose(file) == 0;
+    free(raw);
+    free(zlib);
+    return ok;
+}
+
+int UpdateLayeredWindow(uintptr_t hwnd, uintptr_t destination, const POINT *position, const SIZE_ *size, uintptr_t source,
+    const POINT *origin, uint32_t key, const BLENDFUNCTION *blend, uint32_t flags)
+{
+    (void)destination; (void)key; (void)flags;
+    if (hwnd == 0 || size == NULL || blend == NULL || size->cx <= 0 || size->cy <= 0)
+    {
+        errno = 87;
+        return 0;
+    }
+    int ox = origin != NULL ? origin->x : 0, oy = origin != NULL ? origin->y : 0;
+    pthread_mutex_lock(&gdi_lock);
+    GdiObject *dc = gdi_find(source, GDI_DC);
+    GdiObject *bitmap = dc != NULL ? gdi_find(dc->selected, GDI_BITMAP) : NULL;
+    Overlay *overlay = overlay_for(hwnd);
+    if (bitmap == NULL || overlay == NULL || ox < 0 || oy < 0 || ox + size->cx > bitmap->width || oy + size->cy > bitmap->height)
+    {
+        pthread_mutex_unlock(&gdi_lock);
+        errno = 87;
+        return 0;
+    }
+    /* The screen shows premultiplied BGRA scaled by the blend alpha; the PNG holds it unpremultiplied. */
+    uint8_t *rgba = malloc((size_t)size->cx * (size_t)size->cy * 4);
+    if (rgba != NULL)
+    {
+        for (int y = 0; y < size->cy; y++)
+        {
+            for (int x = 0; x < size->cx; x++)
+            {
+                const uint8_t *in = bitmap->pixels + ((size_t)(oy + y) * (size_t)bitmap->width + (size_t)(ox + x)) * 4;
+                uint8_t *out = rgba + ((size_t)y * (size_t)size->cx + (size_t)x) * 4;
+                int alpha = in[3];
+                out[0] = alpha == 0 ? 0 : (uint8_t)(in[2] * 255 / alpha > 255 ? 255 : in[2] * 255 / alpha);
+                out[1] = alpha == 0 ? 0 : (uint8_t)(in[1] * 255 / alpha > 255 ? 255 : in[1] * 255 / alpha);
+                out[2] = alpha == 0 ? 0 : (uint8_t)(in[0] * 255 / alpha > 255 ? 255 : in[0] * 255 / alpha);
+                out[3] = (uint8_t)(alpha * blend->alpha / 255);
+            }
+        }
+    }
+    if (position != NULL)
+    {
+        overlay->x = position->x;
+        overlay->y = position->y;
+    }
+    overlay->width = size->cx;
+    overlay->height = size->cy;
+    unsigned long frame = ++overlay->frames;
+    int x = overlay->x, y = overlay->y;
+    pthread_mutex_unlock(&gdi_lock);
+    const char *folder = getenv("INPUTSTITCH_FRAME_DIR");
+    char path[768] = "", temporary[800];
+    if (rgba != NULL && folder != NULL && folder[0] != 0)
+    {
+        snprintf(path, sizeof path, "%s/overlay-%lx.png", folder, (unsigned long)hwnd);
+        snprintf(temporary, sizeof temporary, "%s.part", path);
+        if (!write_png(temporary, rgba, size->cx, size->cy) || rename(temporary, path) != 0) path[0] = 0;
+    }
+    free(rgba);
+    log_line("overlay frame hwnd=0x%lx n=%lu x=%d y=%d w=%d h=%d alpha=%d file=%s", (unsigned long)hwnd, frame, x, y,
+        size->cx, size->cy, blend->alpha, path[0] ? path : "-");
+    return 1;
+}
+
+#define SWP_NOSIZE 0x0001
+#define SWP_NOMOVE 0x0002
+#define SWP_SHOWWINDOW 0x0040
+#define SWP_HIDEWINDOW 0x0080
+
+int SetWindowPos(uintptr_t hwnd, uintptr_t after, int x, int y, int width, int height, uint32_t flags)
+{
+    (void)after;
+    if (hwnd == 0) return 0;
+    pthread_mutex_lock(&gdi_lock);
+    Overlay *overlay = overlay_for(hwnd);
+    if (overlay != NULL && !(flags & SWP_NOMOVE))
+    {
+        overlay->x = x;
+        overlay->y = y;
+    }
+    if (overlay != NULL && !(flags & SWP_NOSIZE))
+    {
+        overlay->width = width;
+        overlay->height = height;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    if (flags & SWP_SHOWWINDOW) overlay_visible(hwnd, 1);
+    if (flags & SWP_HIDEWINDOW) overlay_visible(hwnd, 0);
+    return overlay != NULL;
+}
+
+/* Returns whether the window was visible before, as Windows does. */
+int ShowWindow(uintptr_t hwnd, int command)
+{
+    if (hwnd == 0) return 0;
+    pthread_mutex_lock(&gdi_lock);
+    Overlay *overlay = overlay_for(hwnd);
+    int was = overlay != NULL && overlay->visible;
+    pthread_mutex_unlock(&gdi_lock);
+    overlay_visible(hwnd, command != 0);
+    return was;
+}
+
+/* Other programs' windows (the foreground table) count as visible. */
+int IsWindowVisible(uintptr_t hwnd)
+{
+    int visible = 0;
+    pthread_mutex_lock(&gdi_lock);
+    for (int i = 0; i < MAX_OVERLAYS; i++)
+    {
+        if (hwnd != 0 && overlays[i].hwnd == hwnd) visible = overlays[i].visible;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    if (!visible)
+    {
+        pthread_mutex_lock(&state_lock);
+        visible = hwnd != 0 && find_window(hwnd) != NULL;
+        pthread_mutex_unlock(&state_lock);
+    }
+    return visible;
+}
+
+intptr_t OpenFileMapping(uint32_t access, int inherit, const WCHAR *name)
+{
+    (void)inherit;
+    char *text = narrow(name);
+    if (text == NULL || text[0] == 0)
+    {
+        free(text);
+        errno = 87;
+        return 0;
+    }
+    char *plain = strrchr(text, '\\') != NULL ? strrchr(text, '\\') + 1 : text;
+    for (char *c = plain; *c; c++) if (*c == '/') *c = '_';
+    const char *folder = getenv("INPUTSTITCH_SHM_DIR");
+    char path[768];
+    snprintf(path, sizeof path, "%s/%s", folder != NULL && folder[0] != 0 ? folder : "/dev/shm", plain);
+    free(text);
+    /* FILE_MAP_WRITE is 2; FILE_MAP_ALL_ACCESS includes it. */
+    int fd = open(path, (access & 2) ? O_RDWR : O_RDONLY);
+    if (fd < 0)
+    {
+        errno = errno == ENOENT ? 2 : errno == EACCES || errno == EPERM ? 5 : 6;
+        return 0;
+    }
+    pthread_mutex_lock(&gdi_lock);
+    int slot = -1;
+    for (int i = 0; i < MAX_MAPPINGS && slot < 0; i++) if (!mappings[i].used) slot = i;
+    if (slot >= 0)
+    {
+        memset(&mappings[slot], 0, sizeof mappings[slot]);
+        mappings[slot].used = 1;
+        mappings[slot].fd = fd;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    if (slot < 0)
+    {
+        close(fd);
+        errno = 4;
+        return 0;
+    }
+    return MAPPING_HANDLE_TAG | slot;
+}
+
+static Mapping *mapping_find(intptr_t handle)
+{
+    intptr_t slot = handle - MAPPING_HANDLE_TAG;
+    return slot >= 0 && slot < MAX_MAPPINGS && mappings[slot].used ? &mappings[slot] : NULL;
+}
+
+/* A view maps the whole file from the offset; one view a mapping, as the program takes. */
+void *MapViewOfFile(intptr_t handle, uint32_t access, uint32_t high, uint32_t low, size_t length)
+{
+    pthread_mutex_lock(&gdi_lock);
+    Mapping *mapping = mapping_find(handle);
+    struct stat info;
+    off_t offset = (off_t)(((uint64_t)high << 32) | low);
+    void *view = NULL;
+    if (mapping != NULL && mapping->view == NULL && fstat(mapping->fd, &info) == 0 && offset < info.st_size)
+    {
+        size_t size = length != 0 ? length : (size_t)(info.st_size - offset);
+        void *address = mmap(NULL, size, (access & 2) ? PROT_READ | PROT_WRITE : PROT_READ, MAP_SHARED, mapping->fd, offset);
+        if (address != MAP_FAILED)
+        {
+            mapping->view = view = address;
+            mapping->length = size;
+        }
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    if (view == NULL) errno = mapping == NULL ? 6 : 8;
+    return view;
+}
+
+int UnmapViewOfFile(void *view)
+{
+    int done = 0;
+    pthread_mutex_lock(&gdi_lock);
+    for (int i = 0; i < MAX_MAPPINGS; i++)
+    {
+        if (view != NULL && mappings[i].used && mappings[i].view == view)
+        {
+            munmap(view, mappings[i].length);
+            mappings[i].view = NULL;
+            /* The handle was closed first: the mapping ends with its last view. */
+            if (mappings[i].fd < 0) mappings[i].used = 0;
+            done = 1;
+        }
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    return done;
+}
+
+/* Answers for mapped views only: the region is the view rounded up to whole pages. */
+size_t VirtualQuery(const void *address, MEMORY_BASIC_INFORMATION *info, size_t length)
+{
+    size_t page = (size_t)sysconf(_SC_PAGESIZE), answered = 0;
+    pthread_mutex_lock(&gdi_lock);
+    for (int i = 0; i < MAX_MAPPINGS; i++)
+    {
+        uintptr_t start = (uintptr_t)mappings[i].view;
+        if (mappings[i].used && start != 0 && (uintptr_t)address >= start && (uintptr_t)address < start + mappings[i].length
+            && info != NULL && length >= sizeof *info)
+        {
+            memset(info, 0, sizeof *info);
+            info->base = (uintptr_t)address;
+            info->allocation_base = start;
+            info->allocation_protect = 0x04;
+            info->region_size = (mappings[i].length + page - 1) / page * page - ((uintptr_t)address - start);
+            info->state = 0x1000;
+            info->protect = 0x04;
+            info->type = 0x40000;
+            answered = sizeof *info;
+        }
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    if (answered == 0) errno = 87;
+    return answered;
+}
+
+/* CloseHandle's part for mapping handles: the view stays valid until it is unmapped. */
+static int close_mapping(intptr_t handle)
+{
+    pthread_mutex_lock(&gdi_lock);
+    Mapping *mapping = mapping_find(handle);
+    if (mapping != NULL)
+    {
+        close(mapping->fd);
+        if (mapping->view == NULL) mapping->used = 0;
+        else mapping->fd = -1;
+    }
+    pthread_mutex_unlock(&gdi_lock);
+    return mapping != NULL;
 }
