@@ -539,7 +539,7 @@ namespace InputStitch
         /// <summary>
         /// Returns 0 for no match. In Custom mode it returns the rule position plus one, so the
         /// first rule is 1. Otherwise 1 is start/pause, 2 is reset (not in SingleKeyCycle) and 3 is
-        /// visibility (Basic only). ExecuteTimerControl receives this number.
+        /// visibility (Independent only). ExecuteTimerControl receives this number.
         /// </summary>
         private static int MatchTimerShortcut(TimerOptions options, InputEventInfo e)
         {
@@ -567,7 +567,7 @@ namespace InputStitch
             {
                 return 2;
             }
-            if (options.ControlMode == TimerControlMode.Basic &&
+            if (options.ControlMode == TimerControlMode.Independent &&
                 MatchesToolShortcut(options.VisibilityHotkey, e))
             {
                 return 3;

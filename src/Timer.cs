@@ -637,6 +637,13 @@ namespace InputStitch {
             if (Handle != IntPtr.Zero) ShowWindow(Handle, 0);
         }
 
-        public void Dispose() { if (Handle != IntPtr.Zero) DestroyHandle(); pixelBuffer = null; }
+        public void Dispose() {
+            // Mono's X11 driver takes every window it destroys for a control's, which a bare
+            // NativeWindow is not, and throws; there the window is hidden and its handle released.
+            if (Handle != IntPtr.Zero) {
+                try { DestroyHandle(); } catch (InvalidCastException) { Hide(); ReleaseHandle(); }
+            }
+            pixelBuffer = null;
+        }
     }
 }
