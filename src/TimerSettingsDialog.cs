@@ -304,7 +304,8 @@ namespace InputStitch
         {
             string state = controller == null ? "" : controller.Status;
             status.ForeColor = state.Length > 0 ? Color.Firebrick : EditorTheme.Muted;
-            status.Text = state.Length == 0 ? (controller != null && controller.IsRunning ? T("计时中", "Running") : T("已停止", "Stopped"))
+            TimerRunState run = controller == null ? TimerRunState.Ready : controller.RunState;
+            status.Text = state.Length == 0 ? (run == TimerRunState.Running ? T("计时中", "Running") : run == TimerRunState.Paused ? T("已暂停", "Paused") : T("未开始", "Ready"))
                 : state == "RtssNotRunning" ? T("RTSS 未运行，请先启动 RTSS。", "RTSS is not running. Start RTSS first.")
                 : state == "RtssAccessDenied" ? T("无权访问 RTSS，请以相同权限运行。", "Access to RTSS was denied. Run both with the same rights.")
                 : T("RTSS 无法显示计时器：", "RTSS cannot show the timer: ") + state;

@@ -1260,15 +1260,18 @@ int DeleteObject(uintptr_t value)
     return object != NULL;
 }
 
-/* Called with gdi_lock held; a window is added on first use. */
+/* Called with gdi_lock held; a window is added on first use. Destroyed windows are not reported
+ * here, so a full table takes the place of a hidden one. */
 static Overlay *overlay_for(uintptr_t hwnd)
 {
-    Overlay *free_slot = NULL;
+    Overlay *free_slot = NULL, *hidden = NULL;
     for (int i = 0; i < MAX_OVERLAYS; i++)
     {
         if (overlays[i].hwnd == hwnd) return &overlays[i];
         if (overlays[i].hwnd == 0 && free_slot == NULL) free_slot = &overlays[i];
+        if (!overlays[i].visible && hidden == NULL) hidden = &overlays[i];
     }
+    if (free_slot == NULL) free_slot = hidden;
     if (free_slot != NULL)
     {
         memset(free_slot, 0, sizeof *free_slot);
