@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace InputStitch
 {
@@ -191,32 +192,45 @@ namespace InputStitch
     }
 
     /// <summary>
-    /// Idle gamepad keeps a virtual pad alive while the user is away.
+    /// Idle gamepad keeps a virtual pad alive while the user is away: once keyboard and mouse have
+    /// been idle for IdleSeconds, it taps Control on the virtual pad every IntervalSeconds.
     /// </summary>
     [Serializable]
     public class IdleGamepadOptions
     {
         public bool Enabled = false;
+        public int IdleSeconds = 60;
+        public int IntervalSeconds = 10;
+        public GamepadControl Control = GamepadControl.LeftStick;
     }
 
     /// <summary>
-    /// Which source controllers the gamepad router merges; "AllVisible" takes every one it sees.
+    /// Which source controllers the gamepad router merges; "AllVisible" takes every one it sees,
+    /// "ExcludeListed" every one but the devices whose keys (the device registry's) are listed.
     /// </summary>
     [Serializable]
     public class RouterSourcePolicyConfig
     {
-        public string Mode = "AllVisible";
+        public const string AllVisible = "AllVisible";
+        public const string ExcludeListed = "ExcludeListed";
+
+        public string Mode = AllVisible;
+        public List<string> ExcludedDeviceKeys = new List<string>();
 
         public RouterSourcePolicyConfig Clone()
         {
-            return new RouterSourcePolicyConfig { Mode = Mode };
+            return new RouterSourcePolicyConfig { Mode = Mode, ExcludedDeviceKeys = new List<string>(ExcludedDeviceKeys ?? new List<string>()) };
         }
 
         public static void Normalize(RouterSourcePolicyConfig policy)
         {
             if (policy != null && string.IsNullOrWhiteSpace(policy.Mode))
             {
-                policy.Mode = "AllVisible";
+                policy.Mode = AllVisible;
+            }
+            if (policy != null && policy.ExcludedDeviceKeys == null)
+            {
+                policy.ExcludedDeviceKeys = new List<string>();
             }
         }
     }

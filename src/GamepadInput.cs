@@ -47,19 +47,32 @@ namespace InputStitch
         public string DeviceInstancePath = "";
         public string Product = "";
         public string Description = "";
+        /// <summary>The container that groups the device's functions, from discovery.</summary>
+        public string ContainerId = "";
         public bool Present;
         public bool GamingDevice;
     }
 
+    /// <summary>
+    /// What a listed device is to the program, as the identity service judges it.
+    /// </summary>
     internal enum DeviceInventoryRole
     {
-        Unknown
+        Unknown,
+        /// <summary>A physical controller the program reads through XInput.</summary>
+        PhysicalController,
+        /// <summary>A controller the program reads through SDL3.</summary>
+        SdlController,
+        /// <summary>A controller the hiding driver hides that no other source shows.</summary>
+        HiddenController,
+        /// <summary>The program's own virtual pad.</summary>
+        VirtualOutput
     }
 
     /// <summary>
     /// Reads the four XInput slots. The program's own virtual pad is never read back as input.
-    /// Buttons report on each change; triggers and sticks press at 80 % and release at 70 %, so a
-    /// control resting near the line does not flap. A pad's first state after it connects is taken
+    /// Buttons report on each change; triggers press at 80 % and release at 70 %, so a trigger
+    /// resting near the line does not flap. Sticks report no edges, as in the SDL3 provider. A pad's first state after it connects is taken
     /// silently, and a pad that goes away releases whatever it held.
     /// </summary>
     internal sealed class XInputInputService : IGamepadInputProvider
@@ -69,7 +82,7 @@ namespace InputStitch
         private const int PressPercent = 80;
         private const int ReleasePercent = 70;
 
-        private static readonly GamepadControl[] AnalogControls = { GamepadControl.LeftTrigger, GamepadControl.RightTrigger, GamepadControl.LeftStick, GamepadControl.RightStick };
+        private static readonly GamepadControl[] AnalogControls = { GamepadControl.LeftTrigger, GamepadControl.RightTrigger };
 
         [StructLayout(LayoutKind.Sequential)]
         private struct XINPUT_STATE
@@ -91,7 +104,7 @@ namespace InputStitch
         private readonly object sync = new object();
         private readonly XInputPadState[] states = new XInputPadState[SlotCount];
         /// <summary>Which analog controls of each slot are pressed, in AnalogControls order.</summary>
-        private readonly bool[,] analogDown = new bool[SlotCount, 4];
+        private readonly bool[,] analogDown = new bool[SlotCount, 2];
         private long topologyVersion;
         private bool disposed;
 
@@ -248,22 +261,11 @@ namespace InputStitch
         }
 
         /// <summary>
-        /// How far a trigger is pulled or a stick is pushed in any direction, 0 to 100.
+        /// How far a trigger is pulled, 0 to 100.
         /// </summary>
         private static int AnalogPercent(XInputPadState state, GamepadControl control)
         {
-            switch (control)
-            {
-                case GamepadControl.LeftTrigger: return state.LeftTrigger * 100 / byte.MaxValue;
-                case GamepadControl.RightTrigger: return state.RightTrigger * 100 / byte.MaxValue;
-                case GamepadControl.LeftStick: return StickPercent(state.ThumbLX, state.ThumbLY);
-                default: return StickPercent(state.ThumbRX, state.ThumbRY);
-            }
-        }
-
-        private static int StickPercent(short x, short y)
-        {
-            return (int)Math.Min(100, Math.Sqrt((double)x * x + (double)y * y) * 100 / short.MaxValue);
+            return (control == GamepadControl.LeftTrigger ? state.LeftTrigger : state.RightTrigger) * 100 / byte.MaxValue;
         }
 
         private static InputEventInfo Edge(int slot, GamepadControl control)

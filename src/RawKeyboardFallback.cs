@@ -11,16 +11,16 @@ namespace InputStitch
     /// </summary>
     internal sealed class RawKeyboardFallback : IDisposable
     {
-        private const int WM_INPUT = 0x00FF;
-        private const uint RIDEV_REMOVE = 0x00000001;
-        private const uint RIDEV_INPUTSINK = 0x00000100;
-        private const uint RID_INPUT = 0x10000003;
-        private const uint RIM_TYPEKEYBOARD = 1;
+        internal const int WM_INPUT = 0x00FF;
+        internal const uint RIDEV_REMOVE = 0x00000001;
+        internal const uint RIDEV_INPUTSINK = 0x00000100;
+        internal const uint RID_INPUT = 0x10000003;
+        internal const uint RIM_TYPEKEYBOARD = 1;
         private const ushort RI_KEY_BREAK = 1;
         private const ushort RI_KEY_E0 = 2;
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct RAWINPUTDEVICE
+        internal struct RAWINPUTDEVICE
         {
             public ushort usUsagePage;
             public ushort usUsage;
@@ -29,7 +29,7 @@ namespace InputStitch
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct RAWINPUTHEADER
+        internal struct RAWINPUTHEADER
         {
             public uint dwType;
             public uint dwSize;
@@ -49,10 +49,10 @@ namespace InputStitch
         }
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool RegisterRawInputDevices(RAWINPUTDEVICE[] devices, uint count, uint size);
+        internal static extern bool RegisterRawInputDevices(RAWINPUTDEVICE[] devices, uint count, uint size);
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern uint GetRawInputData(IntPtr rawInput, uint command, IntPtr data, ref uint size, uint headerSize);
+        internal static extern uint GetRawInputData(IntPtr rawInput, uint command, IntPtr data, ref uint size, uint headerSize);
 
         private long eventCount;
 

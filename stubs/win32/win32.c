@@ -14,6 +14,7 @@
  *   foreground <pid> <image> <class> <title...>   another program's window comes to the front
  *   foreground 0                               nothing is in front
  *   pad <slot> connect|disconnect              a physical XInput pad in slot 0..3
+ *   pad <slot> connect <vid> <pid> [<serial>]  the same, with its USB identity (SetupAPI lists it)
  *   pad <slot> button <a|b|x|y|lb|rb|back|start|ls|rs|guide|up|down|left|right> down|up
  *   pad <slot> trigger left|right <0..255>
  *   pad <slot> stick left|right <x> <y>        -32768..32767, +y is up
@@ -552,6 +553,9 @@ static RAWINPUT raw_ring[RAW_RING];
 static uintptr_t raw_handles[RAW_RING];
 static uintptr_t next_raw_handle = 0x10001;
 
+static int register_raw_mouse(const RAWINPUTDEVICE *device);
+static void raw_mouse(int button, int down, int delta, int injected);
+
 int RegisterRawInputDevices(const RAWINPUTDEVICE *devices, uint32_t count, uint32_t size)
 {
     if (devices == NULL || size != sizeof(RAWINPUTDEVICE))
@@ -562,6 +566,7 @@ int RegisterRawInputDevices(const RAWINPUTDEVICE *devices, uint32_t count, uint3
     pthread_mutex_lock(&state_lock);
     for (uint32_t i = 0; i < count; i++)
     {
+        if (register_raw_mouse(&devices[i])) continue;
         if (devices[i].usUsagePage != 1 || devices[i].usUsage != 6) continue;
         raw_keyboard_registered = (devices[i].dwFlags & RIDEV_REMOVE) == 0;
         raw_keyboard_target = raw_keyboard_registered ? devices[i].hwndTarget : 0;
@@ -677,6 +682,7 @@ static int mouse_event(int button, int down, int delta, int injected)
         if (down) key_state[button_vks[button]] |= 0x80;
         else key_state[button_vks[button]] &= (uint8_t)~0x80;
     }
+    if (!swallowed) raw_mouse(button, down, delta, injected);
     return !swallowed;
 }
 
@@ -916,6 +922,8 @@ static void feed_foreground(char *rest)
     pthread_mutex_unlock(&state_lock);
 }
 
+static void pad_identity_connect(long slot, char **words, int count);
+
 static void feed_pad(char **words, int count)
 {
     long slot;
@@ -931,6 +939,7 @@ static void feed_pad(char **words, int count)
         {
             memset(pad, 0, sizeof *pad);
             pad->connected = 1;
+            pad_identity_connect(slot, words, count);
         }
     }
     else if (strcmp(words[2], "disconnect") == 0)
@@ -1103,4 +1112,191 @@ static void ensure_reader(void)
         }
     }
     pthread_mutex_unlock(&reader_lock);
+}
+
+/* ================================================================ controller discovery and idle
+ * activity (issue 10): raw mouse records beside the raw keyboard ones, and SetupAPI's device
+ * enumeration (setupapi.dll) over the fed physical pads. Each connected physical pad is a present
+ * XUSB device: "pad <slot> connect [<vid> <pid> [<serial>]]" gives its VID/PID (default 045E/028E,
+ * an Xbox 360 controller) and USB serial number. With a serial its instance path is
+ * USB\VID_vvvv&PID_pppp\<serial>, as Windows names such devices; without one the path names the
+ * port, one a slot. The container id is derived from the instance path, so it is as stable as the
+ * path. The program's own virtual pad lives on the virtual bus and is not listed here. */
+
+#define RIM_TYPEMOUSE 0
+#define RI_MOUSE_LEFT_DOWN 0x0001
+#define RI_MOUSE_WHEEL 0x0400
+#define ERROR_NO_MORE_ITEMS 259
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_INVALID_DATA 13
+#define SPDRP_DEVICEDESC 0x0
+#define SPDRP_HARDWAREID 0x1
+#define SPDRP_BASE_CONTAINERID 0x24
+#define REG_SZ 1
+#define REG_MULTI_SZ 7
+
+static uintptr_t raw_mouse_target;
+static int raw_mouse_registered;
+
+/* Usage page 1, usage 2: the mouse. Called with state_lock held. */
+static int register_raw_mouse(const RAWINPUTDEVICE *device)
+{
+    if (device->usUsagePage != 1 || device->usUsage != 2) return 0;
+    raw_mouse_registered = (device->dwFlags & RIDEV_REMOVE) == 0;
+    raw_mouse_target = raw_mouse_registered ? device->hwndTarget : 0;
+    return 1;
+}
+
+/* button is 0..4 as in button_names, or -1 for the wheel with delta. */
+static void raw_mouse(int button, int down, int delta, int injected)
+{
+    pthread_mutex_lock(&state_lock);
+    if (!raw_mouse_registered)
+    {
+        pthread_mutex_unlock(&state_lock);
+        return;
+    }
+    uintptr_t handle = next_raw_handle++;
+    int slot = (int)(handle % RAW_RING);
+    RAWINPUT *raw = &raw_ring[slot];
+    memset(raw, 0, sizeof *raw);
+    raw->header.dwType = RIM_TYPEMOUSE;
+    raw->header.dwSize = sizeof(RAWINPUT);
+    raw->header.hDevice = injected ? 0 : 0xD0002;
+    /* RAWMOUSE: usFlags, padding, then usButtonFlags and usButtonData. */
+    uint16_t flags = button < 0 ? RI_MOUSE_WHEEL : (uint16_t)(RI_MOUSE_LEFT_DOWN << (button * 2 + (down ? 0 : 1)));
+    uint16_t data = button < 0 ? (uint16_t)(int16_t)delta : 0;
+    memcpy(raw->data.mouse + 4, &flags, 2);
+    memcpy(raw->data.mouse + 6, &data, 2);
+    raw_handles[slot] = handle;
+    uintptr_t target = raw_mouse_target;
+    pthread_mutex_unlock(&state_lock);
+    log_line("rawinput hwnd=0x%lx handle=0x%lx mouse %s %s", (unsigned long)target, (unsigned long)handle,
+        button < 0 ? "wheel" : button_names[button], button < 0 ? (delta > 0 ? "up" : "down") : (down ? "down" : "up"));
+}
+
+static struct { long vid, pid; char serial[64]; } pad_identity[4];
+
+/* "pad <slot> connect [<vid> <pid> [<serial>]]"; called with state_lock held. */
+static void pad_identity_connect(long slot, char **words, int count)
+{
+    if (count < 5 || !parse_number(words[3], &pad_identity[slot].vid) || !parse_number(words[4], &pad_identity[slot].pid))
+    {
+        pad_identity[slot].vid = 0x045E;
+        pad_identity[slot].pid = 0x028E;
+    }
+    snprintf(pad_identity[slot].serial, sizeof pad_identity[slot].serial, "%s", count >= 6 ? words[5] : "");
+}
+
+typedef struct { uint32_t cbSize; uint8_t ClassGuid[16]; uint32_t DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
+typedef struct { char path[128]; char description[64]; char hardware_ids[192]; int hardware_ids_length; char container[40]; } DeviceRecord;
+typedef struct { int count; DeviceRecord devices[4]; } DeviceInfoSet;
+
+/* The present physical pads as they stand when the set is made, in slot order. */
+void *SetupDiGetClassDevsW(const void *class_guid, const WCHAR *enumerator, uintptr_t parent, uint32_t flags)
+{
+    (void)class_guid; (void)enumerator; (void)parent; (void)flags;
+    ensure_reader();
+    DeviceInfoSet *set = calloc(1, sizeof *set);
+    if (set == NULL) return (void *)(intptr_t)-1;
+    pthread_mutex_lock(&state_lock);
+    for (int slot = 0; slot < 4; slot++)
+    {
+        if (!pads[slot].connected || pads[slot].is_virtual) continue;
+        DeviceRecord *device = &set->devices[set->count++];
+        long vid = pad_identity[slot].vid, pid = pad_identity[slot].pid;
+        if (pad_identity[slot].serial[0]) snprintf(device->path, sizeof device->path, "USB\\VID_%04lX&PID_%04lX\\%s", vid, pid, pad_identity[slot].serial);
+        else snprintf(device->path, sizeof device->path, "USB\\VID_%04lX&PID_%04lX\\6&2C4D1E7&0&%d", vid, pid, slot + 1);
+        snprintf(device->description, sizeof device->description, "%s", vid == 0x045E ? "Xbox 360 Controller for Windows" : "XUSB Game Controller");
+        int first = snprintf(device->hardware_ids, sizeof device->hardware_ids, "USB\\VID_%04lX&PID_%04lX&REV_0114", vid, pid) + 1;
+        int second = snprintf(device->hardware_ids + first, sizeof device->hardware_ids - first, "USB\\VID_%04lX&PID_%04lX", vid, pid) + 1;
+        device->hardware_ids_length = first + second + 1;
+        uint64_t hash = 1469598103934665603ULL;
+        for (const char *c = device->path; *c; c++) hash = (hash ^ (uint8_t)*c) * 1099511628211ULL;
+        snprintf(device->container, sizeof device->container, "{%08X-%04X-4%03X-8%03X-%012llX}", (uint32_t)(hash >> 32),
+            (uint32_t)(hash >> 16) & 0xFFFF, (uint32_t)(hash >> 4) & 0xFFF, (uint32_t)hash & 0xFFF, (unsigned long long)(hash * 31) & 0xFFFFFFFFFFFFULL);
+    }
+    pthread_mutex_unlock(&state_lock);
+    return set;
+}
+
+int SetupDiDestroyDeviceInfoList(void *set)
+{
+    if (set == NULL || set == (void *)(intptr_t)-1) return 0;
+    free(set);
+    return 1;
+}
+
+int SetupDiEnumDeviceInfo(void *set, uint32_t index, SP_DEVINFO_DATA *data)
+{
+    DeviceInfoSet *devices = set;
+    if (devices == NULL || data == NULL || data->cbSize != sizeof(SP_DEVINFO_DATA))
+    {
+        errno = 87;
+        return 0;
+    }
+    if ((int)index >= devices->count)
+    {
+        errno = ERROR_NO_MORE_ITEMS;
+        return 0;
+    }
+    data->DevInst = index + 1;
+    data->Reserved = index;
+    return 1;
+}
+
+static DeviceRecord *device_record(void *set, const SP_DEVINFO_DATA *data)
+{
+    DeviceInfoSet *devices = set;
+    if (devices == NULL || data == NULL || data->Reserved >= (uintptr_t)devices->count) return NULL;
+    return &devices->devices[data->Reserved];
+}
+
+int SetupDiGetDeviceInstanceIdW(void *set, const SP_DEVINFO_DATA *data, WCHAR *buffer, uint32_t size, uint32_t *required)
+{
+    DeviceRecord *device = device_record(set, data);
+    if (device == NULL)
+    {
+        errno = 87;
+        return 0;
+    }
+    uint32_t needed = (uint32_t)strlen(device->path) + 1;
+    if (required != NULL) *required = needed;
+    if (buffer == NULL || size < needed)
+    {
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    copy_wide(device->path, buffer, (int)size);
+    return 1;
+}
+
+int SetupDiGetDeviceRegistryPropertyW(void *set, const SP_DEVINFO_DATA *data, uint32_t property, uint32_t *type, uint8_t *buffer, uint32_t size, uint32_t *required)
+{
+    DeviceRecord *device = device_record(set, data);
+    if (device == NULL)
+    {
+        errno = 87;
+        return 0;
+    }
+    const char *text;
+    int length;
+    if (property == SPDRP_DEVICEDESC) text = device->description, length = (int)strlen(text) + 1;
+    else if (property == SPDRP_HARDWAREID) text = device->hardware_ids, length = device->hardware_ids_length;
+    else if (property == SPDRP_BASE_CONTAINERID) text = device->container, length = (int)strlen(text) + 1;
+    else
+    {
+        errno = ERROR_INVALID_DATA;
+        return 0;
+    }
+    if (type != NULL) *type = property == SPDRP_HARDWAREID ? REG_MULTI_SZ : REG_SZ;
+    if (required != NULL) *required = (uint32_t)length * 2;
+    if (buffer == NULL || size < (uint32_t)length * 2)
+    {
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    /* The texts are ASCII, one UTF-16 unit a character, embedded terminators included. */
+    for (int i = 0; i < length; i++) ((WCHAR *)buffer)[i] = (uint8_t)text[i];
+    return 1;
 }

@@ -1,12 +1,133 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace InputStitch.Tests
 {
     public class DeviceIdentityTests
     {
+        /// <summary>
+        /// The identity service over XUSB and HidHide discovery and an XInput provider, built as
+        /// MainForm builds it, with a clock the test moves.
+        /// </summary>
+        private static DeviceIdentityService Identity(string registry, XInputInputService xinput, Func<DateTime> clock)
+        {
+            CompositeGamingDeviceDiscovery discovery = new CompositeGamingDeviceDiscovery(new WindowsXusbGamingDeviceDiscovery(), new HidHideGamingDeviceDiscovery(HidHideStandIn.Backend()));
+            return new DeviceIdentityService(registry, discovery, xinput.ConnectedDeviceIndices, () => GamepadOutput.OwnXboxUserIndex,
+                () => GamepadOutput.IsConnected, () => GamepadOutput.ConnectedType, clock, () => xinput.TopologyVersion, () => null);
+        }
+
+        [Fact]
+        public void IdentityRefreshListsFedPadsAndKeepsTheirKeysAcrossStarts()
+        {
+            string registry = Path.Combine(Path.GetTempPath(), "inputstitch-registry-" + Guid.NewGuid().ToString("N") + ".xml");
+            const string hiddenPad = @"HID\VID_054C&PID_09CC&MI_03\8&2F1A&0&0000";
+            DateTime now = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+            XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
+            IDeviceHidingBackend hiding = HidHideStandIn.Backend();
+            try
+            {
+                StandIn.Feed("pad 0 connect 0x045e 0x02ea 3039373132", "pad 1 connect");
+                Assert.True(hiding.HideDevice(hiddenPad));
+                xinput.Poll();
+                DeviceIdentityService first = Identity(registry, xinput, () => now);
+                DeviceInventorySnapshot snapshot = first.Refresh();
+
+                Assert.True(first.IsTopologyCurrent(xinput.TopologyVersion));
+                Assert.True(snapshot.XInputTopologyStable && snapshot.RegistryWritable && snapshot.StableMetadataAvailable);
+                DeviceInventoryItem serialPad = snapshot.Items.Single(i => i.XInputSlot == 0);
+                DeviceInventoryItem portPad = snapshot.Items.Single(i => i.XInputSlot == 1);
+                Assert.Equal(@"USB\VID_045E&PID_02EA\3039373132", serialPad.DeviceInstancePath);
+                Assert.Equal(new[] { "045E", "02EA", "3039373132" }, new[] { serialPad.Vid, serialPad.Pid, serialPad.SerialNumber });
+                Assert.Equal(DeviceInventoryRole.PhysicalController, portPad.Role);
+                Assert.NotEqual(serialPad.DeviceKey, portPad.DeviceKey);
+                Assert.NotEmpty(portPad.ContainerId);
+                Assert.Equal(DeviceInventoryRole.HiddenController, snapshot.Items.Single(i => i.DeviceInstancePath == hiddenPad).Role);
+
+                // A later start reads the registry back: the same devices keep their keys and first
+                // sighting, and one that is gone is still listed, absent.
+                now = now.AddHours(5);
+                StandIn.Feed("pad 1 disconnect");
+                xinput.Poll();
+                DeviceInventorySnapshot later = Identity(registry, xinput, () => now).Refresh();
+                DeviceInventoryItem serialAgain = later.Items.Single(i => i.DeviceKey == serialPad.DeviceKey);
+                Assert.Equal(0, serialAgain.XInputSlot);
+                Assert.Equal(now.AddHours(-5), serialAgain.FirstSeenUtc);
+                Assert.Equal(now, serialAgain.LastSeenUtc);
+                DeviceInventoryItem gone = later.Items.Single(i => i.DeviceKey == portPad.DeviceKey);
+                Assert.False(gone.Present);
+                Assert.Equal(now.AddHours(-5), gone.LastSeenUtc);
+                Assert.False(first.IsTopologyCurrent(xinput.TopologyVersion));
+            }
+            finally
+            {
+                hiding.UnhideDevice(hiddenPad);
+                StandIn.Feed("pad 0 disconnect", "pad 1 disconnect");
+                xinput.Dispose();
+                File.Delete(registry);
+            }
+        }
+
+        [Fact]
+        public void RouterCopiesPadsToTheVirtualPadAndThePolicyExcludesADevice()
+        {
+            string registry = Path.Combine(Path.GetTempPath(), "inputstitch-registry-" + Guid.NewGuid().ToString("N") + ".xml");
+            XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
+            OutputOwnershipManager ownership = new OutputOwnershipManager(new DirectOutputBackend());
+            DeviceIdentityService identity = Identity(registry, xinput, () => DateTime.UtcNow);
+            RouterSourcePolicyEvaluator policy = new RouterSourcePolicyEvaluator(identity, new RouterSourcePolicyConfig());
+            GamepadRouterService router = new GamepadRouterService(ownership, policy);
+            router.Configure(true);
+            try
+            {
+                GamepadOutput.EnsureConnected("Xbox360");
+                int own = GamepadOutput.OwnXboxUserIndex;
+                int[] physical = Enumerable.Range(0, 4).Where(slot => slot != own).Take(2).ToArray();
+                StandIn.Feed("pad " + physical[0] + " connect", "pad " + physical[1] + " connect");
+                xinput.Poll();
+                Func<List<string>> log = StandIn.LogFromHere();
+                StandIn.Feed("pad " + physical[0] + " button a down", "pad " + physical[0] + " stick left 0 32767", "pad " + physical[1] + " trigger right 255");
+                xinput.Poll();
+                router.Tick(xinput, own);
+                Assert.Equal("vigem x360 report slot=" + own + " buttons=0x1000 lt=0 rt=255 lx=0 ly=32767 rx=0 ry=0", log().Last());
+                Assert.Equal(2, router.RoutedControllerCount);
+                Assert.True(policy.IsAllVisible);
+
+                // Excluding the second pad by its key drops its trigger; the first still routes.
+                string excluded = identity.Refresh().Items.Single(i => i.XInputSlot == physical[1]).DeviceKey;
+                policy.Update(new RouterSourcePolicyConfig { Mode = RouterSourcePolicyConfig.ExcludeListed, ExcludedDeviceKeys = { excluded } });
+                Assert.False(policy.IsAllVisible);
+                router.Tick(xinput, own);
+                Assert.Equal("vigem x360 report slot=" + own + " buttons=0x1000 lt=0 rt=0 lx=0 ly=32767 rx=0 ry=0", log().Last());
+                Assert.Equal(1, router.RoutedControllerCount);
+
+                // A new pad makes the inventory stale: nothing is routed until it is read again.
+                int third = Enumerable.Range(0, 4).First(slot => slot != own && !physical.Contains(slot));
+                StandIn.Feed("pad " + third + " connect");
+                xinput.Poll();
+                router.Tick(xinput, own);
+                Assert.Equal("waiting-for-device-identity", router.PolicyStatus);
+                Assert.Equal("vigem x360 report slot=" + own + " buttons=0x0000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0", log().Last());
+                identity.Refresh();
+                router.Tick(xinput, own);
+                Assert.Equal("vigem x360 report slot=" + own + " buttons=0x1000 lt=0 rt=0 lx=0 ly=32767 rx=0 ry=0", log().Last());
+
+                router.Stop("test");
+                Assert.Equal("vigem x360 report slot=" + own + " buttons=0x0000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0", log().Last());
+                StandIn.Feed("pad " + third + " disconnect");
+            }
+            finally
+            {
+                router.Dispose();
+                GamepadOutput.Disconnect();
+                StandIn.Feed("pad 0 disconnect", "pad 1 disconnect", "pad 2 disconnect", "pad 3 disconnect");
+                xinput.Dispose();
+                File.Delete(registry);
+            }
+        }
+
         [Fact]
         public void HidHideBackendHidesAllowsAndCloaksThroughTheTool()
         {

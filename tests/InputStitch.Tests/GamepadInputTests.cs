@@ -8,7 +8,7 @@ namespace InputStitch.Tests
     public class GamepadInputTests
     {
         [Fact]
-        public void FedPadRaisesDownsAndUpsForButtonsSticksAndTriggers()
+        public void FedPadRaisesDownsAndUpsForButtonsAndTriggersButNotSticks()
         {
             List<string> events = new List<string>();
             XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
@@ -23,20 +23,21 @@ namespace InputStitch.Tests
 
                 StandIn.Feed("pad 2 button a up", "pad 2 button rb down", "pad 2 stick left 0 30000", "pad 2 trigger right 230");
                 xinput.Poll();
-                Assert.True(xinput.IsTriggerSatisfied(new TriggerSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.LeftStick, GamepadUserIndex = 2 }));
-                Assert.False(xinput.IsTriggerSatisfied(new TriggerSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.LeftStick, GamepadUserIndex = 1 }));
+                Assert.True(xinput.IsTriggerSatisfied(new TriggerSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.RightTrigger, GamepadUserIndex = 2 }));
+                Assert.False(xinput.IsTriggerSatisfied(new TriggerSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.RightTrigger, GamepadUserIndex = 1 }));
+                // A pushed stick is no press, as in the SDL3 provider.
+                Assert.False(xinput.IsTriggerSatisfied(new TriggerSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.LeftStick, GamepadUserIndex = 2 }));
                 // Between the release line and the press line nothing changes.
-                StandIn.Feed("pad 2 stick left 0 25000", "pad 2 trigger right 0");
+                StandIn.Feed("pad 2 trigger right 190");
                 xinput.Poll();
                 StandIn.Feed("pad 2 disconnect");
                 xinput.Poll();
 
                 Assert.Equal(new[]
                 {
-                    "down RightShoulder 2", "down RightTrigger 2", "down LeftStick 2",
+                    "down RightShoulder 2", "down RightTrigger 2",
                     "up South 2",
-                    "up RightTrigger 2",
-                    "up RightShoulder 2", "up LeftStick 2"
+                    "up RightShoulder 2", "up RightTrigger 2"
                 }, events.ToArray());
             }
             finally

@@ -1,0 +1,240 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace InputStitch
+{
+    /// <summary>
+    /// Sends gamepad input while the user is away from keyboard and mouse: once they have been
+    /// idle for the configured time it taps the configured control on the virtual pad at the
+    /// configured interval, and lets go the moment physical keyboard or mouse input arrives in
+    /// scope, a macro runs or the emergency stop is pressed. Activity is read from raw input on the
+    /// attached window, so it is seen while another program is in front; the program's own
+    /// injected input comes from no device and does not count. Everything runs on the UI thread:
+    /// a window timer drives Tick and Failed is raised there.
+    /// </summary>
+    internal sealed class IdleGamepadService : IDisposable
+    {
+        private const int PressMilliseconds = 200;
+        private const uint RIM_TYPEMOUSE = 0;
+
+        private readonly Action ensureOutput;
+        private readonly Action<InputSpec, bool> setOutput;
+        private readonly Func<int> ownUserIndex;
+        private readonly Func<long> clock;
+        private readonly bool watchKeyboard;
+        private readonly bool watchMouse;
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+        private IdleGamepadOptions options = new IdleGamepadOptions();
+        private IntPtr window;
+        private long lastActivity;
+        private long nextPress;
+        private long releaseAt;
+        private InputSpec pressed;
+        private bool sending;
+        private bool disposed;
+
+        internal event Action<Exception> Failed;
+
+        internal IdleGamepadService(Action ensureOutput, Action<InputSpec, bool> setOutput, Func<int> ownUserIndex, Func<long> clock, bool watchKeyboard, bool watchMouse)
+        {
+            this.ensureOutput = ensureOutput;
+            this.setOutput = setOutput;
+            this.ownUserIndex = ownUserIndex;
+            this.clock = clock;
+            this.watchKeyboard = watchKeyboard;
+            this.watchMouse = watchMouse;
+            lastActivity = clock();
+            timer.Interval = 100;
+            timer.Tick += delegate { Tick(); };
+        }
+
+        /// <summary>Milliseconds from a clock that never jumps with the wall time.</summary>
+        internal static long MonotonicMilliseconds()
+        {
+            return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+        }
+
+        /// <summary>Whether idle input is being sent now.</summary>
+        internal bool Sending
+        {
+            get { return sending; }
+        }
+
+        /// <summary>
+        /// Takes new options and starts counting idle time afresh. With connectNow the virtual pad
+        /// is connected at once, so a missing driver is reported while the user is looking at the
+        /// setting rather than minutes later.
+        /// </summary>
+        internal void Configure(IdleGamepadOptions newOptions, bool connectNow)
+        {
+            if (disposed) return;
+            StopSending();
+            options = newOptions ?? new IdleGamepadOptions();
+            lastActivity = clock();
+            timer.Enabled = options.Enabled;
+            if (!options.Enabled || !connectNow) return;
+            try
+            {
+                ensureOutput();
+            }
+            catch (Exception ex)
+            {
+                Fail(ex);
+            }
+        }
+
+        /// <summary>
+        /// Registers the window for keyboard and mouse raw input even while it is in the background.
+        /// </summary>
+        internal void AttachWindow(IntPtr handle)
+        {
+            window = handle;
+            Register(watchKeyboard, 6, RawKeyboardFallback.RIDEV_INPUTSINK, handle);
+            Register(watchMouse, 2, RawKeyboardFallback.RIDEV_INPUTSINK, handle);
+        }
+
+        /// <summary>
+        /// A physical keyboard or mouse record counts as activity when the caller says such
+        /// activity is in scope (the idle target is in front).
+        /// </summary>
+        internal void ProcessWindowMessage(int message, IntPtr wParam, IntPtr lParam, bool activityInScope)
+        {
+            if (message != RawKeyboardFallback.WM_INPUT || !activityInScope || window == IntPtr.Zero || !options.Enabled) return;
+            uint headerSize = (uint)Marshal.SizeOf(typeof(RawKeyboardFallback.RAWINPUTHEADER));
+            uint size = 0;
+            if (RawKeyboardFallback.GetRawInputData(lParam, RawKeyboardFallback.RID_INPUT, IntPtr.Zero, ref size, headerSize) != 0 || size < headerSize) return;
+            IntPtr buffer = Marshal.AllocHGlobal((int)size);
+            try
+            {
+                if (RawKeyboardFallback.GetRawInputData(lParam, RawKeyboardFallback.RID_INPUT, buffer, ref size, headerSize) == uint.MaxValue) return;
+                RawKeyboardFallback.RAWINPUTHEADER header = (RawKeyboardFallback.RAWINPUTHEADER)Marshal.PtrToStructure(buffer, typeof(RawKeyboardFallback.RAWINPUTHEADER));
+                bool watched = (header.dwType == RawKeyboardFallback.RIM_TYPEKEYBOARD && watchKeyboard) || (header.dwType == RIM_TYPEMOUSE && watchMouse);
+                if (watched && header.hDevice != IntPtr.Zero) Activity();
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+
+        /// <summary>
+        /// A macro run ends idle input like keyboard activity does; idle time counts again from now.
+        /// </summary>
+        internal void SetBusy(bool busy)
+        {
+            Activity();
+        }
+
+        /// <summary>
+        /// Lets go at once and stays off until the next Configure.
+        /// </summary>
+        internal void PanicStop()
+        {
+            timer.Enabled = false;
+            options = new IdleGamepadOptions();
+            try
+            {
+                StopSending();
+            }
+            catch (Exception ex)
+            {
+                AppLog.Write("Idle gamepad release on emergency stop failed", ex);
+            }
+        }
+
+        /// <summary>
+        /// One step of the idle clock: starts idle input once the idle time has passed, presses
+        /// the control at each interval and lets it go after a short press.
+        /// </summary>
+        internal void Tick()
+        {
+            if (disposed || !options.Enabled) return;
+            long now = clock();
+            try
+            {
+                if (now - lastActivity < Math.Max(1, options.IdleSeconds) * 1000L) return;
+                if (!sending)
+                {
+                    ensureOutput();
+                    sending = true;
+                    nextPress = now;
+                    AppLog.Write("Idle gamepad input started on virtual pad slot " + ownUserIndex());
+                }
+                if (pressed != null && now >= releaseAt) Release();
+                if (pressed == null && now >= nextPress)
+                {
+                    InputSpec input = new InputSpec { Kind = InputKind.Gamepad, GamepadControl = options.Control };
+                    setOutput(input, true);
+                    pressed = input;
+                    releaseAt = now + PressMilliseconds;
+                    nextPress = now + Math.Max(1, options.IntervalSeconds) * 1000L;
+                }
+            }
+            catch (Exception ex)
+            {
+                Fail(ex);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (disposed) return;
+            PanicStop();
+            disposed = true;
+            timer.Dispose();
+            // The keyboard registration is shared with the raw keyboard fallback on the same
+            // window, so only the mouse is taken off.
+            if (window != IntPtr.Zero) Register(watchMouse, 2, RawKeyboardFallback.RIDEV_REMOVE, IntPtr.Zero);
+        }
+
+        private void Activity()
+        {
+            lastActivity = clock();
+            if (!sending) return;
+            try
+            {
+                StopSending();
+            }
+            catch (Exception ex)
+            {
+                Fail(ex);
+            }
+        }
+
+        private void StopSending()
+        {
+            sending = false;
+            Release();
+        }
+
+        private void Release()
+        {
+            InputSpec input = pressed;
+            pressed = null;
+            if (input == null) return;
+            setOutput(input, false);
+        }
+
+        /// <summary>
+        /// Turns idle input off and tells the owner, which decides what the user sees.
+        /// </summary>
+        private void Fail(Exception ex)
+        {
+            AppLog.Write("Idle gamepad input failed", ex);
+            timer.Enabled = false;
+            options = new IdleGamepadOptions();
+            try { StopSending(); } catch { }
+            Action<Exception> handler = Failed;
+            if (handler != null) handler(ex);
+        }
+
+        private static void Register(bool watch, ushort usage, uint flags, IntPtr handle)
+        {
+            if (!watch) return;
+            RawKeyboardFallback.RAWINPUTDEVICE[] devices = { new RawKeyboardFallback.RAWINPUTDEVICE { usUsagePage = 1, usUsage = usage, dwFlags = flags, hwndTarget = handle } };
+            if (!RawKeyboardFallback.RegisterRawInputDevices(devices, 1, (uint)Marshal.SizeOf(typeof(RawKeyboardFallback.RAWINPUTDEVICE))))
+                AppLog.Write("Idle gamepad could not register raw input, usage " + usage);
+        }
+    }
+}
