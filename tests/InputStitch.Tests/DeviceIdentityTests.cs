@@ -173,5 +173,79 @@ namespace InputStitch.Tests
             Assert.False(backend.HideDevice(" "));
             Assert.NotEmpty(backend.LastError);
         }
+
+        [Fact]
+        public void IdleGamepadTapsAfterTheIdleTimeAndStopsOnActivityMacroRunPanicAndFailure()
+        {
+            long now = 0;
+            OutputOwnershipManager ownership = new OutputOwnershipManager(new DirectOutputBackend());
+            IdleGamepadService idle = new IdleGamepadService(() => GamepadOutput.EnsureConnected(),
+                (input, down) => { if (down) ownership.SetDown("idle-gamepad", input); else ownership.SetUp("idle-gamepad", input); },
+                () => GamepadOutput.OwnXboxUserIndex, () => now, true, true);
+            List<Exception> failures = new List<Exception>();
+            idle.Failed += failures.Add;
+            Func<List<string>> log = StandIn.LogFromHere();
+            // Raw input cannot be posted into Mono's windows: each record the stand-in logs is
+            // handed to the window procedure as WM_INPUT would carry it.
+            Action<bool, Action> input = (inScope, produce) =>
+            {
+                Func<List<string>> records = StandIn.LogFromHere();
+                produce();
+                foreach (string line in records().Where(l => l.StartsWith("rawinput ", StringComparison.Ordinal)))
+                    idle.ProcessWindowMessage(0x00FF, IntPtr.Zero, new IntPtr(Convert.ToInt64(line.Split(' ')[2].Substring("handle=0x".Length), 16)), inScope);
+            };
+            Func<long, bool> tickAt = time => { now = time; idle.Tick(); return idle.Sending; };
+            using (System.Windows.Forms.Form form = new System.Windows.Forms.Form())
+            {
+                try
+                {
+                    idle.AttachWindow(form.Handle);
+                    idle.Configure(new IdleGamepadOptions { Enabled = true, IdleSeconds = 30, IntervalSeconds = 5, Control = GamepadControl.South }, false);
+                    Assert.False(tickAt(29999));
+                    Assert.True(tickAt(30000));
+                    tickAt(30200);
+                    tickAt(35000);
+                    int slot = GamepadOutput.OwnXboxUserIndex;
+                    string pressed = "vigem x360 report slot=" + slot + " buttons=0x1000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0";
+                    string released = "vigem x360 report slot=" + slot + " buttons=0x0000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0";
+                    Assert.Equal(new[] { "vigem x360 connect slot=" + slot, pressed, released, pressed }, log().ToArray());
+
+                    // Activity out of scope and the program's own injected keys change nothing.
+                    input(false, () => StandIn.Feed("key down 0x41", "key up 0x41"));
+                    input(true, () => InputSender.SendDown(new InputSpec { Kind = InputKind.Keyboard, VirtualKey = 0x42 }));
+                    InputSender.SendUp(new InputSpec { Kind = InputKind.Keyboard, VirtualKey = 0x42 });
+                    Assert.True(idle.Sending);
+                    input(true, () => StandIn.Feed("key down 0x41", "key up 0x41"));
+                    Assert.False(idle.Sending);
+                    Assert.Equal(released, log().Last(l => l.StartsWith("vigem", StringComparison.Ordinal)));
+                    Assert.False(tickAt(64999));
+
+                    Assert.True(tickAt(66000));
+                    input(true, () => StandIn.Feed("mouse down left", "mouse up left"));
+                    Assert.False(idle.Sending);
+                    Assert.True(tickAt(100000));
+                    idle.SetBusy(true);
+                    Assert.False(idle.Sending);
+                    Assert.True(tickAt(140000));
+                    idle.PanicStop();
+                    Assert.Equal(released, log().Last(l => l.StartsWith("vigem", StringComparison.Ordinal)));
+                    Assert.False(tickAt(900000));
+
+                    // Without the bus the virtual pad cannot connect: the service reports it and stays off.
+                    GamepadOutput.Disconnect();
+                    Environment.SetEnvironmentVariable("INPUTSTITCH_VIGEM_BUS", "off");
+                    idle.Configure(new IdleGamepadOptions { Enabled = true, IdleSeconds = 1 }, true);
+                    Assert.IsType<GamepadOutputException>(Assert.Single(failures));
+                    Assert.False(tickAt(2000000));
+                    Assert.Single(failures);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("INPUTSTITCH_VIGEM_BUS", null);
+                    idle.Dispose();
+                    GamepadOutput.Disconnect();
+                }
+            }
+        }
     }
 }
