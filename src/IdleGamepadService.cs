@@ -183,9 +183,11 @@ namespace InputStitch
             PanicStop();
             disposed = true;
             timer.Dispose();
-            // The keyboard registration is shared with the raw keyboard fallback on the same
-            // window, so only the mouse is taken off.
-            if (window != IntPtr.Zero) Register(watchMouse, 2, RawKeyboardFallback.RIDEV_REMOVE, IntPtr.Zero);
+            // Windows keeps one registration a device type per process, so this also ends the raw
+            // keyboard fallback's; the owner disposes both only when it closes.
+            if (window == IntPtr.Zero) return;
+            Register(watchKeyboard, 6, RawKeyboardFallback.RIDEV_REMOVE, IntPtr.Zero);
+            Register(watchMouse, 2, RawKeyboardFallback.RIDEV_REMOVE, IntPtr.Zero);
         }
 
         private void Activity()
