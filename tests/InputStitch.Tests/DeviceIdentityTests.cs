@@ -71,6 +71,36 @@ namespace InputStitch.Tests
         }
 
         [Fact]
+        public void DeviceManagerListsFedPadsWithKeyAndSlotAndRereadsOnRefresh()
+        {
+            string registry = Path.Combine(Path.GetTempPath(), "inputstitch-registry-" + Guid.NewGuid().ToString("N") + ".xml");
+            XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
+            DeviceIdentityService identity = Identity(registry, xinput, () => DateTime.UtcNow);
+            try
+            {
+                StandIn.Feed("pad 3 connect");
+                xinput.Poll();
+                using (DeviceManagerDialog dialog = new DeviceManagerDialog(() => identity.Refresh()))
+                {
+                    dialog.Show();
+                    System.Windows.Forms.DataGridView grid = (System.Windows.Forms.DataGridView)dialog.Controls.Find("deviceGrid", true).Single();
+                    Func<string[]> rows = () => grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => r.Cells[1].Value + " " + r.Cells[3].Value + " " + r.Cells[9].Value).ToArray();
+                    Assert.Equal(new[] { "pad-1 4 " + @"USB\VID_045E&PID_028E\6&2C4D1E7&0&4" }, rows());
+                    StandIn.Feed("pad 3 disconnect");
+                    xinput.Poll();
+                    ((System.Windows.Forms.Button)dialog.Controls.Find("deviceRefresh", true).Single()).PerformClick();
+                    Assert.Equal(new[] { "pad-1 — " + @"USB\VID_045E&PID_028E\6&2C4D1E7&0&4" }, rows());
+                }
+            }
+            finally
+            {
+                StandIn.Feed("pad 3 disconnect");
+                xinput.Dispose();
+                File.Delete(registry);
+            }
+        }
+
+        [Fact]
         public void RouterCopiesPadsToTheVirtualPadAndThePolicyExcludesADevice()
         {
             string registry = Path.Combine(Path.GetTempPath(), "inputstitch-registry-" + Guid.NewGuid().ToString("N") + ".xml");
