@@ -6,8 +6,8 @@ namespace InputStitch
 {
     /// <summary>
     /// Sends gamepad input while the user is away from keyboard and mouse: once they have been
-    /// idle for the configured time it taps the configured control on the virtual pad at the
-    /// configured interval, and lets go the moment physical keyboard or mouse input arrives in
+    /// idle for the configured time it nudges the virtual pad's left stick a quarter of the way,
+    /// up and down in turn so nothing drifts, for a moment every ten seconds, and lets go the moment physical keyboard or mouse input arrives in
     /// scope, a macro runs or the emergency stop is pressed. Activity is read from raw input on the
     /// attached window, so it is seen while another program is in front; the program's own
     /// injected input comes from no device and does not count. Everything runs on the UI thread:
@@ -16,6 +16,8 @@ namespace InputStitch
     internal sealed class IdleGamepadService : IDisposable
     {
         private const int PressMilliseconds = 200;
+        private const int IntervalMilliseconds = 10000;
+        private const int NudgePercent = 25;
         private const uint RIM_TYPEMOUSE = 0;
 
         private readonly Action ensureOutput;
@@ -31,6 +33,7 @@ namespace InputStitch
         private long nextPress;
         private long releaseAt;
         private InputSpec pressed;
+        private bool nudgeDown;
         private bool sending;
         private bool disposed;
 
@@ -144,8 +147,8 @@ namespace InputStitch
         }
 
         /// <summary>
-        /// One step of the idle clock: starts idle input once the idle time has passed, presses
-        /// the control at each interval and lets it go after a short press.
+        /// One step of the idle clock: starts idle input once the idle time has passed, nudges the
+        /// stick at each interval and lets it go after a moment.
         /// </summary>
         internal void Tick()
         {
@@ -164,11 +167,12 @@ namespace InputStitch
                 if (pressed != null && now >= releaseAt) Release();
                 if (pressed == null && now >= nextPress)
                 {
-                    InputSpec input = new InputSpec { Kind = InputKind.Gamepad, GamepadControl = options.Control };
+                    InputSpec input = new InputSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.LeftStick, GamepadX = 0, GamepadY = nudgeDown ? -NudgePercent : NudgePercent };
                     setOutput(input, true);
                     pressed = input;
+                    nudgeDown = !nudgeDown;
                     releaseAt = now + PressMilliseconds;
-                    nextPress = now + Math.Max(1, options.IntervalSeconds) * 1000L;
+                    nextPress = now + IntervalMilliseconds;
                 }
             }
             catch (Exception ex)
