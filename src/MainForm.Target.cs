@@ -213,6 +213,14 @@ namespace InputStitch
                     }
                 }
                 EvaluateContextLayers();
+                // Keys and buttons the hooks swallow never reach raw input; the hooks' count of
+                // physical events still tells the idle gamepad that the user is there.
+                long hookEvents = hooks == null ? 0 : hooks.PhysicalEventCount;
+                if (hookEvents != lastIdleHookEventCount)
+                {
+                    lastIdleHookEventCount = hookEvents;
+                    if (idleGamepad != null && idleKeyboardMouseActivityInScope) idleGamepad.SetBusy(true);
+                }
                 if (HasConfiguredTarget() && targetWindowHandle == IntPtr.Zero && ++targetResolveTicks >= 20)
                 {
                     targetResolveTicks = 0;
