@@ -94,7 +94,7 @@ namespace InputStitch
                 runCoordinator.Finish(runtime, failure);
                 if (runtime.StepGate != null) runtime.StepGate.Dispose();
                 runtimeTrace.Add("worker-end", "run=" + runtime.RunId + "; reason=" + runtime.StopReason);
-                if (idleGamepad != null && !HasAnyActiveRuntime()) idleGamepad.SetBusy(false);
+                EndIdleBusyIfNoRuntime();
                 if (failure == null && !shutdownStarted)
                     SetStatusSafe(runtime.StopReason == "completed"
                         ? (Localizer.IsEnglish ? "Macro finished: " : "状态：宏已执行完毕：") + execution.Name
@@ -284,8 +284,18 @@ namespace InputStitch
                 HandleOutputOwnershipFailure(ex, "held-mapping-stop");
             }
             runtimeTrace.Add("held-mapping-stop", "source=" + runtime.SourceId + "; reason=" + (reason ?? "stop"));
-            if (idleGamepad != null && !HasAnyActiveRuntime()) idleGamepad.SetBusy(false);
+            EndIdleBusyIfNoRuntime();
             UpdateRunButtonSafe();
+        }
+
+        /// <summary>
+        /// The idle gamepad counts its idle time again from the end of the last run; it is
+        /// driven from the UI thread, where this hands the call.
+        /// </summary>
+        private void EndIdleBusyIfNoRuntime()
+        {
+            if (idleGamepad == null || IsDisposed || HasAnyActiveRuntime()) return;
+            try { BeginInvoke((MethodInvoker)delegate { if (idleGamepad != null) idleGamepad.SetBusy(false); }); } catch { }
         }
 
         private void StopAllParallelHeldMappings(string reason)
