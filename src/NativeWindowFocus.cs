@@ -117,7 +117,7 @@ namespace InputStitch
             return identity;
         }
 
-        private static string ProcessImage(uint processId)
+        internal static string ProcessImage(uint processId)
         {
             if (processId == 0) return null;
             IntPtr process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, processId);

@@ -280,6 +280,9 @@ namespace InputStitch
 
         internal static PipeSecurity CreatePipeSecurity()
         {
+            // Outside Windows a pipe is a Unix socket, which carries no access list (Mono refuses
+            // one); there the socket file's own permissions keep other users out.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
             var security = new PipeSecurity();
             using (WindowsIdentity current = WindowsIdentity.GetCurrent())
                 security.AddAccessRule(new PipeAccessRule(current.User, PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -362,7 +365,10 @@ namespace InputStitch
             Array.Copy(BitConverter.GetBytes(payload.Length), frame, 4);
             Array.Copy(payload, 0, frame, 4, payload.Length);
             IAsyncResult write = pipe.BeginWrite(frame, 0, frame.Length, null, null);
-            using (WaitHandle wait = write.AsyncWaitHandle)
+            // The wait handle stays with the IAsyncResult: under Mono a call that completes at
+            // once hands back a completed task shared by the whole process, whose handle a
+            // Dispose here would close for every later call.
+            WaitHandle wait = write.AsyncWaitHandle;
             {
                 if (!wait.WaitOne(timeout))
                 {
@@ -394,7 +400,8 @@ namespace InputStitch
                 // deadline; -1 waits without limit.
                 int remaining = timeout == -1 ? -1 : Math.Max(0, timeout - (int)stopwatch.ElapsedMilliseconds);
                 int count;
-                using (WaitHandle wait = result.AsyncWaitHandle)
+                // Not disposed, for the reason given in Write.
+                WaitHandle wait = result.AsyncWaitHandle;
                 {
                     if (!wait.WaitOne(remaining))
                     {

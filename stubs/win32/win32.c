@@ -1104,3 +1104,464 @@ static void ensure_reader(void)
     }
     pthread_mutex_unlock(&reader_lock);
 }
+
+/* ================================================================ network block (issue 14)
+ * fwpuclnt: the Windows Filtering Platform as the network block's helper uses it. Engines,
+ * dynamic sessions, transactions, sublayers and filters are kept as WFP keeps them: what is added
+ * inside a transaction appears only when it commits and is dropped when it aborts, and a dynamic
+ * session's sublayers and filters end with its engine handle. Each filter added and removed is
+ * logged with its layer and application:
+ *   fwp filter add id=<n> layer=<ale-connect-v4|...> app=<path|all> action=block
+ *   fwp filter remove id=<n> layer=<...> app=<path|all>
+ * An application id is the program's path as UTF-16; resolving one for a missing file fails as
+ * Windows fails it. The state lives in this process, as the helper's own view of the engine.
+ * winmm: the MCI strings that play the network cues (open, setaudio volume, play [wait], close).
+ * Each is checked against the WAV file and logged with its file and volume:
+ *   mci open file=<path>   mci play file=<path> volume=<0..1000>   mci close file=<path>
+ * "play ... wait" returns after the sound's own length.
+ * kernel32's GetNamedPipeClientProcessId: a pipe here is a Unix socket, whose peer is SO_PEERCRED. */
+#include <sys/socket.h>
+
+typedef struct { uint32_t Data1; uint16_t Data2, Data3; uint8_t Data4[8]; } GUID;
+typedef struct { WCHAR *name, *description; } FWPM_DISPLAY_DATA0;
+typedef struct { uint32_t size; uint8_t *data; } FWP_BYTE_BLOB;
+typedef struct { uint32_t type; void *pointer; } FWP_VALUE0;
+typedef struct { GUID sessionKey; FWPM_DISPLAY_DATA0 displayData; uint32_t flags, txnWaitTimeoutInMSec, processId; void *sid; WCHAR *username; int32_t kernelMode; } FWPM_SESSION0;
+typedef struct { GUID subLayerKey; FWPM_DISPLAY_DATA0 displayData; uint32_t flags; GUID *providerKey; FWP_BYTE_BLOB providerData; uint16_t weight; } FWPM_SUBLAYER0;
+typedef struct { GUID fieldKey; uint32_t matchType; FWP_VALUE0 conditionValue; } FWPM_FILTER_CONDITION0;
+typedef struct { uint32_t type; GUID filterType; } FWPM_ACTION0;
+typedef struct
+{
+    GUID filterKey; FWPM_DISPLAY_DATA0 displayData; uint32_t flags; GUID *providerKey; FWP_BYTE_BLOB providerData;
+    GUID layerKey, subLayerKey; FWP_VALUE0 weight; uint32_t numFilterConditions; FWPM_FILTER_CONDITION0 *filterCondition;
+    FWPM_ACTION0 action; union { uint64_t rawContext; GUID providerContextKey; } context; GUID *reserved;
+    uint64_t filterId; FWP_VALUE0 effectiveWeight;
+} FWPM_FILTER0;
+
+#define FWPM_SESSION_FLAG_DYNAMIC 1
+#define FWP_BYTE_BLOB_TYPE 12
+#define FWP_ACTION_BLOCK 0x1001
+#define FWP_ACTION_PERMIT 0x1002
+#define FWP_E_SUBLAYER_NOT_FOUND 0x80320007u
+#define FWP_E_ALREADY_EXISTS 0x80320009u
+#define FWP_E_TXN_IN_PROGRESS 0x8032000Bu
+#define FWP_E_NO_TXN_IN_PROGRESS 0x8032000Du
+#define FWP_ENGINE_TAG 0x46570000
+#define FWP_MAX_ENGINES 64
+#define FWP_MAX_SUBLAYERS 256
+#define FWP_MAX_FILTERS 2048
+
+typedef struct { int open, dynamic, transaction; } FwpEngine;
+typedef struct { int used, engine, pending; GUID key; } FwpSublayer;
+typedef struct { int used, engine, pending; uint64_t id; GUID layer, sublayer; uint32_t action; char app[1024]; } FwpFilter;
+
+static pthread_mutex_t fwp_lock = PTHREAD_MUTEX_INITIALIZER;
+static FwpEngine fwp_engines[FWP_MAX_ENGINES];
+static FwpSublayer fwp_sublayers[FWP_MAX_SUBLAYERS];
+static FwpFilter fwp_filters[FWP_MAX_FILTERS];
+static uint64_t fwp_next_filter_id = 1;
+
+static const struct { const char *key, *name; } fwp_layer_names[] = {
+    {"c38d57d1-05a7-4c33-904f-7fbceee60e82", "ale-connect-v4"},
+    {"4a72393b-319f-44bc-84c3-ba54dcb3b6b4", "ale-connect-v6"},
+    {"e1cd9fe7-f4b5-4273-96c0-592e487b8650", "ale-recv-accept-v4"},
+    {"a3b42c97-9f04-4672-b87e-cee9c483257f", "ale-recv-accept-v6"},
+};
+
+static void fwp_guid_text(const GUID *guid, char *text, size_t capacity)
+{
+    snprintf(text, capacity, "%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x", guid->Data1, guid->Data2, guid->Data3,
+             guid->Data4[0], guid->Data4[1], guid->Data4[2], guid->Data4[3], guid->Data4[4], guid->Data4[5], guid->Data4[6], guid->Data4[7]);
+}
+
+static const char *fwp_layer_name(const GUID *layer, char *text, size_t capacity)
+{
+    fwp_guid_text(layer, text, capacity);
+    for (size_t i = 0; i < sizeof fwp_layer_names / sizeof fwp_layer_names[0]; i++)
+    {
+        if (strcmp(text, fwp_layer_names[i].key) == 0) return fwp_layer_names[i].name;
+    }
+    return text;
+}
+
+static void fwp_log_filter(const char *verb, const FwpFilter *filter)
+{
+    char guid[40];
+    const char *action = filter->action == FWP_ACTION_BLOCK ? "block" : filter->action == FWP_ACTION_PERMIT ? "permit" : "other";
+    if (strcmp(verb, "add") == 0)
+        log_line("fwp filter add id=%llu layer=%s app=%s action=%s", (unsigned long long)filter->id,
+                 fwp_layer_name(&filter->layer, guid, sizeof guid), filter->app, action);
+    else
+        log_line("fwp filter remove id=%llu layer=%s app=%s", (unsigned long long)filter->id,
+                 fwp_layer_name(&filter->layer, guid, sizeof guid), filter->app);
+}
+
+/* The engine's index for an open handle, or -1. Called with fwp_lock held. */
+static int fwp_engine(intptr_t handle)
+{
+    int index = (int)(handle - FWP_ENGINE_TAG) - 1;
+    if ((handle & ~(intptr_t)0xFFFF) != FWP_ENGINE_TAG || index < 0 || index >= FWP_MAX_ENGINES || !fwp_engines[index].open) return -1;
+    return index;
+}
+
+/* Ends an engine's open transaction: commit makes its objects visible, abort drops them. */
+static void fwp_end_transaction(int engine, int commit)
+{
+    for (int i = 0; i < FWP_MAX_SUBLAYERS; i++)
+    {
+        FwpSublayer *sublayer = &fwp_sublayers[i];
+        if (!sublayer->used || sublayer->engine != engine || !sublayer->pending) continue;
+        if (commit) sublayer->pending = 0;
+        else sublayer->used = 0;
+    }
+    for (int i = 0; i < FWP_MAX_FILTERS; i++)
+    {
+        FwpFilter *filter = &fwp_filters[i];
+        if (!filter->used || filter->engine != engine || !filter->pending) continue;
+        if (commit)
+        {
+            filter->pending = 0;
+            fwp_log_filter("add", filter);
+        }
+        else filter->used = 0;
+    }
+    fwp_engines[engine].transaction = 0;
+}
+
+uint32_t FwpmEngineOpen0(const WCHAR *server, uint32_t authentication, void *identity, const FWPM_SESSION0 *session, intptr_t *engine)
+{
+    (void)authentication; (void)identity;
+    if (server != NULL || engine == NULL) return 87; /* ERROR_INVALID_PARAMETER: only the local engine */
+    pthread_mutex_lock(&fwp_lock);
+    int index = 0;
+    while (index < FWP_MAX_ENGINES && fwp_engines[index].open) index++;
+    if (index == FWP_MAX_ENGINES)
+    {
+        pthread_mutex_unlock(&fwp_lock);
+        return 8; /* ERROR_NOT_ENOUGH_MEMORY */
+    }
+    fwp_engines[index].open = 1;
+    fwp_engines[index].transaction = 0;
+    fwp_engines[index].dynamic = session != NULL && (session->flags & FWPM_SESSION_FLAG_DYNAMIC) != 0;
+    *engine = FWP_ENGINE_TAG + index + 1;
+    pthread_mutex_unlock(&fwp_lock);
+    return 0;
+}
+
+uint32_t FwpmEngineClose0(intptr_t handle)
+{
+    pthread_mutex_lock(&fwp_lock);
+    int engine = fwp_engine(handle);
+    if (engine < 0)
+    {
+        pthread_mutex_unlock(&fwp_lock);
+        return 6; /* ERROR_INVALID_HANDLE */
+    }
+    if (fwp_engines[engine].transaction) fwp_end_transaction(engine, 0);
+    if (fwp_engines[engine].dynamic)
+    {
+        for (int i = 0; i < FWP_MAX_FILTERS; i++)
+        {
+            if (!fwp_filters[i].used || fwp_filters[i].engine != engine) continue;
+            fwp_filters[i].used = 0;
+            fwp_log_filter("remove", &fwp_filters[i]);
+        }
+        for (int i = 0; i < FWP_MAX_SUBLAYERS; i++)
+        {
+            if (fwp_sublayers[i].engine == engine) fwp_sublayers[i].used = 0;
+        }
+    }
+    fwp_engines[engine].open = 0;
+    pthread_mutex_unlock(&fwp_lock);
+    return 0;
+}
+
+uint32_t FwpmTransactionBegin0(intptr_t handle, uint32_t flags)
+{
+    (void)flags;
+    pthread_mutex_lock(&fwp_lock);
+    int engine = fwp_engine(handle);
+    uint32_t result = engine < 0 ? 6 : fwp_engines[engine].transaction ? FWP_E_TXN_IN_PROGRESS : 0;
+    if (result == 0) fwp_engines[engine].transaction = 1;
+    pthread_mutex_unlock(&fwp_lock);
+    return result;
+}
+
+static uint32_t fwp_finish(intptr_t handle, int commit)
+{
+    pthread_mutex_lock(&fwp_lock);
+    int engine = fwp_engine(handle);
+    uint32_t result = engine < 0 ? 6 : !fwp_engines[engine].transaction ? FWP_E_NO_TXN_IN_PROGRESS : 0;
+    if (result == 0) fwp_end_transaction(engine, commit);
+    pthread_mutex_unlock(&fwp_lock);
+    return result;
+}
+
+uint32_t FwpmTransactionCommit0(intptr_t handle)
+{
+    return fwp_finish(handle, 1);
+}
+
+uint32_t FwpmTransactionAbort0(intptr_t handle)
+{
+    return fwp_finish(handle, 0);
+}
+
+uint32_t FwpmSubLayerAdd0(intptr_t handle, const FWPM_SUBLAYER0 *sublayer, void *security)
+{
+    (void)security;
+    if (sublayer == NULL) return 87;
+    pthread_mutex_lock(&fwp_lock);
+    int engine = fwp_engine(handle), free_slot = -1;
+    uint32_t result = engine < 0 ? 6 : 0;
+    for (int i = 0; result == 0 && i < FWP_MAX_SUBLAYERS; i++)
+    {
+        if (!fwp_sublayers[i].used) { if (free_slot < 0) free_slot = i; }
+        else if (memcmp(&fwp_sublayers[i].key, &sublayer->subLayerKey, sizeof(GUID)) == 0) result = FWP_E_ALREADY_EXISTS;
+    }
+    if (result == 0 && free_slot < 0) result = 8;
+    if (result == 0)
+    {
+        FwpSublayer *added = &fwp_sublayers[free_slot];
+        added->used = 1;
+        added->engine = engine;
+        added->pending = fwp_engines[engine].transaction;
+        added->key = sublayer->subLayerKey;
+    }
+    pthread_mutex_unlock(&fwp_lock);
+    return result;
+}
+
+uint32_t FwpmFilterAdd0(intptr_t handle, const FWPM_FILTER0 *filter, void *security, uint64_t *id)
+{
+    (void)security;
+    if (filter == NULL || (filter->numFilterConditions > 0 && filter->filterCondition == NULL)) return 87;
+    pthread_mutex_lock(&fwp_lock);
+    int engine = fwp_engine(handle), free_slot = -1, sublayer_found = 0;
+    for (int i = 0; engine >= 0 && i < FWP_MAX_SUBLAYERS; i++)
+    {
+        /* A sublayer added in another engine's open transaction is not visible here yet. */
+        if (fwp_sublayers[i].used && memcmp(&fwp_sublayers[i].key, &filter->subLayerKey, sizeof(GUID)) == 0 &&
+            (!fwp_sublayers[i].pending || fwp_sublayers[i].engine == engine)) sublayer_found = 1;
+    }
+    for (int i = 0; i < FWP_MAX_FILTERS && free_slot < 0; i++)
+    {
+        if (!fwp_filters[i].used) free_slot = i;
+    }
+    uint32_t result = engine < 0 ? 6 : !sublayer_found ? FWP_E_SUBLAYER_NOT_FOUND : free_slot < 0 ? 8 : 0;
+    if (result == 0)
+    {
+        FwpFilter *added = &fwp_filters[free_slot];
+        snprintf(added->app, sizeof added->app, "all");
+        for (uint32_t i = 0; i < filter->numFilterConditions; i++)
+        {
+            const FWP_VALUE0 *value = &filter->filterCondition[i].conditionValue;
+            const FWP_BYTE_BLOB *blob = value->pointer;
+            if (value->type != FWP_BYTE_BLOB_TYPE || blob == NULL || blob->data == NULL || blob->size < 2)
+            {
+                result = 87;
+                break;
+            }
+            char *app = narrow((const WCHAR *)blob->data);
+            snprintf(added->app, sizeof added->app, "%s", app);
+            free(app);
+        }
+        if (result == 0)
+        {
+            added->used = 1;
+            added->engine = engine;
+            added->pending = fwp_engines[engine].transaction;
+            added->id = fwp_next_filter_id++;
+            added->layer = filter->layerKey;
+            added->sublayer = filter->subLayerKey;
+            added->action = filter->action.type;
+            if (id != NULL) *id = added->id;
+            if (!added->pending) fwp_log_filter("add", added);
+        }
+    }
+    pthread_mutex_unlock(&fwp_lock);
+    return result;
+}
+
+uint32_t FwpmGetAppIdFromFileName0(const WCHAR *path, FWP_BYTE_BLOB **app_id)
+{
+    if (path == NULL || app_id == NULL) return 87;
+    char *name = narrow(path);
+    struct stat info;
+    int found = stat(name, &info) == 0 && S_ISREG(info.st_mode);
+    free(name);
+    if (!found) return 2; /* ERROR_FILE_NOT_FOUND */
+    size_t length = 0;
+    while (path[length]) length++;
+    FWP_BYTE_BLOB *blob = malloc(sizeof(FWP_BYTE_BLOB) + (length + 1) * sizeof(WCHAR));
+    blob->size = (uint32_t)((length + 1) * sizeof(WCHAR));
+    blob->data = (uint8_t *)(blob + 1);
+    memcpy(blob->data, path, blob->size);
+    *app_id = blob;
+    return 0;
+}
+
+void FwpmFreeMemory0(void **memory)
+{
+    if (memory == NULL) return;
+    free(*memory);
+    *memory = NULL;
+}
+
+/* ---------------------------------------------------------------- winmm (MCI) */
+
+#define MCIERR_UNRECOGNIZED_COMMAND 261
+#define MCIERR_INVALID_DEVICE_NAME 263
+#define MCIERR_OUT_OF_MEMORY 264
+#define MCIERR_FILE_NOT_FOUND 275
+#define MCIERR_DUPLICATE_ALIAS 289
+#define MCIERR_INVALID_FILE 296
+#define MCI_MAX_DEVICES 8
+
+typedef struct { int used; char alias[64]; char path[1024]; uint32_t data_bytes, byte_rate, volume; } MciDevice;
+
+static pthread_mutex_t mci_lock = PTHREAD_MUTEX_INITIALIZER;
+static MciDevice mci_devices[MCI_MAX_DEVICES];
+
+/* Reads a PCM WAV file's data length and byte rate; 0 when it is no such file. */
+static int mci_read_wave(const char *path, uint32_t *data_bytes, uint32_t *byte_rate)
+{
+    FILE *file = fopen(path, "rb");
+    if (file == NULL) return 0;
+    uint8_t header[12], chunk[8], format[16];
+    int ok = fread(header, 1, 12, file) == 12 && memcmp(header, "RIFF", 4) == 0 && memcmp(header + 8, "WAVE", 4) == 0;
+    int have_format = 0, have_data = 0;
+    while (ok && !have_data && fread(chunk, 1, 8, file) == 8)
+    {
+        uint32_t size = chunk[4] | chunk[5] << 8 | chunk[6] << 16 | (uint32_t)chunk[7] << 24;
+        if (memcmp(chunk, "fmt ", 4) == 0 && size >= 16 && fread(format, 1, 16, file) == 16)
+        {
+            uint16_t tag = format[0] | format[1] << 8, bits = format[14] | format[15] << 8;
+            *byte_rate = format[8] | format[9] << 8 | format[10] << 16 | (uint32_t)format[11] << 24;
+            have_format = tag == 1 && (bits == 8 || bits == 16) && *byte_rate > 0;
+            ok = have_format && fseek(file, (long)(size - 16 + (size & 1)), SEEK_CUR) == 0;
+        }
+        else if (memcmp(chunk, "data", 4) == 0)
+        {
+            *data_bytes = size;
+            have_data = 1;
+        }
+        else ok = fseek(file, (long)(size + (size & 1)), SEEK_CUR) == 0;
+    }
+    fclose(file);
+    return ok && have_format && have_data;
+}
+
+static MciDevice *mci_find(const char *alias)
+{
+    for (int i = 0; i < MCI_MAX_DEVICES; i++)
+    {
+        if (mci_devices[i].used && strcasecmp(mci_devices[i].alias, alias) == 0) return &mci_devices[i];
+    }
+    return NULL;
+}
+
+static uint32_t mci_command(char *command)
+{
+    char verb[32] = "", path[1024] = "", alias[64] = "";
+    unsigned volume;
+    if (sscanf(command, "%31s", verb) != 1) return MCIERR_UNRECOGNIZED_COMMAND;
+    if (strcasecmp(verb, "open") == 0)
+    {
+        if (sscanf(command, "open \"%1023[^\"]\" type waveaudio alias %63s", path, alias) != 2) return MCIERR_UNRECOGNIZED_COMMAND;
+        struct stat info;
+        if (stat(path, &info) != 0) return MCIERR_FILE_NOT_FOUND;
+        uint32_t data_bytes = 0, byte_rate = 0;
+        if (!mci_read_wave(path, &data_bytes, &byte_rate)) return MCIERR_INVALID_FILE;
+        pthread_mutex_lock(&mci_lock);
+        MciDevice *device = NULL;
+        for (int i = 0; device == NULL && i < MCI_MAX_DEVICES; i++)
+        {
+            if (!mci_devices[i].used) device = &mci_devices[i];
+        }
+        uint32_t result = mci_find(alias) != NULL ? MCIERR_DUPLICATE_ALIAS : device == NULL ? MCIERR_OUT_OF_MEMORY : 0;
+        if (result == 0)
+        {
+            device->used = 1;
+            snprintf(device->alias, sizeof device->alias, "%s", alias);
+            snprintf(device->path, sizeof device->path, "%s", path);
+            device->data_bytes = data_bytes;
+            device->byte_rate = byte_rate;
+            device->volume = 1000;
+            log_line("mci open file=%s", path);
+        }
+        pthread_mutex_unlock(&mci_lock);
+        return result;
+    }
+    uint32_t result = 0, wait_ms = 0;
+    pthread_mutex_lock(&mci_lock);
+    if (strcasecmp(verb, "setaudio") == 0 && sscanf(command, "setaudio %63s volume to %u", alias, &volume) == 2)
+    {
+        MciDevice *device = mci_find(alias);
+        if (device == NULL) result = MCIERR_INVALID_DEVICE_NAME;
+        else device->volume = volume > 1000 ? 1000 : volume;
+    }
+    else if (strcasecmp(verb, "play") == 0 && sscanf(command, "play %63s", alias) == 1)
+    {
+        MciDevice *device = mci_find(alias);
+        if (device == NULL) result = MCIERR_INVALID_DEVICE_NAME;
+        else
+        {
+            log_line("mci play file=%s volume=%u", device->path, device->volume);
+            if (strstr(command + 5 + strlen(alias), "wait") != NULL) wait_ms = (uint32_t)((uint64_t)device->data_bytes * 1000 / device->byte_rate);
+        }
+    }
+    else if (strcasecmp(verb, "close") == 0 && sscanf(command, "close %63s", alias) == 1)
+    {
+        MciDevice *device = mci_find(alias);
+        if (device == NULL) result = MCIERR_INVALID_DEVICE_NAME;
+        else
+        {
+            device->used = 0;
+            log_line("mci close file=%s", device->path);
+        }
+    }
+    else result = MCIERR_UNRECOGNIZED_COMMAND;
+    pthread_mutex_unlock(&mci_lock);
+    if (wait_ms > 0) usleep(wait_ms * 1000);
+    return result;
+}
+
+uint32_t mciSendStringW(const WCHAR *command, WCHAR *answer, uint32_t answer_length, intptr_t callback)
+{
+    (void)callback;
+    if (answer != NULL && answer_length > 0) answer[0] = 0;
+    if (command == NULL) return MCIERR_UNRECOGNIZED_COMMAND;
+    char *text = narrow(command);
+    uint32_t result = mci_command(text);
+    free(text);
+    return result;
+}
+
+int mciGetErrorStringW(uint32_t error, WCHAR *text, uint32_t length)
+{
+    const char *message = error == MCIERR_UNRECOGNIZED_COMMAND ? "The command is not recognized."
+        : error == MCIERR_INVALID_DEVICE_NAME ? "The device is not open."
+        : error == MCIERR_FILE_NOT_FOUND ? "The sound file was not found."
+        : error == MCIERR_OUT_OF_MEMORY ? "Too many sounds are open."
+        : error == MCIERR_DUPLICATE_ALIAS ? "The alias is already in use."
+        : error == MCIERR_INVALID_FILE ? "The file is not an 8 or 16 bit PCM WAV file." : NULL;
+    if (message == NULL || text == NULL || length == 0) return 0;
+    copy_wide(message, text, (int)length);
+    return 1;
+}
+
+/* ---------------------------------------------------------------- named pipe peers */
+
+int GetNamedPipeClientProcessId(intptr_t pipe, uint32_t *process_id)
+{
+    struct ucred peer;
+    socklen_t size = sizeof peer;
+    if (process_id == NULL || getsockopt((int)pipe, SOL_SOCKET, SO_PEERCRED, &peer, &size) != 0)
+    {
+        errno = 6; /* ERROR_INVALID_HANDLE */
+        return 0;
+    }
+    *process_id = (uint32_t)peer.pid;
+    return 1;
+}
