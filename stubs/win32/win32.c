@@ -15,6 +15,7 @@
  *   foreground 0                               nothing is in front
  *   pad <slot> connect|disconnect              a physical XInput pad in slot 0..3
  *   pad <slot> connect <vid> <pid> [<serial>]  the same, with its USB identity (SetupAPI lists it)
+ *   (a pad disabled through cfgmgr32 leaves its slot; enabled again, it is fed under its new slot)
  *   pad <slot> button <a|b|x|y|lb|rb|back|start|ls|rs|guide|up|down|left|right> down|up
  *   pad <slot> trigger left|right <0..255>
  *   pad <slot> stick left|right <x> <y>        -32768..32767, +y is up
@@ -1299,4 +1300,143 @@ int SetupDiGetDeviceRegistryPropertyW(void *set, const SP_DEVINFO_DATA *data, ui
     /* The texts are ASCII, one UTF-16 unit a character, embedded terminators included. */
     for (int i = 0; i < length; i++) ((WCHAR *)buffer)[i] = (uint8_t)text[i];
     return 1;
+}
+
+/* ================================================================ controller takeover (issue 11):
+ * cfgmgr32's device disabling and enabling over the fed physical pads, as SetupAPI above lists
+ * them. CM_Locate_DevNodeW finds a pad by its instance path; CM_Disable_DevNode takes it out of
+ * its XInput slot, which is then free, and keeps it aside with its state and identity;
+ * CM_Enable_DevNode brings it back into the first free slot, as XInput places an arriving pad,
+ * under the same instance path. Disabling needs an administrator: here root, as Mono's notion of
+ * one. Each change is logged: "device disable <path> slot=<n>", "device enable <path> slot=<n>".
+ * A pad is fed under the slot it now holds. */
+
+#define CR_SUCCESS 0x00
+#define CR_FAILURE 0x13
+#define CR_NO_SUCH_DEVNODE 0x0D
+#define CR_INVALID_POINTER 0x03
+#define CR_ACCESS_DENIED 0x33
+#define MAX_DEVNODES 32
+
+typedef struct { char path[128]; Pad pad; long vid, pid; } DisabledPad;
+
+static DisabledPad disabled_pads[4];
+static int disabled_count;
+static char devnodes[MAX_DEVNODES][128];
+static int devnode_count;
+
+/* The instance path SetupAPI gives the pad in a slot. Called with state_lock held. */
+static void slot_instance_path(int slot, char *path, size_t size)
+{
+    long vid = pad_identity[slot].vid, pid = pad_identity[slot].pid;
+    if (pad_identity[slot].serial[0]) snprintf(path, size, "USB\\VID_%04lX&PID_%04lX\\%s", vid, pid, pad_identity[slot].serial);
+    else snprintf(path, size, "USB\\VID_%04lX&PID_%04lX\\6&2C4D1E7&0&%d", vid, pid, slot + 1);
+}
+
+/* The slot of a present pad by instance path, or -1. Called with state_lock held. */
+static int pad_slot_by_path(const char *path)
+{
+    char candidate[128];
+    for (int slot = 0; slot < 4; slot++)
+    {
+        if (!pads[slot].connected || pads[slot].is_virtual) continue;
+        slot_instance_path(slot, candidate, sizeof candidate);
+        if (strcasecmp(candidate, path) == 0) return slot;
+    }
+    return -1;
+}
+
+static int disabled_by_path(const char *path)
+{
+    for (int i = 0; i < disabled_count; i++)
+    {
+        if (strcasecmp(disabled_pads[i].path, path) == 0) return i;
+    }
+    return -1;
+}
+
+uint32_t CM_Locate_DevNodeW(uint32_t *devinst, const WCHAR *device_id, uint32_t flags)
+{
+    (void)flags;
+    ensure_reader();
+    if (devinst == NULL || device_id == NULL) return CR_INVALID_POINTER;
+    char *path = narrow(device_id);
+    uint32_t result = CR_NO_SUCH_DEVNODE;
+    pthread_mutex_lock(&state_lock);
+    if (pad_slot_by_path(path) >= 0 || disabled_by_path(path) >= 0)
+    {
+        int node = 0;
+        while (node < devnode_count && strcasecmp(devnodes[node], path) != 0) node++;
+        if (node == devnode_count && devnode_count < MAX_DEVNODES) snprintf(devnodes[devnode_count++], sizeof devnodes[0], "%s", path);
+        if (node < devnode_count)
+        {
+            *devinst = (uint32_t)node + 1;
+            result = CR_SUCCESS;
+        }
+    }
+    pthread_mutex_unlock(&state_lock);
+    free(path);
+    return result;
+}
+
+uint32_t CM_Disable_DevNode(uint32_t devinst, uint32_t flags)
+{
+    (void)flags;
+    if (devinst == 0 || devinst > (uint32_t)devnode_count) return CR_NO_SUCH_DEVNODE;
+    if (geteuid() != 0) return CR_ACCESS_DENIED;
+    pthread_mutex_lock(&state_lock);
+    const char *path = devnodes[devinst - 1];
+    int slot = pad_slot_by_path(path);
+    uint32_t result = CR_SUCCESS;
+    if (slot >= 0 && disabled_count < 4)
+    {
+        DisabledPad *aside = &disabled_pads[disabled_count++];
+        snprintf(aside->path, sizeof aside->path, "%s", path);
+        aside->pad = pads[slot];
+        aside->vid = pad_identity[slot].vid;
+        aside->pid = pad_identity[slot].pid;
+        memset(&pads[slot], 0, sizeof pads[slot]);
+        log_line("device disable %s slot=%d", path, slot);
+    }
+    else if (slot >= 0 || disabled_by_path(path) < 0)
+    {
+        result = slot >= 0 ? CR_FAILURE : CR_NO_SUCH_DEVNODE;
+    }
+    pthread_mutex_unlock(&state_lock);
+    return result;
+}
+
+uint32_t CM_Enable_DevNode(uint32_t devinst, uint32_t flags)
+{
+    (void)flags;
+    if (devinst == 0 || devinst > (uint32_t)devnode_count) return CR_NO_SUCH_DEVNODE;
+    if (geteuid() != 0) return CR_ACCESS_DENIED;
+    pthread_mutex_lock(&state_lock);
+    const char *path = devnodes[devinst - 1];
+    int index = disabled_by_path(path);
+    int slot = 0;
+    while (slot < 4 && pads[slot].connected) slot++;
+    uint32_t result = CR_SUCCESS;
+    if (index >= 0 && slot < 4)
+    {
+        DisabledPad *aside = &disabled_pads[index];
+        pads[slot] = aside->pad;
+        pads[slot].state.dwPacketNumber++;
+        pad_identity[slot].vid = aside->vid;
+        pad_identity[slot].pid = aside->pid;
+        /* The last part of the path, serial or port, keeps the pad's instance path in its new slot. */
+        snprintf(pad_identity[slot].serial, sizeof pad_identity[slot].serial, "%s", strrchr(aside->path, '\\') + 1);
+        log_line("device enable %s slot=%d", path, slot);
+        disabled_pads[index] = disabled_pads[--disabled_count];
+    }
+    else if (index >= 0)
+    {
+        result = CR_FAILURE;
+    }
+    else if (pad_slot_by_path(path) < 0)
+    {
+        result = CR_NO_SUCH_DEVNODE;
+    }
+    pthread_mutex_unlock(&state_lock);
+    return result;
 }

@@ -74,6 +74,71 @@ namespace InputStitch.Tests
             }
         }
 
+        /// <summary>
+        /// Slot acquisition joined as MainForm.2.cs joins it; the live poll also hands the journal
+        /// as it stands while the controllers are disabled to the test.
+        /// </summary>
+        private static XInputSlotAcquisitionCoordinator Slots(FileSlotAcquisitionJournal journal, XInputInputService xinput, List<SlotAcquisitionJournalRecord> journalDuringMove)
+        {
+            return new XInputSlotAcquisitionCoordinator(HidHideStandIn.Backend(), new WindowsPnpDeviceControl(), () => { GamepadOutput.NeutralizeAll(); GamepadOutput.Disconnect(); },
+                () => { GamepadOutput.Configure("Xbox360"); GamepadOutput.EnsureConnected("Xbox360"); }, () => GamepadOutput.OwnXboxUserIndex,
+                () => { journalDuringMove.Add(journal.Load()); xinput.Poll(); return xinput.ConnectedDeviceIndices(); }, journal);
+        }
+
+        [Fact]
+        public void SlotAcquisitionPutsTheVirtualPadInFrontOfTheChosenControllerThroughItsJournal()
+        {
+            FileSlotAcquisitionJournal journal = new FileSlotAcquisitionJournal(Path.Combine(Path.GetTempPath(), "inputstitch-slots-" + Guid.NewGuid().ToString("N") + ".xml"));
+            XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
+            List<SlotAcquisitionJournalRecord> duringMove = new List<SlotAcquisitionJournalRecord>();
+            try
+            {
+                StandIn.Feed("pad 0 connect", "pad 1 connect 0x046D 0xC21D", "pad 0 button a down");
+                GamepadOutput.EnsureConnected("Xbox360");
+                Assert.Equal(2, GamepadOutput.OwnXboxUserIndex);
+                List<GamingDeviceDescriptor> pads = new WindowsXusbGamingDeviceDiscovery().Discover();
+                Func<List<string>> log = StandIn.LogFromHere();
+
+                // The controller in slot 1 cannot free slot 0: the virtual pad lands in slot 1,
+                // the attempt fails and the controller comes back behind it.
+                SlotAcquisitionResult blocked = Slots(journal, xinput, duringMove).Acquire(new[] { pads[1] }, 0);
+                Assert.False(blocked.Succeeded);
+                Assert.Equal(ControlledReplacementState.SlotAcquisitionFailed, blocked.State);
+                Assert.Null(journal.Load());
+                Assert.Equal(1, GamepadOutput.OwnXboxUserIndex);
+                duringMove.Clear();
+
+                SlotAcquisitionResult acquired = Slots(journal, xinput, duringMove).Acquire(new[] { pads[0] }, 0);
+                Assert.True(acquired.Succeeded, acquired.Message);
+                Assert.Equal(0, GamepadOutput.OwnXboxUserIndex);
+                Assert.Equal(new[] { pads[0].DeviceInstancePath }, duringMove[0].DisabledDevices);
+                Assert.Null(journal.Load());
+                Assert.Equal(new[] { 1, 2 }, xinput.ConnectedDeviceIndices());
+                // The controller keeps its instance path and its held button in its new slot.
+                Assert.Contains(new WindowsXusbGamingDeviceDiscovery().Discover(), d => d.DeviceInstancePath == pads[0].DeviceInstancePath);
+                Assert.True(xinput.IsTriggerSatisfied(new TriggerSpec { Kind = InputKind.Gamepad, GamepadControl = GamepadControl.South, GamepadUserIndex = 1 }));
+                List<string> lines = log().Where(l => l.StartsWith("device", StringComparison.Ordinal) || l.StartsWith("vigem x360 connect", StringComparison.Ordinal)).ToList();
+                Assert.Equal(new[] { "device disable " + pads[0].DeviceInstancePath + " slot=0", "vigem x360 connect slot=0", "device enable " + pads[0].DeviceInstancePath + " slot=1" }, lines.Skip(lines.Count - 3));
+
+                // A run that dies with the controller disabled is undone at the next start.
+                journal.Save(new SlotAcquisitionJournalRecord { TargetSlot = 0, DisabledDevices = { pads[1].DeviceInstancePath } });
+                new WindowsPnpDeviceControl().Disable(pads[1].DeviceInstancePath);
+                Assert.Equal(ControlledReplacementState.Failed, Slots(journal, xinput, duringMove).Acquire(new[] { pads[0] }, 1).State);
+                string warning = SlotAcquisitionRecovery.RestorePending(new WindowsPnpDeviceControl(), journal);
+                Assert.Contains(pads[1].DeviceInstancePath, warning);
+                Assert.Null(journal.Load());
+                Assert.Equal("", SlotAcquisitionRecovery.RestorePending(new WindowsPnpDeviceControl(), journal));
+                xinput.Poll();
+                Assert.Equal(new[] { 1, 2 }, xinput.ConnectedDeviceIndices());
+            }
+            finally
+            {
+                GamepadOutput.Disconnect();
+                StandIn.Feed("pad 0 disconnect", "pad 1 disconnect", "pad 2 disconnect");
+                xinput.Dispose();
+            }
+        }
+
         [Fact]
         public void RefusedOrFailedStartsLeaveTheDriverAsItWas()
         {
