@@ -63,10 +63,10 @@ namespace InputStitch
             body.Controls.Add(message, 0, 3);
             start = EditorDialogs.Button(T("开始接管", "Start takeover"), DialogResult.None);
             start.Name = "takeoverStart";
-            start.Click += delegate { ShowResult(begin(devices.CheckedIndices.Cast<int>().Select(i => listed[i]).ToList())); };
+            start.Click += delegate { ShowResult(begin(devices.CheckedIndices.Cast<int>().Select(i => listed[i]).ToList())); RefreshDevices(); };
             stopButton = EditorDialogs.Button(T("停止接管", "Stop takeover"), DialogResult.None);
             stopButton.Name = "takeoverStop";
-            stopButton.Click += delegate { ShowResult(stop()); };
+            stopButton.Click += delegate { ShowResult(stop()); RefreshDevices(); };
             refresh = EditorDialogs.Button(T("刷新", "Refresh"), DialogResult.None);
             refresh.Click += delegate { RefreshDevices(); RefreshState(); };
             Button close = EditorDialogs.Button(T("关闭", "Close"), DialogResult.Cancel);
@@ -92,6 +92,10 @@ namespace InputStitch
         /// </summary>
         private void RefreshDevices()
         {
+            // Checks survive a refresh, and what the driver hides shows checked, so a running
+            // takeover shows its controllers.
+            HashSet<string> checkedPaths = new HashSet<string>(backend.ListHiddenDevices() ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
+            foreach (int index in devices.CheckedIndices) checkedPaths.Add(listed[index].DeviceInstancePath);
             // The composite lists a device two sources know once, and leaves a failing source out.
             listed = new CompositeGamingDeviceDiscovery(new WindowsXusbGamingDeviceDiscovery(), new HidHideGamingDeviceDiscovery(backend)).Discover()
                 .Where(d => !string.IsNullOrWhiteSpace(d.DeviceInstancePath))
@@ -100,7 +104,8 @@ namespace InputStitch
             foreach (GamingDeviceDescriptor device in listed)
             {
                 string name = string.IsNullOrWhiteSpace(device.Description) ? device.Product : device.Description;
-                devices.Items.Add((string.IsNullOrWhiteSpace(name) ? T("手柄", "Controller") : name) + "  ·  " + device.DeviceInstancePath);
+                devices.Items.Add((string.IsNullOrWhiteSpace(name) ? T("手柄", "Controller") : name) + "  ·  " + device.DeviceInstancePath,
+                    checkedPaths.Contains(device.DeviceInstancePath));
             }
         }
 

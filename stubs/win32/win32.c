@@ -1309,7 +1309,9 @@ int SetupDiGetDeviceRegistryPropertyW(void *set, const SP_DEVINFO_DATA *data, ui
  * CM_Enable_DevNode brings it back into the first free slot, as XInput places an arriving pad,
  * under the same instance path. Disabling needs an administrator: here root, as Mono's notion of
  * one. Each change is logged: "device disable <path> slot=<n>", "device enable <path> slot=<n>".
- * A pad is fed under the slot it now holds. */
+ * A pad is fed under the slot it now holds. Windows keeps a device disabled after the program that
+ * disabled it has gone; here the disabled pads are kept in the file INPUTSTITCH_DEVICE_STATE names
+ * (one "<path> <vid> <pid>" a line), when it is set, and the next process finds them there. */
 
 #define CR_SUCCESS 0x00
 #define CR_FAILURE 0x13
@@ -1346,6 +1348,32 @@ static int pad_slot_by_path(const char *path)
     return -1;
 }
 
+/* Called with state_lock held, before the disabled pads are first looked at. */
+static void load_disabled_pads(void)
+{
+    static int loaded;
+    const char *file = getenv("INPUTSTITCH_DEVICE_STATE");
+    if (loaded || file == NULL || file[0] == 0) return;
+    loaded = 1;
+    FILE *in = fopen(file, "r");
+    if (in == NULL) return;
+    DisabledPad entry;
+    memset(&entry, 0, sizeof entry);
+    entry.pad.connected = 1;
+    while (disabled_count < 4 && fscanf(in, "%127s %li %li", entry.path, &entry.vid, &entry.pid) == 3) disabled_pads[disabled_count++] = entry;
+    fclose(in);
+}
+
+/* Called with state_lock held, after each change. */
+static void save_disabled_pads(void)
+{
+    const char *file = getenv("INPUTSTITCH_DEVICE_STATE");
+    FILE *out = file == NULL || file[0] == 0 ? NULL : fopen(file, "w");
+    if (out == NULL) return;
+    for (int i = 0; i < disabled_count; i++) fprintf(out, "%s %ld %ld\n", disabled_pads[i].path, disabled_pads[i].vid, disabled_pads[i].pid);
+    fclose(out);
+}
+
 static int disabled_by_path(const char *path)
 {
     for (int i = 0; i < disabled_count; i++)
@@ -1363,6 +1391,7 @@ uint32_t CM_Locate_DevNodeW(uint32_t *devinst, const WCHAR *device_id, uint32_t 
     char *path = narrow(device_id);
     uint32_t result = CR_NO_SUCH_DEVNODE;
     pthread_mutex_lock(&state_lock);
+    load_disabled_pads();
     if (pad_slot_by_path(path) >= 0 || disabled_by_path(path) >= 0)
     {
         int node = 0;
@@ -1396,6 +1425,7 @@ uint32_t CM_Disable_DevNode(uint32_t devinst, uint32_t flags)
         aside->vid = pad_identity[slot].vid;
         aside->pid = pad_identity[slot].pid;
         memset(&pads[slot], 0, sizeof pads[slot]);
+        save_disabled_pads();
         log_line("device disable %s slot=%d", path, slot);
     }
     else if (slot >= 0 || disabled_by_path(path) < 0)
@@ -1428,6 +1458,7 @@ uint32_t CM_Enable_DevNode(uint32_t devinst, uint32_t flags)
         snprintf(pad_identity[slot].serial, sizeof pad_identity[slot].serial, "%s", strrchr(aside->path, '\\') + 1);
         log_line("device enable %s slot=%d", path, slot);
         disabled_pads[index] = disabled_pads[--disabled_count];
+        save_disabled_pads();
     }
     else if (index >= 0)
     {
