@@ -192,45 +192,54 @@ namespace InputStitch
     }
 
     /// <summary>
-    /// Idle gamepad keeps a virtual pad alive while the user is away: once keyboard and mouse have
-    /// been idle for IdleSeconds, it taps Control on the virtual pad every IntervalSeconds.
+    /// Idle gamepad keeps a virtual pad alive while the user is away.
     /// </summary>
     [Serializable]
     public class IdleGamepadOptions
     {
         public bool Enabled = false;
+        /// <summary>How long keyboard and mouse stay idle before the gamepad input starts.</summary>
         public int IdleSeconds = 60;
-        public int IntervalSeconds = 10;
-        public GamepadControl Control = GamepadControl.LeftStick;
+        /// <summary>
+        /// The window whose keyboard and mouse activity counts as use, as the settings dialog takes
+        /// it from a recent foreground window; an empty process name means any window.
+        /// </summary>
+        public string TargetProcessName = "";
+        public string TargetWindowTitle = "";
+        public string TargetWindowClass = "";
+
+        public IdleGamepadOptions Clone()
+        {
+            return (IdleGamepadOptions)MemberwiseClone();
+        }
     }
 
     /// <summary>
-    /// Which source controllers the gamepad router merges; "AllVisible" takes every one it sees,
-    /// "ExcludeListed" every one but the devices whose keys (the device registry's) are listed.
+    /// Which source controllers the gamepad router merges; "AllVisible" takes every one it sees.
     /// </summary>
     [Serializable]
     public class RouterSourcePolicyConfig
     {
-        public const string AllVisible = "AllVisible";
-        public const string ExcludeListed = "ExcludeListed";
-
-        public string Mode = AllVisible;
-        public List<string> ExcludedDeviceKeys = new List<string>();
+        public string Mode = "AllVisible";
+        /// <summary>
+        /// The device keys (DeviceInventoryItem.DeviceKey) merged when Mode is "SelectedDevices".
+        /// </summary>
+        public List<string> DeviceKeys = new List<string>();
 
         public RouterSourcePolicyConfig Clone()
         {
-            return new RouterSourcePolicyConfig { Mode = Mode, ExcludedDeviceKeys = new List<string>(ExcludedDeviceKeys ?? new List<string>()) };
+            return new RouterSourcePolicyConfig { Mode = Mode, DeviceKeys = new List<string>(DeviceKeys ?? new List<string>()) };
         }
 
         public static void Normalize(RouterSourcePolicyConfig policy)
         {
             if (policy != null && string.IsNullOrWhiteSpace(policy.Mode))
             {
-                policy.Mode = AllVisible;
+                policy.Mode = "AllVisible";
             }
-            if (policy != null && policy.ExcludedDeviceKeys == null)
+            if (policy != null && policy.DeviceKeys == null)
             {
-                policy.ExcludedDeviceKeys = new List<string>();
+                policy.DeviceKeys = new List<string>();
             }
         }
     }

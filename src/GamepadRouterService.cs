@@ -6,12 +6,14 @@ namespace InputStitch
 {
     /// <summary>
     /// Decides which physical controllers the router may merge, from the source policy and the
-    /// device identity service's last inventory. A filtering policy needs to know which device
+    /// device identity service's last inventory. "SelectedDevices" needs to know which device
     /// sits in which slot: while the inventory is older than the input topology, nothing is
-    /// routed, so an excluded controller cannot slip through after a reconnect.
+    /// routed, so a controller left out cannot slip through after a reconnect. Devices without an
+    /// XInput slot (SDL3's) cannot be told apart there and are routed only under "AllVisible".
     /// </summary>
     internal sealed class RouterSourcePolicyEvaluator
     {
+        private const string SelectedDevices = "SelectedDevices";
         private readonly DeviceIdentityService identity;
         private volatile RouterSourcePolicyConfig policy;
 
@@ -24,11 +26,7 @@ namespace InputStitch
         /// <summary>Whether every visible controller is routed, with no source filtering.</summary>
         internal bool IsAllVisible
         {
-            get
-            {
-                RouterSourcePolicyConfig current = policy;
-                return current.Mode != RouterSourcePolicyConfig.ExcludeListed || current.ExcludedDeviceKeys.Count == 0;
-            }
+            get { return !string.Equals(policy.Mode, SelectedDevices, StringComparison.OrdinalIgnoreCase); }
         }
 
         internal void Update(RouterSourcePolicyConfig newPolicy)
@@ -54,11 +52,11 @@ namespace InputStitch
                 status = "waiting-for-device-identity";
                 return new List<int>();
             }
-            HashSet<int> excluded = new HashSet<int>(identity.Current.Items
-                .Where(item => item.Present && item.XInputSlot >= 0 && current.ExcludedDeviceKeys.Contains(item.DeviceKey))
+            HashSet<int> selected = new HashSet<int>(identity.Current.Items
+                .Where(item => item.Present && item.XInputSlot >= 0 && current.DeviceKeys.Contains(item.DeviceKey))
                 .Select(item => item.XInputSlot));
-            status = "excluded=" + excluded.Count;
-            return indices.Where(index => !excluded.Contains(index)).ToList();
+            status = "selected=" + selected.Count;
+            return indices.Where(selected.Contains).ToList();
         }
     }
 

@@ -71,7 +71,37 @@ namespace InputStitch.Tests
         }
 
         [Fact]
-        public void RouterCopiesPadsToTheVirtualPadAndThePolicyExcludesADevice()
+        public void DeviceManagerListsFedPadsWithKeyAndSlotAndRereadsOnRefresh()
+        {
+            string registry = Path.Combine(Path.GetTempPath(), "inputstitch-registry-" + Guid.NewGuid().ToString("N") + ".xml");
+            XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
+            DeviceIdentityService identity = Identity(registry, xinput, () => DateTime.UtcNow);
+            try
+            {
+                StandIn.Feed("pad 3 connect");
+                xinput.Poll();
+                using (DeviceManagerDialog dialog = new DeviceManagerDialog(() => identity.Refresh()))
+                {
+                    dialog.Show();
+                    System.Windows.Forms.DataGridView grid = (System.Windows.Forms.DataGridView)dialog.Controls.Find("deviceGrid", true).Single();
+                    Func<string[]> rows = () => grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => r.Cells[1].Value + " " + r.Cells[3].Value + " " + r.Cells[9].Value).ToArray();
+                    Assert.Equal(new[] { "pad-1 4 " + @"USB\VID_045E&PID_028E\6&2C4D1E7&0&4" }, rows());
+                    StandIn.Feed("pad 3 disconnect");
+                    xinput.Poll();
+                    ((System.Windows.Forms.Button)dialog.Controls.Find("deviceRefresh", true).Single()).PerformClick();
+                    Assert.Equal(new[] { "pad-1 — " + @"USB\VID_045E&PID_028E\6&2C4D1E7&0&4" }, rows());
+                }
+            }
+            finally
+            {
+                StandIn.Feed("pad 3 disconnect");
+                xinput.Dispose();
+                File.Delete(registry);
+            }
+        }
+
+        [Fact]
+        public void RouterCopiesPadsToTheVirtualPadAndThePolicyLeavesADeviceOut()
         {
             string registry = Path.Combine(Path.GetTempPath(), "inputstitch-registry-" + Guid.NewGuid().ToString("N") + ".xml");
             XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
@@ -95,9 +125,9 @@ namespace InputStitch.Tests
                 Assert.Equal(2, router.RoutedControllerCount);
                 Assert.True(policy.IsAllVisible);
 
-                // Excluding the second pad by its key drops its trigger; the first still routes.
-                string excluded = identity.Refresh().Items.Single(i => i.XInputSlot == physical[1]).DeviceKey;
-                policy.Update(new RouterSourcePolicyConfig { Mode = RouterSourcePolicyConfig.ExcludeListed, ExcludedDeviceKeys = { excluded } });
+                // Selecting only the first pad by its key drops the second's trigger.
+                string selected = identity.Refresh().Items.Single(i => i.XInputSlot == physical[0]).DeviceKey;
+                policy.Update(new RouterSourcePolicyConfig { Mode = "SelectedDevices", DeviceKeys = { selected } });
                 Assert.False(policy.IsAllVisible);
                 router.Tick(xinput, own);
                 Assert.Equal("vigem x360 report slot=" + own + " buttons=0x1000 lt=0 rt=0 lx=0 ly=32767 rx=0 ry=0", log().Last());
@@ -175,7 +205,7 @@ namespace InputStitch.Tests
         }
 
         [Fact]
-        public void IdleGamepadTapsAfterTheIdleTimeAndStopsOnActivityMacroRunPanicAndFailure()
+        public void IdleGamepadNudgesAfterTheIdleTimeAndStopsOnActivityMacroRunPanicAndFailure()
         {
             long now = 0;
             OutputOwnershipManager ownership = new OutputOwnershipManager(new DirectOutputBackend());
@@ -200,15 +230,15 @@ namespace InputStitch.Tests
                 try
                 {
                     idle.AttachWindow(form.Handle);
-                    idle.Configure(new IdleGamepadOptions { Enabled = true, IdleSeconds = 30, IntervalSeconds = 5, Control = GamepadControl.South }, false);
+                    idle.Configure(new IdleGamepadOptions { Enabled = true, IdleSeconds = 30 }, false);
                     Assert.False(tickAt(29999));
                     Assert.True(tickAt(30000));
                     tickAt(30200);
-                    tickAt(35000);
+                    tickAt(40000);
                     int slot = GamepadOutput.OwnXboxUserIndex;
-                    string pressed = "vigem x360 report slot=" + slot + " buttons=0x1000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0";
-                    string released = "vigem x360 report slot=" + slot + " buttons=0x0000 lt=0 rt=0 lx=0 ly=0 rx=0 ry=0";
-                    Assert.Equal(new[] { "vigem x360 connect slot=" + slot, pressed, released, pressed }, log().ToArray());
+                    string report = "vigem x360 report slot=" + slot + " buttons=0x0000 lt=0 rt=0 lx=0 ";
+                    string released = report + "ly=0 rx=0 ry=0";
+                    Assert.Equal(new[] { "vigem x360 connect slot=" + slot, report + "ly=8191 rx=0 ry=0", released, report + "ly=-8191 rx=0 ry=0" }, log().ToArray());
 
                     // Activity out of scope and the program's own injected keys change nothing.
                     input(false, () => StandIn.Feed("key down 0x41", "key up 0x41"));
@@ -218,9 +248,9 @@ namespace InputStitch.Tests
                     input(true, () => StandIn.Feed("key down 0x41", "key up 0x41"));
                     Assert.False(idle.Sending);
                     Assert.Equal(released, log().Last(l => l.StartsWith("vigem", StringComparison.Ordinal)));
-                    Assert.False(tickAt(64999));
+                    Assert.False(tickAt(69999));
 
-                    Assert.True(tickAt(66000));
+                    Assert.True(tickAt(70000));
                     input(true, () => StandIn.Feed("mouse down left", "mouse up left"));
                     Assert.False(idle.Sending);
                     Assert.True(tickAt(100000));
