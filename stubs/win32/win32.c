@@ -1827,6 +1827,8 @@ static int close_mapping(intptr_t handle)
     }
     pthread_mutex_unlock(&gdi_lock);
     return mapping != NULL;
+}
+
 /* ================================================================ controller takeover (issue 11):
  * cfgmgr32's device disabling and enabling over the fed physical pads, as SetupAPI above lists
  * them. CM_Locate_DevNodeW finds a pad by its instance path; CM_Disable_DevNode takes it out of
