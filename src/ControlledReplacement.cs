@@ -195,7 +195,7 @@ namespace InputStitch
                 if (failure != null)
                 {
                     string undo = Undo(backend, journal, record);
-                    return Finish(ControlledReplacementState.Failed, "Controller takeover failed and was undone: " + failure + (undo.Length == 0 ? "" : " " + undo));
+                    return Finish(ControlledReplacementState.Failed, "Controller takeover failed: " + failure + (undo.Length == 0 ? " Everything it changed was undone." : " " + undo));
                 }
                 AppLog.Write("Controller takeover started: hidden " + string.Join(", ", paths) + "; virtual controller on XInput slot " + targetSlot);
                 return Finish(ControlledReplacementState.Active, "Controller takeover is active: " + paths.Count + " controller(s) hidden and routed through XInput slot " + targetSlot + ".");

@@ -166,7 +166,9 @@ namespace InputStitch
                 try
                 {
                     disconnectOwnedXbox();
-                    pollLiveSlots();
+                    // With the chosen controllers and the virtual pad gone, a controller still in
+                    // the target slot was not chosen; the virtual pad is plugged back regardless.
+                    if (pollLiveSlots().Contains(targetSlot)) failure = "XInput slot " + targetSlot + " is held by a controller that was not chosen.";
                     plugGenericXbox();
                     acquired = ownSlot();
                 }
@@ -227,32 +229,19 @@ namespace InputStitch
         /// </summary>
         internal static string RestorePending(IPnpDeviceControl pnp, ISlotAcquisitionJournal journal)
         {
-            SlotAcquisitionJournalRecord record;
             try
             {
-                record = journal.Load();
+                SlotAcquisitionJournalRecord record = journal.Load();
+                if (record == null) return "";
+                string found = string.Join(", ", record.DisabledDevices);
+                string failure = XInputSlotAcquisitionCoordinator.EnableAll(pnp, journal, record);
+                return failure.Length == 0
+                    ? "Controllers disabled at " + record.StartedUtc.ToString("u") + " were enabled again: " + (found.Length == 0 ? "none" : found) + "."
+                    : failure;
             }
             catch (Exception ex)
             {
-                return "The slot-acquisition recovery record could not be read: " + ex.Message;
-            }
-            if (record == null) return "";
-            string found = string.Join(", ", record.DisabledDevices);
-            string failure = EnableAllSafely(pnp, journal, record);
-            return failure.Length == 0
-                ? "Controllers disabled at " + record.StartedUtc.ToString("u") + " were enabled again: " + (found.Length == 0 ? "none" : found) + "."
-                : failure;
-        }
-
-        private static string EnableAllSafely(IPnpDeviceControl pnp, ISlotAcquisitionJournal journal, SlotAcquisitionJournalRecord record)
-        {
-            try
-            {
-                return XInputSlotAcquisitionCoordinator.EnableAll(pnp, journal, record);
-            }
-            catch (Exception ex)
-            {
-                return "The slot-acquisition recovery record could not be updated: " + ex.Message;
+                return "The slot-acquisition recovery record could not be restored: " + ex.Message;
             }
         }
     }

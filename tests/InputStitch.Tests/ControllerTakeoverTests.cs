@@ -104,6 +104,7 @@ namespace InputStitch.Tests
                 SlotAcquisitionResult blocked = Slots(journal, xinput, duringMove).Acquire(new[] { pads[1] }, 0);
                 Assert.False(blocked.Succeeded);
                 Assert.Equal(ControlledReplacementState.SlotAcquisitionFailed, blocked.State);
+                Assert.Contains("not chosen", blocked.Message);
                 Assert.Null(journal.Load());
                 Assert.Equal(1, GamepadOutput.OwnXboxUserIndex);
                 duringMove.Clear();
