@@ -32,7 +32,7 @@ namespace InputStitch {
         private readonly Label fixedDelayLabel;
         private readonly Label randomDelayLabel;
         private InputSpec selectedInput;
-        private readonly IStepInputCapture ownerMain;
+        private readonly MainForm ownerMain;
         private readonly Label stepPreviewText;
         private readonly EditorKeyPreview keyPreview;
         private readonly MouseInputDiagram mousePreview;
@@ -43,7 +43,7 @@ namespace InputStitch {
         public MacroStep ResultStep;
         public List<MacroStep> ResultSteps;
 
-        internal StepEditDialog(IStepInputCapture owner, MacroStep source) {
+        public StepEditDialog(MainForm owner, MacroStep source) {
             SuspendLayout();
             ownerMain = owner;
             Text = source == null ? "添加宏步骤" : "编辑宏步骤";
