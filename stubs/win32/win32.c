@@ -1069,6 +1069,8 @@ static void feed_line(char *line)
     }
 }
 
+static void leave_runtime(void);
+
 static void *reader_main(void *argument)
 {
     const char *path = argument;
@@ -1087,6 +1089,7 @@ static void *reader_main(void *argument)
         {
             while (length > 0 && (line[length - 1] == '\n' || line[length - 1] == '\r')) line[--length] = 0;
             feed_line(line);
+            leave_runtime();
         }
         free(line);
         fclose(channel);
@@ -2458,4 +2461,30 @@ uint32_t CM_Enable_DevNode(uint32_t devinst, uint32_t flags)
     }
     pthread_mutex_unlock(&state_lock);
     return result;
+}
+
+/* ================================================================ program exit (issue 17)
+ * Windows calls the low-level hooks on the thread that installed them; here the channel's reader
+ * thread calls them, and Mono attaches it to the runtime as a foreground thread the first time it
+ * runs managed code. Still waiting on the channel, it would keep the program from exiting when
+ * its window closes, so after each line it leaves the runtime again (Mono attaches it anew on the
+ * next hook call). Outside Mono the runtime functions are not found and nothing is done. */
+static void leave_runtime(void)
+{
+    static void *(*internal_current)(void);
+    static void *(*root_domain)(void);
+    static void *(*thread_attach)(void *);
+    static void (*thread_detach)(void *);
+    static int looked_up;
+    if (!looked_up)
+    {
+        internal_current = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_thread_internal_current");
+        root_domain = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_get_root_domain");
+        thread_attach = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_attach");
+        thread_detach = (void (*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_detach");
+        looked_up = 1;
+    }
+    /* Attaching a thread that is attached already only returns its runtime thread. */
+    if (internal_current != NULL && root_domain != NULL && thread_attach != NULL && thread_detach != NULL && internal_current() != NULL)
+        thread_detach(thread_attach(root_domain()));
 }
