@@ -859,6 +859,10 @@ namespace InputStitch
                     if (c != null && string.Equals(c.Id, activeMappingLayerId, StringComparison.OrdinalIgnoreCase)) { selection = i; break; }
                 }
                 activeLayerBox.SelectedIndex = selection;
+                // The rebuilt list shows the selected macro's layer again.
+                MacroDefinition shown = SelectedMacro;
+                for (int i = 0; shown != null && i < mappingLayerBox.Items.Count; i++)
+                    if (string.Equals(((LayerChoice)mappingLayerBox.Items[i]).Id, MacroLayerId(shown), StringComparison.OrdinalIgnoreCase)) { mappingLayerBox.SelectedIndex = i; break; }
             }
             finally { loadingUi = was; }
         }
