@@ -276,7 +276,8 @@ namespace InputStitch
 
         private bool IsDeviceConditionSatisfied(string deviceKey, int deviceIndex)
         {
-            DeviceInventorySnapshot snapshot = deviceIdentityService == null ? null : deviceIdentityService.Refresh();
+            // The input tick keeps the identities current; a refresh is made only before the first.
+            DeviceInventorySnapshot snapshot = deviceIdentityService == null ? null : deviceIdentityService.Current ?? deviceIdentityService.Refresh();
             if (snapshot == null) return false;
             foreach (DeviceInventoryItem item in snapshot.Items)
             {
