@@ -23,11 +23,6 @@ namespace InputStitch
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += DisplaysChanged;
         }
 
-        internal Form Window
-        {
-            get { return window; }
-        }
-
         internal void Apply(CrosshairOptions value)
         {
             if (disposed) return;

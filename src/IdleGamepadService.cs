@@ -58,12 +58,6 @@ namespace InputStitch
             return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         }
 
-        /// <summary>Whether idle input is being sent now.</summary>
-        internal bool Sending
-        {
-            get { return sending; }
-        }
-
         /// <summary>
         /// Takes new options and starts counting idle time afresh. With connectNow the virtual pad
         /// is connected at once, so a missing driver is reported while the user is looking at the

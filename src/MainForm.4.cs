@@ -694,7 +694,7 @@ namespace InputStitch
             }
         }
 
-        public void BeginQuickTriggerCapture(Action<TriggerSpec> callback)
+        internal void BeginQuickTriggerCapture(Action<TriggerSpec> callback)
         {
             CancelCapture();
             captureMode = CaptureMode.QuickTrigger;

@@ -7,7 +7,7 @@ using Nefarius.ViGEm.Client;
 
 namespace InputStitch
 {
-    public partial class MainForm : Form, IQuickTriggerCapture
+    public partial class MainForm : Form
     {
         /// <summary>
         /// Releases seen by the raw keyboard path within this many milliseconds of one already

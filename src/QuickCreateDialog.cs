@@ -6,17 +6,6 @@ using System.Windows.Forms;
 namespace InputStitch
 {
     /// <summary>
-    /// What QuickCreateDialog asks of the window that opens it: capture the next trigger the user
-    /// presses (modifiers included), or cancel a capture still pending. MainForm is that window.
-    /// </summary>
-    internal interface IQuickTriggerCapture
-    {
-        void BeginQuickTriggerCapture(Action<TriggerSpec> callback);
-
-        void CancelCapture();
-    }
-
-    /// <summary>
     /// A starting point offered by the new-macro chooser: a name, how the macro runs, and the
     /// steps it begins with. The steps are copied for each new macro.
     /// </summary>
@@ -96,7 +85,7 @@ namespace InputStitch
     /// </summary>
     internal sealed class QuickCreateDialog : Form
     {
-        private readonly IQuickTriggerCapture owner;
+        private readonly MainForm owner;
         private readonly QuickTemplate template;
         private readonly TextBox nameBox;
         private readonly Button captureButton;
@@ -111,7 +100,7 @@ namespace InputStitch
 
         private static string T(string zh, string en) { return EditorDialogs.T(zh, en); }
 
-        internal QuickCreateDialog(IQuickTriggerCapture captureOwner, QuickTemplate source)
+        internal QuickCreateDialog(MainForm captureOwner, QuickTemplate source)
         {
             SuspendLayout();
             owner = captureOwner;

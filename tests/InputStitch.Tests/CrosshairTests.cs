@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -15,7 +16,7 @@ namespace InputStitch.Tests
                 // A monitor that is gone falls back to the primary screen.
                 CrosshairOptions options = new CrosshairOptions { Enabled = true, Style = CrosshairStyle.Square, Size = 20, Color = "#FF2000", OffsetX = 40, OffsetY = -30, MonitorDevice = "\\\\.\\DISPLAY9" };
                 crosshair.Apply(options);
-                Form window = crosshair.Window;
+                Form window = Application.OpenForms.Cast<Form>().Last(f => f.Text == "InputStitch Crosshair");
                 Rectangle screen = Screen.PrimaryScreen.Bounds;
                 Point center = new Point(screen.Left + screen.Width / 2 + 40, screen.Top + screen.Height / 2 - 30);
                 Assert.True(window.Visible);

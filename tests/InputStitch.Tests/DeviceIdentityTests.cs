@@ -208,9 +208,10 @@ namespace InputStitch.Tests
         public void IdleGamepadNudgesAfterTheIdleTimeAndStopsOnActivityMacroRunPanicAndFailure()
         {
             long now = 0;
+            bool nudging = false;
             OutputOwnershipManager ownership = new OutputOwnershipManager(new DirectOutputBackend());
             IdleGamepadService idle = new IdleGamepadService(() => GamepadOutput.EnsureConnected(),
-                (input, down) => { if (down) ownership.SetDown("idle-gamepad", input); else ownership.SetUp("idle-gamepad", input); },
+                (input, down) => { if (down) ownership.SetDown("idle-gamepad", input); else ownership.SetUp("idle-gamepad", input); nudging = down; },
                 () => GamepadOutput.OwnXboxUserIndex, () => now, true, true);
             List<Exception> failures = new List<Exception>();
             idle.Failed += failures.Add;
@@ -224,7 +225,7 @@ namespace InputStitch.Tests
                 foreach (string line in records().Where(l => l.StartsWith("rawinput ", StringComparison.Ordinal)))
                     idle.ProcessWindowMessage(0x00FF, IntPtr.Zero, new IntPtr(Convert.ToInt64(line.Split(' ')[2].Substring("handle=0x".Length), 16)), inScope);
             };
-            Func<long, bool> tickAt = time => { now = time; idle.Tick(); return idle.Sending; };
+            Func<long, bool> tickAt = time => { now = time; idle.Tick(); return nudging; };
             using (System.Windows.Forms.Form form = new System.Windows.Forms.Form())
             {
                 try
@@ -244,18 +245,18 @@ namespace InputStitch.Tests
                     input(false, () => StandIn.Feed("key down 0x41", "key up 0x41"));
                     input(true, () => InputSender.SendDown(new InputSpec { Kind = InputKind.Keyboard, VirtualKey = 0x42 }));
                     InputSender.SendUp(new InputSpec { Kind = InputKind.Keyboard, VirtualKey = 0x42 });
-                    Assert.True(idle.Sending);
+                    Assert.True(nudging);
                     input(true, () => StandIn.Feed("key down 0x41", "key up 0x41"));
-                    Assert.False(idle.Sending);
+                    Assert.False(nudging);
                     Assert.Equal(released, log().Last(l => l.StartsWith("vigem", StringComparison.Ordinal)));
                     Assert.False(tickAt(69999));
 
                     Assert.True(tickAt(70000));
                     input(true, () => StandIn.Feed("mouse down left", "mouse up left"));
-                    Assert.False(idle.Sending);
+                    Assert.False(nudging);
                     Assert.True(tickAt(100000));
                     idle.SetBusy(true);
-                    Assert.False(idle.Sending);
+                    Assert.False(nudging);
                     Assert.True(tickAt(140000));
                     idle.PanicStop();
                     Assert.Equal(released, log().Last(l => l.StartsWith("vigem", StringComparison.Ordinal)));
