@@ -400,6 +400,7 @@ namespace InputStitch
             if (macro == null) return;
             MappingLayerDefinition activationLayer = FindMappingLayer(MacroLayerId(macro));
             string layerName = activationLayer == null ? MacroLayerId(macro)
+                : activationLayer.IsBase ? (Localizer.IsEnglish ? "Base" : "基础层")
                 : (string.IsNullOrWhiteSpace(activationLayer.Name) ? activationLayer.Id : activationLayer.Name);
             // While the depth counter is above zero the UI safety pause stays active. The
             // decrement in finally is clamped at zero so that an unbalanced exit cannot make it
