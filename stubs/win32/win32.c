@@ -579,6 +579,20 @@ int RegisterRawInputDevices(const RAWINPUTDEVICE *devices, uint32_t count, uint3
     return 1;
 }
 
+/* Takes the next record of the ring for a device's event. Called with state_lock held. */
+static RAWINPUT *raw_record(uint32_t type, uintptr_t device, uintptr_t *handle)
+{
+    *handle = next_raw_handle++;
+    int slot = (int)(*handle % RAW_RING);
+    RAWINPUT *raw = &raw_ring[slot];
+    memset(raw, 0, sizeof *raw);
+    raw->header.dwType = type;
+    raw->header.dwSize = sizeof(RAWINPUT);
+    raw->header.hDevice = device;
+    raw_handles[slot] = *handle;
+    return raw;
+}
+
 static void raw_keyboard(int vk, int scan, int ext, int down, int injected)
 {
     pthread_mutex_lock(&state_lock);
@@ -587,19 +601,13 @@ static void raw_keyboard(int vk, int scan, int ext, int down, int injected)
         pthread_mutex_unlock(&state_lock);
         return;
     }
-    uintptr_t handle = next_raw_handle++;
-    int slot = (int)(handle % RAW_RING);
-    RAWINPUT *raw = &raw_ring[slot];
-    memset(raw, 0, sizeof *raw);
-    raw->header.dwType = RIM_TYPEKEYBOARD;
-    raw->header.dwSize = sizeof(RAWINPUT);
+    uintptr_t handle;
     /* Injected input comes from no device. */
-    raw->header.hDevice = injected ? 0 : 0xD0001;
+    RAWINPUT *raw = raw_record(RIM_TYPEKEYBOARD, injected ? 0 : 0xD0001, &handle);
     raw->data.keyboard.MakeCode = (uint16_t)scan;
     raw->data.keyboard.Flags = (uint16_t)((down ? 0 : RI_KEY_BREAK) | (ext ? RI_KEY_E0 : 0));
     raw->data.keyboard.VKey = (uint16_t)vk;
     raw->data.keyboard.Message = down ? WM_KEYDOWN : WM_KEYUP;
-    raw_handles[slot] = handle;
     uintptr_t target = raw_keyboard_target;
     pthread_mutex_unlock(&state_lock);
     log_line("rawinput hwnd=0x%lx handle=0x%lx vk=0x%02x %s", (unsigned long)target, (unsigned long)handle, vk, down ? "down" : "up");
@@ -1163,19 +1171,13 @@ static void raw_mouse(int button, int down, int delta, int injected)
         pthread_mutex_unlock(&state_lock);
         return;
     }
-    uintptr_t handle = next_raw_handle++;
-    int slot = (int)(handle % RAW_RING);
-    RAWINPUT *raw = &raw_ring[slot];
-    memset(raw, 0, sizeof *raw);
-    raw->header.dwType = RIM_TYPEMOUSE;
-    raw->header.dwSize = sizeof(RAWINPUT);
-    raw->header.hDevice = injected ? 0 : 0xD0002;
+    uintptr_t handle;
+    RAWINPUT *raw = raw_record(RIM_TYPEMOUSE, injected ? 0 : 0xD0002, &handle);
     /* RAWMOUSE: usFlags, padding, then usButtonFlags and usButtonData. */
     uint16_t flags = button < 0 ? RI_MOUSE_WHEEL : (uint16_t)(RI_MOUSE_LEFT_DOWN << (button * 2 + (down ? 0 : 1)));
     uint16_t data = button < 0 ? (uint16_t)(int16_t)delta : 0;
     memcpy(raw->data.mouse + 4, &flags, 2);
     memcpy(raw->data.mouse + 6, &data, 2);
-    raw_handles[slot] = handle;
     uintptr_t target = raw_mouse_target;
     pthread_mutex_unlock(&state_lock);
     log_line("rawinput hwnd=0x%lx handle=0x%lx mouse %s %s", (unsigned long)target, (unsigned long)handle,
