@@ -20,6 +20,8 @@
  *   pad <slot> trigger left|right <0..255>
  *   pad <slot> stick left|right <x> <y>        -32768..32767, +y is up
  *   sync <token>                               logs "sync <token>" once every earlier line is done
+ * Pads hidden through the HidHide stand-in, with cloaking on, are not seen by a process that is
+ * not on its allowed list (see "device hiding" at the end).
  * Keys and buttons go through the installed low-level hooks, newest first, as Windows calls them;
  * a hook that returns non-zero swallows the event, which then reaches no later hook, no raw input
  * and no program. The asynchronous key state follows the keys as they are pressed, swallowed or
@@ -767,13 +769,14 @@ uint32_t SendInput(uint32_t count, const INPUT *inputs, int size)
 typedef struct { int connected, is_virtual; XINPUT_STATE state; } Pad;
 
 static Pad pads[4];
+static int hidden_from_here(int slot);
 
 uint32_t XInputGetState(uint32_t slot, XINPUT_STATE *state)
 {
     ensure_reader();
     if (slot > 3 || state == NULL) return 87;
     pthread_mutex_lock(&state_lock);
-    int connected = pads[slot].connected;
+    int connected = pads[slot].connected && !hidden_from_here((int)slot);
     if (connected) *state = pads[slot].state;
     pthread_mutex_unlock(&state_lock);
     return connected ? ERROR_SUCCESS : ERROR_DEVICE_NOT_CONNECTED;
@@ -1211,7 +1214,7 @@ void *SetupDiGetClassDevsW(const void *class_guid, const WCHAR *enumerator, uint
     pthread_mutex_lock(&state_lock);
     for (int slot = 0; slot < 4; slot++)
     {
-        if (!pads[slot].connected || pads[slot].is_virtual) continue;
+        if (!pads[slot].connected || pads[slot].is_virtual || hidden_from_here(slot)) continue;
         DeviceRecord *device = &set->devices[set->count++];
         long vid = pad_identity[slot].vid, pid = pad_identity[slot].pid;
         if (pad_identity[slot].serial[0]) snprintf(device->path, sizeof device->path, "USB\\VID_%04lX&PID_%04lX\\%s", vid, pid, pad_identity[slot].serial);
@@ -2489,4 +2492,90 @@ static void leave_runtime(void)
     /* Attaching a thread that is attached already only returns its runtime thread. */
     if (internal_current != NULL && root_domain != NULL && thread_attach != NULL && thread_detach != NULL && internal_current() != NULL)
         thread_detach(thread_attach(root_domain()));
+}
+
+/* ================================================================ device hiding (issue 11):
+ * HidHide's view of the pads. The HidHide stand-in (stubs/HidHide/HidHideCLI) keeps the driver's
+ * state in the file INPUTSTITCH_HIDHIDE_STATE names (by default inputstitch-hidhide.state in
+ * $TMPDIR or /tmp), one entry a line: "hide <instance path>", "app <path>", "cloak on". While
+ * cloaking is on, a physical pad whose instance path is hidden is not connected to XInputGetState
+ * and is left out of SetupDiGetClassDevsW, unless this process's application is on the list. Its
+ * application is its main assembly under Mono (the file Application.ExecutablePath names), else the
+ * ".exe" on its command line, else its own executable; paths are compared with links resolved.
+ * The file is read again whenever it changes, under the tool's lock. INPUTSTITCH_HIDHIDE_DRIVER=off
+ * means no driver, so nothing is hidden. */
+
+#include <sys/file.h>
+
+static char *cloak_text;
+static size_t cloak_length;
+static struct stat cloak_seen;
+static int cloak_on, cloak_allowed;
+
+/* This process's application, links resolved. */
+static const char *cloak_application(void)
+{
+    static char application[4096];
+    if (application[0]) return application;
+    void *(*main_assembly)(void) = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_assembly_get_main");
+    void *(*assembly_image)(void *) = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_assembly_get_image");
+    const char *(*image_file)(void *) = (const char *(*)(void *))dlsym(RTLD_DEFAULT, "mono_image_get_filename");
+    void *assembly = main_assembly != NULL && assembly_image != NULL && image_file != NULL ? main_assembly() : NULL;
+    char image[4096];
+    if (assembly != NULL) snprintf(image, sizeof image, "%s", image_file(assembly_image(assembly)));
+    else own_image(image, sizeof image);
+    if (realpath(image, application) == NULL) snprintf(application, sizeof application, "%s", image);
+    return application;
+}
+
+/* Reads the state file again when it has changed. Called with state_lock held. */
+static void cloak_refresh(void)
+{
+    const char *named = getenv("INPUTSTITCH_HIDHIDE_STATE"), *folder = getenv("TMPDIR");
+    char file[4096];
+    if (named != NULL && named[0]) snprintf(file, sizeof file, "%s", named);
+    else snprintf(file, sizeof file, "%s/inputstitch-hidhide.state", folder != NULL && folder[0] ? folder : "/tmp");
+    struct stat now;
+    if (stat(file, &now) != 0) memset(&now, 0, sizeof now);
+    if (now.st_ino == cloak_seen.st_ino && now.st_size == cloak_seen.st_size && now.st_mtim.tv_sec == cloak_seen.st_mtim.tv_sec
+        && now.st_mtim.tv_nsec == cloak_seen.st_mtim.tv_nsec) return;
+    free(cloak_text);
+    cloak_text = NULL;
+    cloak_length = 0;
+    cloak_on = cloak_allowed = 0;
+    memset(&cloak_seen, 0, sizeof cloak_seen);
+    int fd = open(file, O_RDONLY);
+    if (fd < 0) return;
+    /* The tool changes the file under an exclusive lock. */
+    flock(fd, LOCK_SH);
+    if (fstat(fd, &cloak_seen) == 0 && (cloak_text = calloc(1, (size_t)cloak_seen.st_size + 1)) != NULL)
+    {
+        ssize_t length = read(fd, cloak_text, (size_t)cloak_seen.st_size);
+        cloak_length = length > 0 ? (size_t)length : 0;
+    }
+    close(fd);
+    /* Each line becomes a string of its own. */
+    for (size_t at = 0; at < cloak_length; at += strlen(cloak_text + at) + 1)
+    {
+        char *line = cloak_text + at, *end = strchr(line, '\n'), resolved[4096];
+        if (end != NULL) *end = 0;
+        if (strcmp(line, "cloak on") == 0) cloak_on = 1;
+        if (strncmp(line, "app ", 4) == 0 && strcmp(realpath(line + 4, resolved) != NULL ? resolved : line + 4, cloak_application()) == 0) cloak_allowed = 1;
+    }
+}
+
+/* Whether the physical pad in a slot is hidden from this process. Called with state_lock held. */
+static int hidden_from_here(int slot)
+{
+    const char *driver = getenv("INPUTSTITCH_HIDHIDE_DRIVER");
+    if (pads[slot].is_virtual || (driver != NULL && strcmp(driver, "off") == 0)) return 0;
+    cloak_refresh();
+    if (!cloak_on || cloak_allowed) return 0;
+    char path[128];
+    slot_instance_path(slot, path, sizeof path);
+    for (size_t at = 0; at < cloak_length; at += strlen(cloak_text + at) + 1)
+    {
+        if (strncmp(cloak_text + at, "hide ", 5) == 0 && strcasecmp(cloak_text + at + 5, path) == 0) return 1;
+    }
+    return 0;
 }
