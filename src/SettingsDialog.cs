@@ -112,7 +112,7 @@ namespace InputStitch
             languageBox = Choice("languageBox", "简体中文", "English");
             languageBox.SelectedIndex = string.Equals(config.Language, Localizer.English, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
             ToolFields.Row(general, T("界面语言", "Language"), languageBox);
-            trayBox = Check("trayBox", T("关闭或最小化时隐藏到托盘", "Hide to the tray when closed or minimized"), config.MinimizeToTray);
+            trayBox = Check("trayBox", T("最小化时隐藏到托盘", "Hide to the tray when minimized"), config.MinimizeToTray);
             ToolFields.Row(general, "", trayBox);
             topMostBox = Check("topMostBox", T("窗口始终置顶", "Keep the window on top"), config.KeepWindowTopMost);
             ToolFields.Row(general, "", topMostBox);
