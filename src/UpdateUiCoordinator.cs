@@ -107,7 +107,15 @@ namespace InputStitch
                     LocalizedMessageBox.Show(owner, (Localizer.IsEnglish ? "The update is installed. Start InputStitch again from: " : "更新已安装。请从此处重新启动 InputStitch：") + installed,
                         "InputStitch", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
-                Application.Exit();
+                // Under Mono, Application.Exit inside a dialog's message loop (the settings'
+                // check) ends only that loop and leaves this process running beside the new one,
+                // so that dialog is closed first and the exit waits for the main loop's idle.
+                Form dialog = owner as Form;
+                if (dialog == null || !dialog.Modal) { Application.Exit(); return; }
+                EventHandler exit = null;
+                exit = delegate { Application.Idle -= exit; Application.Exit(); };
+                dialog.FormClosed += delegate { Application.Idle += exit; };
+                dialog.Close();
             }));
         }
 
