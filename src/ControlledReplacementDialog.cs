@@ -107,6 +107,9 @@ namespace InputStitch
                 devices.Items.Add((string.IsNullOrWhiteSpace(name) ? T("手柄", "Controller") : name) + "  ·  " + device.DeviceInstancePath,
                     checkedPaths.Contains(device.DeviceInstancePath));
             }
+            // Mono's list does not repaint the checks of refilled rows, which then look unchecked
+            // while a start would take them over.
+            devices.Invalidate();
         }
 
         private void RefreshState()
