@@ -81,9 +81,11 @@ namespace InputStitch
                 ? TextFor("点击 Ctrl、Shift、Alt、Win 和一个主键或鼠标按钮组成触发键；也可以直接按下组合键。", "Click Ctrl, Shift, Alt or Win with one main key or mouse button, or press the shortcut directly.")
                 : TextFor("点击一个键或鼠标按钮；依次点击多个键组成组合键，执行时按顺序按下、倒序松开。", "Click a key or mouse button. Click several keys for a combination: pressed in order, released in reverse.")), null);
             EditorDialogs.PrepareWindow(this);
-            // Focus starts on OK rather than on the first mouse button, which would look chosen.
-            ActiveControl = ok;
             RefreshSelection();
+            // Focus starts on OK rather than on the first mouse button, which would look chosen.
+            // With nothing chosen OK is disabled, and under Mono a disabled focus loses the keys
+            // pressed as the shortcut, so Cancel takes the focus then.
+            ActiveControl = ok.Enabled ? ok : cancel;
             ResumeLayout(true);
         }
 
