@@ -35,6 +35,7 @@ namespace InputStitch
         private InputSpec pressed;
         private bool nudgeDown;
         private bool sending;
+        private volatile bool busy;
         private bool disposed;
 
         internal event Action<Exception> Failed;
@@ -116,10 +117,12 @@ namespace InputStitch
         }
 
         /// <summary>
-        /// A macro run ends idle input like keyboard activity does; idle time counts again from now.
+        /// While a macro runs nothing idle is sent: a nudge in progress is let go now and Tick
+        /// sends nothing until the run ends, from when idle time counts again.
         /// </summary>
         internal void SetBusy(bool busy)
         {
+            this.busy = busy;
             Activity();
         }
 
@@ -150,6 +153,11 @@ namespace InputStitch
             long now = clock();
             try
             {
+                if (busy)
+                {
+                    StopSending();
+                    return;
+                }
                 if (now - lastActivity < Math.Max(1, options.IdleSeconds) * 1000L) return;
                 if (!sending)
                 {
@@ -188,7 +196,10 @@ namespace InputStitch
             Register(watchMouse, 2, RawKeyboardFallback.RIDEV_REMOVE, IntPtr.Zero);
         }
 
-        private void Activity()
+        /// <summary>
+        /// The user is there: idle input lets go and idle time counts again from now.
+        /// </summary>
+        internal void Activity()
         {
             lastActivity = clock();
             if (!sending) return;

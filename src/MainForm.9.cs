@@ -110,6 +110,8 @@ namespace InputStitch
             // The 0 is the XInput slot the pipeline is asked to acquire, the same slot the
             // elevation check above guards.
             ControlledReplacementResult result = controlledTakeoverPipeline.Begin(devices, 0);
+            // Started or failed, the slots have settled: idle time counts again, as after a run.
+            EndIdleBusyIfNoRuntime();
             if (result != null && result.State == ControlledReplacementState.Active)
             {
                 controlledReplacementHealthStatus = "healthy: monitoring-started";

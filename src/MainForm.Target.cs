@@ -191,8 +191,8 @@ namespace InputStitch
 
         /// <summary>
         /// Every 50 ms: follows the foreground for the remembered windows, the idle scope and
-        /// automatic profile switching; keeps context layers current; looks for a target window
-        /// that was not open about once a second.
+        /// automatic profile switching; keeps context layers current and the timer on top; looks
+        /// for a target window that was not open about once a second.
         /// </summary>
         private void ForegroundTimer_Tick(object sender, EventArgs e)
         {
@@ -213,13 +213,16 @@ namespace InputStitch
                     }
                 }
                 EvaluateContextLayers();
+                // Raises the timer's overlay above a window that came to the front; on RTSS it
+                // refreshes the entry, so a paused timer reappears once RTSS starts.
+                if (timerController != null) timerController.KeepOnTop();
                 // Keys and buttons the hooks swallow never reach raw input; the hooks' count of
                 // physical events still tells the idle gamepad that the user is there.
                 long hookEvents = hooks == null ? 0 : hooks.PhysicalEventCount;
                 if (hookEvents != lastIdleHookEventCount)
                 {
                     lastIdleHookEventCount = hookEvents;
-                    if (idleGamepad != null && idleKeyboardMouseActivityInScope) idleGamepad.SetBusy(true);
+                    if (idleGamepad != null && idleKeyboardMouseActivityInScope) idleGamepad.Activity();
                 }
                 if (HasConfiguredTarget() && targetWindowHandle == IntPtr.Zero && ++targetResolveTicks >= 20)
                 {

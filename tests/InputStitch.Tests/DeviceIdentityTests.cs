@@ -255,9 +255,13 @@ namespace InputStitch.Tests
                     input(true, () => StandIn.Feed("mouse down left", "mouse up left"));
                     Assert.False(nudging);
                     Assert.True(tickAt(100000));
+                    // A run lets go at once and nothing is sent while it lasts; idle time counts from its end.
                     idle.SetBusy(true);
                     Assert.False(nudging);
-                    Assert.True(tickAt(140000));
+                    Assert.False(tickAt(140000));
+                    idle.SetBusy(false);
+                    Assert.False(tickAt(169999));
+                    Assert.True(tickAt(170000));
                     idle.PanicStop();
                     Assert.Equal(released, log().Last(l => l.StartsWith("vigem", StringComparison.Ordinal)));
                     Assert.False(tickAt(900000));
