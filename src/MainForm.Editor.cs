@@ -215,7 +215,7 @@ namespace InputStitch
 
         /// <summary>
         /// The trigger button shows the selected macro's shortcut, or the capture prompt while a
-        /// trigger is being captured.
+        /// trigger is being captured; the guide and the suppression box follow the shortcut.
         /// </summary>
         private void RefreshTriggerSelector()
         {
@@ -228,6 +228,8 @@ namespace InputStitch
             else
                 triggerButton.Text = InputNames.FormatTrigger(macro.Trigger);
             triggerButton.Enabled = macro != null;
+            RefreshEditorGuidance();
+            UpdateTriggerSuppressionUi();
         }
 
         /// <summary>
