@@ -198,7 +198,9 @@ namespace InputStitch
             foreach (DeviceInventoryItem item in snapshot == null ? new List<DeviceInventoryItem>() : snapshot.Items)
             {
                 if (item == null || string.IsNullOrWhiteSpace(item.DeviceKey) || !listed.Add(item.DeviceKey)) continue;
-                string name = string.IsNullOrWhiteSpace(item.DisplayName) ? item.DeviceKey : item.DisplayName;
+                // Two pads of one model share a display name; the key the device manager shows
+                // tells them apart, first so that a narrow box still shows it.
+                string name = string.IsNullOrWhiteSpace(item.DisplayName) ? item.DeviceKey : item.DeviceKey + " · " + item.DisplayName;
                 if (!item.Present) name += T("（未连接）", " (not connected)");
                 devices.Add(new LayerChoice(item.DeviceKey, name));
             }
