@@ -14,7 +14,8 @@
  *   foreground <pid> <image> <class> <title...>   another program's window comes to the front
  *   foreground 0                               nothing is in front
  *   pad <slot> connect|disconnect              a physical XInput pad in slot 0..3
- *   pad <slot> connect <vid> <pid> [<serial>]  the same, with its USB identity (SetupAPI lists it)
+ *   pad <slot> connect <vid> <pid> [<serial>]  the same, with its USB identity, VID and PID in hex
+ *                                              (SetupAPI lists it)
  *   (a pad disabled through cfgmgr32 leaves its slot; enabled again, it is fed under its new slot)
  *   pad <slot> button <a|b|x|y|lb|rb|back|start|ls|rs|guide|up|down|left|right> down|up
  *   pad <slot> trigger left|right <0..255>
@@ -888,13 +889,18 @@ int FreeLibrary(void *module)
 
 /* ---------------------------------------------------------------- the input channel */
 
-static int parse_number(const char *text, long *value)
+static int parse_in_base(const char *text, int base, long *value)
 {
     if (text == NULL) return 0;
     char *end;
     errno = 0;
-    *value = strtol(text, &end, 0);
+    *value = strtol(text, &end, base);
     return errno == 0 && end != text && *end == 0;
+}
+
+static int parse_number(const char *text, long *value)
+{
+    return parse_in_base(text, 0, value);
 }
 
 static void feed_foreground(char *rest)
@@ -937,7 +943,7 @@ static void feed_foreground(char *rest)
     pthread_mutex_unlock(&state_lock);
 }
 
-static void pad_identity_connect(long slot, char **words, int count);
+static int pad_identity_connect(long slot, char **words, int count);
 
 static void feed_pad(char **words, int count)
 {
@@ -949,12 +955,11 @@ static void feed_pad(char **words, int count)
     int changed = 1;
     if (strcmp(words[2], "connect") == 0)
     {
-        if (pad->connected) changed = 0;
+        if (pad->connected || !pad_identity_connect(slot, words, count)) changed = 0;
         else
         {
             memset(pad, 0, sizeof *pad);
             pad->connected = 1;
-            pad_identity_connect(slot, words, count);
         }
     }
     else if (strcmp(words[2], "disconnect") == 0)
@@ -1133,7 +1138,7 @@ static void ensure_reader(void)
 }
 
 /* ================================================================ controller discovery and idle
- * activity (issue 10): raw mouse records beside the raw keyboard ones, and SetupAPI's device
+ * activity: raw mouse records beside the raw keyboard ones, and SetupAPI's device
  * enumeration (setupapi.dll) over the fed physical pads. Each connected physical pad is a present
  * XUSB device: "pad <slot> connect [<vid> <pid> [<serial>]]" gives its VID/PID (default 045E/028E,
  * an Xbox 360 controller) and USB serial number. With a serial its instance path is
@@ -1189,15 +1194,21 @@ static void raw_mouse(int button, int down, int delta, int injected)
 
 static struct { long vid, pid; char serial[64]; } pad_identity[4];
 
-/* "pad <slot> connect [<vid> <pid> [<serial>]]"; called with state_lock held. */
-static void pad_identity_connect(long slot, char **words, int count)
+/* "pad <slot> connect [<vid> <pid> [<serial>]]", VID and PID in hexadecimal with or without 0x.
+ * A line with an unreadable one is logged and connects nothing. Called with state_lock held. */
+static int pad_identity_connect(long slot, char **words, int count)
 {
-    if (count < 5 || !parse_number(words[3], &pad_identity[slot].vid) || !parse_number(words[4], &pad_identity[slot].pid))
+    long vid = 0x045E, pid = 0x028E;
+    if (count >= 4 && !(count >= 5 && parse_in_base(words[3], 16, &vid) && parse_in_base(words[4], 16, &pid)
+        && vid >= 0 && vid <= 0xFFFF && pid >= 0 && pid <= 0xFFFF))
     {
-        pad_identity[slot].vid = 0x045E;
-        pad_identity[slot].pid = 0x028E;
+        log_line("pad %ld connect refused: unreadable vid/pid %s %s", slot, words[3], count >= 5 ? words[4] : "");
+        return 0;
     }
+    pad_identity[slot].vid = vid;
+    pad_identity[slot].pid = pid;
     snprintf(pad_identity[slot].serial, sizeof pad_identity[slot].serial, "%s", count >= 6 ? words[5] : "");
+    return 1;
 }
 
 typedef struct { uint32_t cbSize; uint8_t ClassGuid[16]; uint32_t DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
@@ -1313,7 +1324,7 @@ int SetupDiGetDeviceRegistryPropertyW(void *set, const SP_DEVINFO_DATA *data, ui
     return 1;
 }
 
-/* ================================================================ screen timer (issue 12)
+/* ================================================================ screen timer
  * gdi32 and user32 for the timer's layered overlay window, and kernel32's named file mappings
  * for RivaTuner's shared memory.
  *
@@ -1837,7 +1848,7 @@ static int close_mapping(intptr_t handle)
     return mapping != NULL;
 }
 
-/* ================================================================ network block (issue 14)
+/* ================================================================ network block
  * fwpuclnt: the Windows Filtering Platform as the network block's helper uses it. Engines,
  * dynamic sessions, transactions, sublayers and filters are kept as WFP keeps them: what is added
  * inside a transaction appears only when it commits and is dropped when it aborts, and a dynamic
@@ -2298,7 +2309,7 @@ int GetNamedPipeClientProcessId(intptr_t pipe, uint32_t *process_id)
     return 1;
 }
 
-/* ================================================================ controller takeover (issue 11):
+/* ================================================================ controller takeover:
  * cfgmgr32's device disabling and enabling over the fed physical pads, as SetupAPI above lists
  * them. CM_Locate_DevNodeW finds a pad by its instance path; CM_Disable_DevNode takes it out of
  * its XInput slot, which is then free, and keeps it aside with its state and identity;
@@ -2468,7 +2479,7 @@ uint32_t CM_Enable_DevNode(uint32_t devinst, uint32_t flags)
     return result;
 }
 
-/* ================================================================ program exit (issue 17)
+/* ================================================================ program exit
  * Windows calls the low-level hooks on the thread that installed them; here the channel's reader
  * thread calls them, and Mono attaches it to the runtime as a foreground thread the first time it
  * runs managed code. Still waiting on the channel, it would keep the program from exiting when
@@ -2494,7 +2505,7 @@ static void leave_runtime(void)
         thread_detach(thread_attach(root_domain()));
 }
 
-/* ================================================================ device hiding (issue 11):
+/* ================================================================ device hiding:
  * HidHide's view of the pads. The HidHide stand-in (stubs/HidHide/HidHideCLI) keeps the driver's
  * state in the file INPUTSTITCH_HIDHIDE_STATE names (by default inputstitch-hidhide.state in
  * $TMPDIR or /tmp), one entry a line: "hide <instance path>", "app <path>", "cloak on". While
