@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 namespace InputStitch
 {
@@ -99,21 +98,11 @@ namespace InputStitch
         internal void ProcessWindowMessage(int message, IntPtr wParam, IntPtr lParam, bool activityInScope)
         {
             if (message != RawKeyboardFallback.WM_INPUT || !activityInScope || window == IntPtr.Zero || !options.Enabled) return;
-            uint headerSize = (uint)Marshal.SizeOf(typeof(RawKeyboardFallback.RAWINPUTHEADER));
-            uint size = 0;
-            if (RawKeyboardFallback.GetRawInputData(lParam, RawKeyboardFallback.RID_INPUT, IntPtr.Zero, ref size, headerSize) != 0 || size < headerSize) return;
-            IntPtr buffer = Marshal.AllocHGlobal((int)size);
-            try
+            RawKeyboardFallback.ReadRecord(lParam, (header, record) =>
             {
-                if (RawKeyboardFallback.GetRawInputData(lParam, RawKeyboardFallback.RID_INPUT, buffer, ref size, headerSize) == uint.MaxValue) return;
-                RawKeyboardFallback.RAWINPUTHEADER header = (RawKeyboardFallback.RAWINPUTHEADER)Marshal.PtrToStructure(buffer, typeof(RawKeyboardFallback.RAWINPUTHEADER));
                 bool watched = (header.dwType == RawKeyboardFallback.RIM_TYPEKEYBOARD && watchKeyboard) || (header.dwType == RIM_TYPEMOUSE && watchMouse);
                 if (watched && header.hDevice != IntPtr.Zero) Activity();
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            });
         }
 
         /// <summary>
@@ -242,9 +231,7 @@ namespace InputStitch
 
         private static void Register(bool watch, ushort usage, uint flags, IntPtr handle)
         {
-            if (!watch) return;
-            RawKeyboardFallback.RAWINPUTDEVICE[] devices = { new RawKeyboardFallback.RAWINPUTDEVICE { usUsagePage = 1, usUsage = usage, dwFlags = flags, hwndTarget = handle } };
-            if (!RawKeyboardFallback.RegisterRawInputDevices(devices, 1, (uint)Marshal.SizeOf(typeof(RawKeyboardFallback.RAWINPUTDEVICE))))
+            if (watch && !RawKeyboardFallback.Register(usage, flags, handle))
                 AppLog.Write("Idle gamepad could not register raw input, usage " + usage);
         }
     }

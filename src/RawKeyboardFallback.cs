@@ -14,13 +14,13 @@ namespace InputStitch
         internal const int WM_INPUT = 0x00FF;
         internal const uint RIDEV_REMOVE = 0x00000001;
         internal const uint RIDEV_INPUTSINK = 0x00000100;
-        internal const uint RID_INPUT = 0x10000003;
+        private const uint RID_INPUT = 0x10000003;
         internal const uint RIM_TYPEKEYBOARD = 1;
         private const ushort RI_KEY_BREAK = 1;
         private const ushort RI_KEY_E0 = 2;
 
         [StructLayout(LayoutKind.Sequential)]
-        internal struct RAWINPUTDEVICE
+        private struct RAWINPUTDEVICE
         {
             public ushort usUsagePage;
             public ushort usUsage;
@@ -49,10 +49,10 @@ namespace InputStitch
         }
 
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern bool RegisterRawInputDevices(RAWINPUTDEVICE[] devices, uint count, uint size);
+        private static extern bool RegisterRawInputDevices(RAWINPUTDEVICE[] devices, uint count, uint size);
 
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern uint GetRawInputData(IntPtr rawInput, uint command, IntPtr data, ref uint size, uint headerSize);
+        private static extern uint GetRawInputData(IntPtr rawInput, uint command, IntPtr data, ref uint size, uint headerSize);
 
         private long eventCount;
 
@@ -70,22 +70,16 @@ namespace InputStitch
         /// </summary>
         internal void AttachWindow(IntPtr window)
         {
-            Registered = Register(RIDEV_INPUTSINK, window);
+            Registered = Register(6, RIDEV_INPUTSINK, window);
         }
 
         internal void ProcessWindowMessage(int message, IntPtr lParam)
         {
             if (message != WM_INPUT || !Registered) return;
-            uint headerSize = (uint)Marshal.SizeOf(typeof(RAWINPUTHEADER));
-            uint size = 0;
-            if (GetRawInputData(lParam, RID_INPUT, IntPtr.Zero, ref size, headerSize) != 0 || size < headerSize) return;
-            IntPtr buffer = Marshal.AllocHGlobal((int)size);
-            try
+            ReadRecord(lParam, (header, record) =>
             {
-                if (GetRawInputData(lParam, RID_INPUT, buffer, ref size, headerSize) == uint.MaxValue) return;
-                RAWINPUTHEADER header = (RAWINPUTHEADER)Marshal.PtrToStructure(buffer, typeof(RAWINPUTHEADER));
                 if (header.dwType != RIM_TYPEKEYBOARD) return;
-                RAWKEYBOARD keyboard = (RAWKEYBOARD)Marshal.PtrToStructure(buffer + (int)headerSize, typeof(RAWKEYBOARD));
+                RAWKEYBOARD keyboard = (RAWKEYBOARD)Marshal.PtrToStructure(record + Marshal.SizeOf(typeof(RAWINPUTHEADER)), typeof(RAWKEYBOARD));
                 Interlocked.Increment(ref eventCount);
                 Action<RawKeyboardEvent> handler = Input;
                 if (handler != null)
@@ -98,6 +92,23 @@ namespace InputStitch
                         Down = (keyboard.Flags & RI_KEY_BREAK) == 0
                     });
                 }
+            });
+        }
+
+        /// <summary>
+        /// Reads the raw input record a WM_INPUT message names and hands its header and the whole
+        /// record to read, while the record is held; a record that cannot be read is skipped.
+        /// </summary>
+        internal static void ReadRecord(IntPtr rawInput, Action<RAWINPUTHEADER, IntPtr> read)
+        {
+            uint headerSize = (uint)Marshal.SizeOf(typeof(RAWINPUTHEADER));
+            uint size = 0;
+            if (GetRawInputData(rawInput, RID_INPUT, IntPtr.Zero, ref size, headerSize) != 0 || size < headerSize) return;
+            IntPtr buffer = Marshal.AllocHGlobal((int)size);
+            try
+            {
+                if (GetRawInputData(rawInput, RID_INPUT, buffer, ref size, headerSize) == uint.MaxValue) return;
+                read((RAWINPUTHEADER)Marshal.PtrToStructure(buffer, typeof(RAWINPUTHEADER)), buffer);
             }
             finally
             {
@@ -109,18 +120,18 @@ namespace InputStitch
         {
             if (Registered)
             {
-                Register(RIDEV_REMOVE, IntPtr.Zero);
+                Register(6, RIDEV_REMOVE, IntPtr.Zero);
                 Registered = false;
             }
         }
 
-        private static bool Register(uint flags, IntPtr window)
+        /// <summary>
+        /// Registers, or with RIDEV_REMOVE ends, raw input of one generic desktop usage (usage
+        /// page 1) for the window: 6 is the keyboard, 2 the mouse.
+        /// </summary>
+        internal static bool Register(ushort usage, uint flags, IntPtr window)
         {
-            RAWINPUTDEVICE[] devices =
-            {
-                // Usage page 1 (generic desktop), usage 6: the keyboard.
-                new RAWINPUTDEVICE { usUsagePage = 1, usUsage = 6, dwFlags = flags, hwndTarget = window }
-            };
+            RAWINPUTDEVICE[] devices = { new RAWINPUTDEVICE { usUsagePage = 1, usUsage = usage, dwFlags = flags, hwndTarget = window } };
             return RegisterRawInputDevices(devices, 1, (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE)));
         }
     }
