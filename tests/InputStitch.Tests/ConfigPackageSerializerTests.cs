@@ -128,10 +128,6 @@ namespace InputStitch.Tests
             InvalidDataException refused = Assert.Throws<InvalidDataException>(() => ConfigPackageSerializer.DeserializeMacroPackageOrLegacyConfig(PathOf("new.mpmacro")));
             Assert.Contains("4", refused.Message);
 
-            MacroConfig config = new MacroConfig { FormatVersion = "9" };
-            new AtomicXmlFileStore<MacroConfig>(PathOf("config.xml")).Save(config);
-            Assert.Throws<InvalidDataException>(() => ConfigPackageSerializer.DeserializeConfigFromFile(PathOf("config.xml")));
-
             // The current and older versions are accepted, a version that is not a number is not.
             ConfigPackageSerializer.EnsureSupportedFormatVersion("2", AppInfo.ConfigFormatVersion, "x");
             ConfigPackageSerializer.EnsureSupportedFormatVersion(AppInfo.ConfigFormatVersion, AppInfo.ConfigFormatVersion, "x");

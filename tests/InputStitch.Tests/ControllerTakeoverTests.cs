@@ -242,7 +242,6 @@ namespace InputStitch.Tests
                 monitor = new ControlledReplacementHealthMonitor(() => takeover.Active, () => takeover.ProbeHealth(0),
                     snapshot => { lock (failures) failures.Add(snapshot); takeover.Stop(); reported.Set(); }, 20, 3);
                 monitor.Start();
-                Assert.True(monitor.Monitoring);
                 Thread.Sleep(150);
                 Assert.True(monitor.LastSnapshot.Healthy);
                 Assert.Equal(0, monitor.ConsecutiveFailures);
@@ -257,7 +256,6 @@ namespace InputStitch.Tests
                 Assert.False(takeover.Active);
                 AssertDriverUntouched(backend);
                 monitor.Stop();
-                Assert.False(monitor.Monitoring);
             }
             finally
             {

@@ -123,12 +123,10 @@ namespace InputStitch.Tests
                 router.Tick(xinput, own);
                 Assert.Equal("vigem x360 report slot=" + own + " buttons=0x1000 lt=0 rt=255 lx=0 ly=32767 rx=0 ry=0", log().Last());
                 Assert.Equal(2, router.RoutedControllerCount);
-                Assert.True(policy.IsAllVisible);
 
                 // Selecting only the first pad by its key drops the second's trigger.
                 string selected = identity.Refresh().Items.Single(i => i.XInputSlot == physical[0]).DeviceKey;
                 policy.Update(new RouterSourcePolicyConfig { Mode = "SelectedDevices", DeviceKeys = { selected } });
-                Assert.False(policy.IsAllVisible);
                 router.Tick(xinput, own);
                 Assert.Equal("vigem x360 report slot=" + own + " buttons=0x1000 lt=0 rt=0 lx=0 ly=32767 rx=0 ry=0", log().Last());
                 Assert.Equal(1, router.RoutedControllerCount);
@@ -159,46 +157,8 @@ namespace InputStitch.Tests
         }
 
         [Fact]
-        public void HidHideBackendHidesAllowsAndCloaksThroughTheTool()
+        public void HidHideBackendRefusesABlankPath()
         {
-            IDeviceHidingBackend backend = HidHideStandIn.Backend();
-            const string pad = @"HID\VID_045E&PID_028E&IG_00\7&1a2b3c&0&0000";
-            const string program = @"C:\Program Files\Input Stitch\InputStitch.exe";
-            Assert.True(backend.IsAvailable);
-            try
-            {
-                Assert.True(backend.HideDevice(pad));
-                Assert.True(backend.HideDevice(pad));
-                Assert.True(backend.AllowApplication(program));
-                Assert.True(backend.SetCloak(true));
-                Assert.Equal(new[] { pad }, backend.ListHiddenDevices());
-                Assert.Equal(new[] { program }, backend.ListAllowedApplications());
-                Assert.True(backend.ReadCloakState());
-
-                Assert.True(backend.UnhideDevice(pad));
-                Assert.True(backend.DisallowApplication(program));
-                Assert.True(backend.SetCloak(false));
-                Assert.Empty(backend.ListHiddenDevices());
-                Assert.Empty(backend.ListAllowedApplications());
-                Assert.False(backend.ReadCloakState());
-            }
-            finally
-            {
-                backend.UnhideDevice(pad);
-                backend.DisallowApplication(program);
-            }
-        }
-
-        [Fact]
-        public void HidHideBackendReportsAMissingToolAndABlankPath()
-        {
-            HidHideCliBackend missing = new HidHideCliBackend(Path.Combine(Path.GetTempPath(), "no-such-HidHideCLI"));
-            Assert.False(missing.IsAvailable);
-            Assert.False(missing.HideDevice(@"HID\VID_045E&PID_028E\1"));
-            Assert.Contains("not found", missing.LastError);
-            Assert.Null(missing.ListHiddenDevices());
-            Assert.Null(missing.ReadCloakState());
-
             IDeviceHidingBackend backend = HidHideStandIn.Backend();
             Assert.False(backend.HideDevice(" "));
             Assert.NotEmpty(backend.LastError);

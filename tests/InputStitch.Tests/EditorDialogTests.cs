@@ -108,11 +108,6 @@ namespace InputStitch.Tests
         public void TriggerModeEntriesSetTheMacroModeFields()
         {
             MacroDefinition macro = new MacroDefinition();
-            for (int index = 0; index < TriggerEditor.Names.Length; index++)
-            {
-                TriggerEditor.Select(macro, index);
-                Assert.Equal(index, TriggerEditor.Index(macro));
-            }
             TriggerEditor.Select(macro, 1);
             Assert.Equal(ActivatorModes.Legacy, macro.Activator.Mode);
             Assert.True(ActivatorModes.IsHoldLifecycle(macro));

@@ -20,34 +20,21 @@ namespace InputStitch.Tests
             string program = RunningProgram("InputStitch.exe");
             string folder = Path.GetDirectoryName(program);
             string offered = Path.Combine(folder, "offered.exe");
-            bool madeConfig = !File.Exists(AppPaths.Config);
-            if (madeConfig)
-            {
-                Directory.CreateDirectory(AppPaths.Root);
-                File.WriteAllText(AppPaths.Config, "<MacroConfig />");
-            }
-            UpdateInstallReceipt receipt = null;
+            Directory.CreateDirectory(AppPaths.Root);
+            File.WriteAllText(AppPaths.Config, "<MacroConfig />");
             using (Serve("1.7.0", offered))
             {
-                try
-                {
-                    UpdateManager manager = new UpdateManager(program, new UpdateFiles());
-                    UpdateManifest manifest = manager.CheckForUpdate();
-                    Assert.Equal(new Version(1, 7, 0), manifest.Version);
-                    receipt = manager.Install(manifest);
+                UpdateManager manager = new UpdateManager(program, new UpdateFiles());
+                UpdateManifest manifest = manager.CheckForUpdate();
+                Assert.Equal(new Version(1, 7, 0), manifest.Version);
+                UpdateInstallReceipt receipt = manager.Install(manifest);
 
-                    Assert.Equal(program, receipt.InstalledPath);
-                    Assert.Equal("program 1.7.0", File.ReadAllText(program));
-                    Assert.Equal("program 1.6.2", File.ReadAllText(receipt.ExecutableBackup));
-                    Assert.Equal(File.ReadAllText(AppPaths.Config), File.ReadAllText(receipt.ConfigurationBackup));
-                    Assert.Empty(Directory.GetFiles(DownloadFolder));
-                    Assert.Equal(new[] { "InputStitch.exe", "InputStitch.exe.1.6.2.bak", "offered.exe" }, Names(folder));
-                }
-                finally
-                {
-                    if (madeConfig) File.Delete(AppPaths.Config);
-                    if (receipt != null && receipt.ConfigurationBackup != null) File.Delete(receipt.ConfigurationBackup);
-                }
+                Assert.Equal(program, receipt.InstalledPath);
+                Assert.Equal("program 1.7.0", File.ReadAllText(program));
+                Assert.Equal("program 1.6.2", File.ReadAllText(receipt.ExecutableBackup));
+                Assert.Equal(File.ReadAllText(AppPaths.Config), File.ReadAllText(receipt.ConfigurationBackup));
+                Assert.Empty(Directory.GetFiles(DownloadFolder));
+                Assert.Equal(new[] { "InputStitch.exe", "InputStitch.exe.1.6.2.bak", "offered.exe" }, Names(folder));
             }
         }
 
