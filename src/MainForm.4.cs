@@ -370,6 +370,7 @@ namespace InputStitch
             NetworkControlOptions oldNetworkControl = config.NetworkControl;
             bool oldWelcome = config.HasSeenWelcome;
             string oldReleaseSummaryVersion = config.LastShownReleaseSummaryVersion;
+            string oldProfilePath = activeProfilePath;
             try
             {
                 config = imported;
@@ -422,6 +423,7 @@ namespace InputStitch
                 // the try block may have already pushed imported values into static and engine
                 // state.
                 config = oldConfig;
+                activeProfilePath = oldProfilePath;
                 Localizer.SetLanguage(config.Language);
                 GamepadOutput.Configure(config.GamepadDeviceType);
                 if (routerSourcePolicyEvaluator != null) routerSourcePolicyEvaluator.Update(config.GamepadRouterSourcePolicy);

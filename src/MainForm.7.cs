@@ -125,7 +125,7 @@ namespace InputStitch
 
             // The effective layer is re-applied only if the deleted layer is the active one. The
             // layer is still in the list at this point, so a matching context condition on it
-            // could still select it here.
+            // could still select it here; it is applied again once the layer is gone.
             if (string.Equals(activeMappingLayerId, layer.Id, StringComparison.OrdinalIgnoreCase))
                 ApplyEffectiveMappingLayer();
 
@@ -139,8 +139,11 @@ namespace InputStitch
                     macro.MappingLayerId = "base";
                 }
             }
-            // The layer is removed last. Everything above still needs it for id comparisons.
+            // The layer is removed after everything above, which still needs it for id
+            // comparisons.
             config.MappingLayers.Remove(layer);
+            if (string.Equals(activeMappingLayerId, layer.Id, StringComparison.OrdinalIgnoreCase))
+                ApplyEffectiveMappingLayer();
         }
 
         private void BeginLayerSwitchCapture(MappingLayerDefinition layer)

@@ -489,8 +489,9 @@ namespace InputStitch
 
         /// <summary>
         /// The first match wins, in this order: explicit path, environment variable, next to the
-        /// executable, per-user cache, then the bundled third-party folder. The explicit and
-        /// environment paths are returned without an existence check.
+        /// executable, per-user cache (only a copy that matches the pinned hash), then the bundled
+        /// third-party folder. The explicit and environment paths are returned without an
+        /// existence check.
         /// </summary>
         internal static string ResolveLibraryPath(string explicitPath)
         {
@@ -516,7 +517,7 @@ namespace InputStitch
             // DLL and vice versa.
             string architecture = Environment.Is64BitProcess ? "x64" : "x86";
             string cached = Path.Combine(RuntimeCacheDirectory(architecture), "SDL3.dll");
-            if (File.Exists(cached))
+            if (File.Exists(cached) && MatchesHash(cached, Environment.Is64BitProcess ? X64DllSha256 : X86DllSha256))
             {
                 return cached;
             }
@@ -775,8 +776,8 @@ namespace InputStitch
         }
 
         /// <summary>
-        /// A missing getter and a null pointer both yield "". The native text is copied into a
-        /// managed string.
+        /// A missing getter and a null pointer both yield "". The native text, which SDL hands out
+        /// as UTF-8, is copied into a managed string.
         /// </summary>
         private static string ReadString(StringForIdDelegate getter, int deviceId)
         {
@@ -791,8 +792,11 @@ namespace InputStitch
                 return "";
             }
 
-            string value = Marshal.PtrToStringAnsi(pointer);
-            return value == null ? "" : value;
+            int length = 0;
+            while (Marshal.ReadByte(pointer, length) != 0) length++;
+            byte[] bytes = new byte[length];
+            Marshal.Copy(pointer, bytes, 0, length);
+            return Encoding.UTF8.GetString(bytes);
         }
     }
 }

@@ -83,6 +83,12 @@ namespace InputStitch.Tests
         [Fact]
         public void CompositeWithRealSdl3ReportsTheXInputPadAndSdl3Ready()
         {
+            // A cached SDL3.dll that is not the pinned build is passed over.
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InputStitch", "runtime", Environment.Is64BitProcess ? "x64" : "x86");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "SDL3.dll"), "another build");
+            Assert.Null(Sdl3NativeApi.ResolveLibraryPath(null));
+
             // The build places this machine's libSDL3.so beside the tests.
             Environment.SetEnvironmentVariable(Sdl3NativeApi.DllPathEnvironmentVariable, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libSDL3.so"));
             XInputInputService xinput = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
