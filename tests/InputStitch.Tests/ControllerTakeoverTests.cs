@@ -13,7 +13,7 @@ namespace InputStitch.Tests
         private const string Pad = @"HID\VID_045E&PID_028E&IG_00\7&takeover&0&0000";
 
         /// <summary>
-        /// A coordinator joined as MainForm.2.cs joins it: the router counts as ready while the
+        /// A coordinator joined as MainForm.Startup.cs joins it: the router counts as ready while the
         /// virtual pad holds a slot, and the routed sources are the pads the provider saw first.
         /// </summary>
         private static ControlledReplacementCoordinator Coordinator(IDeviceHidingBackend backend, IControlledReplacementJournal journal, XInputInputService xinput, int[] expected)
@@ -75,7 +75,7 @@ namespace InputStitch.Tests
         }
 
         /// <summary>
-        /// Slot acquisition joined as MainForm.2.cs joins it; the live poll also hands the journal
+        /// Slot acquisition joined as MainForm.Startup.cs joins it; the live poll also hands the journal
         /// as it stands while the controllers are disabled to the test.
         /// </summary>
         private static XInputSlotAcquisitionCoordinator Slots(FileSlotAcquisitionJournal journal, XInputInputService xinput, List<SlotAcquisitionJournalRecord> journalDuringMove)
