@@ -251,11 +251,11 @@ public partial class MainForm : Form
             try
             {
                 using (var dialog = new ControlledReplacementDialog(deviceHidingBackend,
-                    () => GamepadOutput.OwnXboxUserIndex,
-                    () => GamepadOutput.IsConnected,
-                    () => GamepadOutput.ConnectedType,
+                    GetOwnXboxUserIndex,
+                    IsVirtualGamepadConnected,
+                    GetConnectedGamepadType,
                     () => config.GamepadRouterEnabled && gamepadRouter != null && gamepadRouter.Enabled && GamepadOutput.OwnXboxUserIndex >= 0 && (routerSourcePolicyEvaluator == null || routerSourcePolicyEvaluator.IsAllVisible),
-                    () => controlledReplacement != null && controlledReplacement.Active,
+                    IsControlledReplacementActive,
                     BeginControlledReplacement,
                     StopControlledReplacement))
                     dialog.ShowDialog(this);

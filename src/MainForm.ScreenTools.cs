@@ -918,7 +918,6 @@ namespace InputStitch
 
         private static int GetOwnXboxUserIndex() { return GamepadOutput.OwnXboxUserIndex; }
         private int[] GetConnectedGamepadIndices() { return gamepadInput == null ? new int[0] : gamepadInput.ConnectedDeviceIndices(); }
-        private static int GetOwnXboxUserIndexForInput() { return GamepadOutput.OwnXboxUserIndex; }
         private static bool IsVirtualGamepadConnected() { return GamepadOutput.IsConnected; }
         private static string GetConnectedGamepadType() { return GamepadOutput.ConnectedType; }
         private static DateTime GetUtcNow() { return DateTime.UtcNow; }
@@ -930,7 +929,6 @@ namespace InputStitch
         /// </summary>
         private static void ReleaseVirtualGamepad() { GamepadOutput.NeutralizeAll(); GamepadOutput.Disconnect(); }
         private static void ConnectXbox360Gamepad() { GamepadOutput.Configure("Xbox360"); GamepadOutput.EnsureConnected("Xbox360"); }
-        private static int GetOwnXboxUserIndexForIdle() { return GamepadOutput.OwnXboxUserIndex; }
         /// <summary>
         /// Polls before reading so the indices reflect the current device state rather than the
         /// last poll.
@@ -941,13 +939,11 @@ namespace InputStitch
         /// an index of 0 or more.
         /// </summary>
         private bool IsGamepadRouterActive() { return config.GamepadRouterEnabled && gamepadRouter != null && gamepadRouter.Enabled && GamepadOutput.OwnXboxUserIndex >= 0; }
-        private static int GetOwnXboxUserIndexForRouter() { return GamepadOutput.OwnXboxUserIndex; }
         private SlotAcquisitionResult AcquireXInputSlot(IEnumerable<GamingDeviceDescriptor> devices, int targetSlot)
         {
             return slotAcquisition.Acquire(devices, targetSlot);
         }
-        private static int GetOwnXboxUserIndexForSlots() { return GamepadOutput.OwnXboxUserIndex; }
-        private ControlledReplacementResult BeginControlledReplacement(IEnumerable<string> paths, int targetSlot)
+        private ControlledReplacementResult BeginReplacementForPaths(IEnumerable<string> paths, int targetSlot)
         {
             return controlledReplacement.Begin(paths, targetSlot);
         }
@@ -971,7 +967,6 @@ namespace InputStitch
                 outputOwnership.SetUp(IdleOutputSourceId, input);
             }
         }
-        private static int GetOwnXboxUserIndexForReplacement() { return GamepadOutput.OwnXboxUserIndex; }
         private void OnIdleGamepadFailed(Exception ex)
         {
             // The idle gamepad is disabled and saved first so it does not restart on the next

@@ -20,20 +20,14 @@ namespace InputStitch
             // The stop callback only records the run id and reason in the runtime trace. The
             // coordinator shares runLock with the form, so held mappings and run state are changed
             // under one lock.
-            runCoordinator = new MacroRunCoordinator(runLock, delegate(long id, string reason) { runtimeTrace.Add("stop-request", "run=" + id + "; reason=" + reason); });
+            runCoordinator = new MacroRunCoordinator(runLock, TraceStopRequest);
             // With no backend supplied, output goes through DirectOutputBackend. Every later
             // output path, including idle input and the router, shares this one ownership manager.
             outputOwnership = new OutputOwnershipManager(outputBackend ?? new DirectOutputBackend());
             macroExecutor = new MacroExecutor(runCoordinator, outputOwnership, runtimeTrace, new MainFormExecutionEnvironment(this));
             // Runs are stopped before the worker pool is disposed, so no run is left holding a
             // worker when the pool goes away.
-            Disposed += delegate
-            {
-                StopAllMacroRuns("dispose");
-                macroWorkers.Dispose();
-                DisposeCrosshair();
-                DisposeScreenTools();
-            };
+            Disposed += OnMainFormDisposed;
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(96F, 96F);
             Text = "InputStitch 1.6.2";
@@ -110,8 +104,8 @@ namespace InputStitch
             foregroundTimer.Interval = 50;
             foregroundTimer.Tick += ForegroundTimer_Tick;
             foregroundTimer.Start();
-            Activated += delegate { ReconcileHookState("main-window-activated"); UpdateUiSafetyPauseState(false); };
-            Deactivate += delegate { ReconcileHookState("main-window-deactivated"); UpdateUiSafetyPauseState(false); };
+            Activated += OnMainFormActivated;
+            Deactivate += OnMainFormDeactivated;
             Resize += MainForm_Resize;
             // A hook installation failure is logged and shown, but startup continues. hooks then
             // stays unset, and the raw keyboard fallback below is still registered.
@@ -127,7 +121,7 @@ namespace InputStitch
             }
             rawKeyboardFallback = new RawKeyboardFallback();
             rawKeyboardFallback.Input += HandleRawKeyboardFallback;
-            XInputInputService xinputProvider = new XInputInputService(() => GamepadOutput.OwnXboxUserIndex);
+            XInputInputService xinputProvider = new XInputInputService(GetOwnXboxUserIndex);
             sdl3Input = config.Sdl3InputEnabled ? new Sdl3InputProvider(new Sdl3NativeApi()) : null;
             // When SDL3 input is enabled, XInput and SDL3 are combined behind one provider.
             // Otherwise XInput is used alone. The down and up handlers are attached to whichever
@@ -137,66 +131,34 @@ namespace InputStitch
             gamepadInput.InputUp = HandleControllerInputUp;
             string deviceRegistryPath = AppPaths.DeviceRegistry;
             CompositeGamingDeviceDiscovery gamingDiscovery = new CompositeGamingDeviceDiscovery(new WindowsXusbGamingDeviceDiscovery(), new HidHideGamingDeviceDiscovery(deviceHidingBackend));
-            // These delegates read gamepadInput, sdl3Input and GamepadOutput on every call rather
+            // These methods read gamepadInput, sdl3Input and GamepadOutput on every call rather
             // than capturing values, so the identity service always sees the current provider and
             // virtual slot.
-            Func<int[]> deviceIndices = delegate { return gamepadInput == null ? new int[0] : gamepadInput.ConnectedDeviceIndices(); };
-            Func<int> ownUserIndex = delegate { return GamepadOutput.OwnXboxUserIndex; };
-            Func<bool> xboxConnected = delegate { return GamepadOutput.IsConnected; };
-            Func<string> virtualType = delegate { return GamepadOutput.ConnectedType; };
-            Func<DateTime> clock = delegate { return DateTime.UtcNow; };
-            Func<long> topologyVersion = delegate { return gamepadInput == null ? 0L : gamepadInput.TopologyVersion; };
-            Func<IList<GamingDeviceDescriptor>> sdl3Devices = delegate { return sdl3Input == null ? null : sdl3Input.CurrentGamingDevices(); };
-            deviceIdentityService = new DeviceIdentityService(deviceRegistryPath, gamingDiscovery, deviceIndices, ownUserIndex, xboxConnected, virtualType, clock, topologyVersion, sdl3Devices);
+            deviceIdentityService = new DeviceIdentityService(deviceRegistryPath, gamingDiscovery, GetConnectedGamepadIndices, GetOwnXboxUserIndex, IsVirtualGamepadConnected, GetConnectedGamepadType, GetUtcNow, GetGamepadTopologyVersion, GetCurrentGamingDevices);
             routerSourcePolicyEvaluator = new RouterSourcePolicyEvaluator(deviceIdentityService, config.GamepadRouterSourcePolicy);
             gamepadRouter = new GamepadRouterService(outputOwnership, routerSourcePolicyEvaluator);
             gamepadRouter.Configure(config.GamepadRouterEnabled);
-            IDeviceHidingBackend hidingBackendForSlots = deviceHidingBackend;
-            IPnpDeviceControl pnpControlForSlots = pnpDeviceControl;
-            Action disconnectOwnedXbox = delegate { GamepadOutput.NeutralizeAll(); GamepadOutput.Disconnect(); };
-            Action disableHidingAndPlugGenericXbox = delegate { GamepadOutput.Configure("Xbox360"); GamepadOutput.EnsureConnected("Xbox360"); };
-            Func<int> ownSlot = delegate { return GamepadOutput.OwnXboxUserIndex; };
             // Polling happens before slot indices are read, so slot acquisition works on live
             // XInput slots rather than the last scheduled sample.
-            Func<int[]> pollLiveXInputSlots = delegate { if (gamepadInput == null) return new int[0]; gamepadInput.Poll(); return gamepadInput.ConnectedDeviceIndices(); };
-            slotAcquisition = new XInputSlotAcquisitionCoordinator(hidingBackendForSlots, pnpControlForSlots, disconnectOwnedXbox, disableHidingAndPlugGenericXbox, ownSlot, pollLiveXInputSlots, slotAcquisitionJournal);
-            IDeviceHidingBackend hidingBackend = deviceHidingBackend;
-            // Upgrading a replacement needs the router enabled in both the config and the service,
-            // and an owned virtual Xbox slot (index ≥ 0).
-            Func<bool> routerCanUpgrade = delegate { return config.GamepadRouterEnabled && gamepadRouter != null && gamepadRouter.Enabled && GamepadOutput.OwnXboxUserIndex >= 0; };
-            controlledReplacement = new ControlledReplacementCoordinator(hidingBackend, routerCanUpgrade, delegate { return GamepadOutput.OwnXboxUserIndex; }, ValidateControlledReplacementSourceHealth, ValidateControlledReplacementRuntimeSourceHealth, Application.ExecutablePath, replacementJournal);
-            Func<IEnumerable<GamingDeviceDescriptor>, int, SlotAcquisitionResult> acquireSelectedXInputSlot = delegate(IEnumerable<GamingDeviceDescriptor> devices, int targetSlot) { return slotAcquisition.Acquire(devices, targetSlot); };
-            Func<int> currentOwnXboxSlot = delegate { return GamepadOutput.OwnXboxUserIndex; };
-            Func<bool> prepareHiding = PrepareControlledTakeoverForHiding;
-            Func<IEnumerable<string>, int, ControlledReplacementResult> beginReplacement = delegate(IEnumerable<string> paths, int targetSlot) { return controlledReplacement.Begin(paths, targetSlot); };
-            controlledTakeoverPipeline = new ControlledTakeoverPipeline(acquireSelectedXInputSlot, currentOwnXboxSlot, prepareHiding, beginReplacement);
-            Func<bool> controlledReplacementProbeEnabled = delegate { return controlledReplacement != null && controlledReplacement.Active; };
+            slotAcquisition = new XInputSlotAcquisitionCoordinator(deviceHidingBackend, pnpDeviceControl, ReleaseVirtualGamepad, ConnectXbox360Gamepad, GetOwnXboxUserIndex, PollConnectedGamepadIndices, slotAcquisitionJournal);
+            // A replacement needs the router enabled in both the config and the service, and an
+            // owned virtual Xbox slot (index ≥ 0).
+            controlledReplacement = new ControlledReplacementCoordinator(deviceHidingBackend, IsGamepadRouterActive, GetOwnXboxUserIndex, ValidateControlledReplacementSourceHealth, ValidateControlledReplacementRuntimeSourceHealth, Application.ExecutablePath, replacementJournal);
+            controlledTakeoverPipeline = new ControlledTakeoverPipeline(AcquireXInputSlot, GetOwnXboxUserIndex, PrepareControlledTakeoverForHiding, BeginReplacementForPaths);
             // With no replacement coordinator, the health probe reports OK, so the monitor never
             // fails on a takeover that cannot exist.
-            Func<ControlledReplacementHealthSnapshot> probeControlledReplacementHealth = delegate { return controlledReplacement == null ? ControlledReplacementHealthSnapshot.Ok("takeover-unavailable") : controlledReplacement.ProbeHealth(0); };
-            controlledReplacementHealthMonitor = new ControlledReplacementHealthMonitor(controlledReplacementProbeEnabled, probeControlledReplacementHealth, HandleControlledReplacementHealthFailure, RawKeyboardReleaseDedupMilliseconds, 2);
+            controlledReplacementHealthMonitor = new ControlledReplacementHealthMonitor(IsControlledReplacementActive, ProbeControlledReplacementHealth, HandleControlledReplacementHealthFailure, RawKeyboardReleaseDedupMilliseconds, 2);
             // The gamepad input pipeline ticks every 10 ms. A failed tick is logged and does not
             // stop the scheduler.
-            inputPipelineScheduler = new InputPipelineScheduler(10, TickGamepadInput, ex => AppLog.Write("Input pipeline tick failed", ex));
+            inputPipelineScheduler = new InputPipelineScheduler(10, TickGamepadInput, LogInputPipelineTickFailure);
             inputPipelineScheduler.Start();
-            Action ensureIdleGamepadOutput = delegate { GamepadOutput.EnsureConnected(); };
             // Idle input is sent under its own source id through the ownership manager. Clearing
             // ownership on emergency stop therefore also releases idle-held inputs.
-            Action<InputSpec, bool> setIdleOutput = delegate(InputSpec input, bool down) { if (down) outputOwnership.SetDown(IdleOutputSourceId, input); else outputOwnership.SetUp(IdleOutputSourceId, input); };
-            idleGamepad = new IdleGamepadService(ensureIdleGamepadOutput, setIdleOutput, () => GamepadOutput.OwnXboxUserIndex, IdleGamepadService.MonotonicMilliseconds, true, true);
+            idleGamepad = new IdleGamepadService(EnsureGamepadConnected, SetIdleOutput, GetOwnXboxUserIndex, IdleGamepadService.MonotonicMilliseconds, true, true);
             // Any idle gamepad failure turns the feature off and saves the config, so the failure
             // does not recur on the next start. Driver guidance is shown only for
             // GamepadOutputException.
-            idleGamepad.Failed += ex =>
-            {
-                config.IdleGamepad.Enabled = false;
-                SaveConfig();
-                SetStatusSafe(Localizer.IsEnglish
-                    ? "Idle gamepad input stopped: " + ex.Message
-                    : "闲置手柄输入已停止：" + ex.Message);
-                GamepadOutputException outputException = ex as GamepadOutputException;
-                if (outputException != null) GamepadDriverGuidance.Show(this, outputException);
-            };
+            idleGamepad.Failed += OnIdleGamepadFailed;
             idleGamepad.Configure(config.IdleGamepad, false);
             FormClosing += MainForm_FormClosing;
             Shown += delegate
