@@ -104,7 +104,7 @@ namespace InputStitch
     internal sealed class ControlledReplacementCoordinator
     {
         private readonly IDeviceHidingBackend backend;
-        private readonly Func<bool> routerCanUpgrade;
+        private readonly Func<bool> routerReady;
         private readonly Func<int> ownSlot;
         private readonly Func<bool> sourcesVisibleAfterHiding;
         private readonly Func<bool> sourcesVisibleAtRuntime;
@@ -115,10 +115,10 @@ namespace InputStitch
         private volatile ControlledReplacementState state = ControlledReplacementState.Idle;
         private volatile string lastMessage = "";
 
-        internal ControlledReplacementCoordinator(IDeviceHidingBackend backend, Func<bool> routerCanUpgrade, Func<int> ownSlot, Func<bool> sourcesVisibleAfterHiding, Func<bool> sourcesVisibleAtRuntime, string applicationPath, IControlledReplacementJournal journal)
+        internal ControlledReplacementCoordinator(IDeviceHidingBackend backend, Func<bool> routerReady, Func<int> ownSlot, Func<bool> sourcesVisibleAfterHiding, Func<bool> sourcesVisibleAtRuntime, string applicationPath, IControlledReplacementJournal journal)
         {
             this.backend = backend;
-            this.routerCanUpgrade = routerCanUpgrade;
+            this.routerReady = routerReady;
             this.ownSlot = ownSlot;
             this.sourcesVisibleAfterHiding = sourcesVisibleAfterHiding;
             this.sourcesVisibleAtRuntime = sourcesVisibleAtRuntime;
@@ -160,7 +160,7 @@ namespace InputStitch
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 if (paths.Count == 0) return Refuse(ControlledReplacementState.NoSourceDevices, "No controller device was selected for takeover.");
-                if (!routerCanUpgrade()) return Refuse(ControlledReplacementState.RouterNotReady, "Controller merging must be enabled with a connected virtual Xbox controller first.");
+                if (!routerReady()) return Refuse(ControlledReplacementState.RouterNotReady, "Controller merging must be enabled with a connected virtual Xbox controller first.");
                 if (ownSlot() != targetSlot) return Refuse(ControlledReplacementState.SlotAcquisitionFailed, "The virtual controller does not hold XInput slot " + targetSlot + ".");
                 if (!backend.IsAvailable) return Refuse(ControlledReplacementState.BackendUnavailable, "The device hiding driver (HidHide) is not available.");
                 IList<string> hidden = backend.ListHiddenDevices();
@@ -227,7 +227,7 @@ namespace InputStitch
             if (!Active) return ControlledReplacementHealthSnapshot.Ok("inactive");
             int slot = ownSlot();
             if (slot != expectedSlot) return ControlledReplacementHealthSnapshot.Fail("the virtual controller left XInput slot " + expectedSlot + " (now " + slot + ")");
-            if (!routerCanUpgrade()) return ControlledReplacementHealthSnapshot.Fail("controller merging stopped");
+            if (!routerReady()) return ControlledReplacementHealthSnapshot.Fail("controller merging stopped");
             if (!sourcesVisibleAtRuntime()) return ControlledReplacementHealthSnapshot.Fail("a routed source controller disappeared");
             return ControlledReplacementHealthSnapshot.Ok("virtual controller on XInput slot " + slot + "; routed sources visible");
         }

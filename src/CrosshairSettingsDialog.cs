@@ -225,10 +225,10 @@ namespace InputStitch {
             var result = CaptureOptions();
             preview.Options = result; preview.Invalidate();
             gapLabel.Text = result.Style == CrosshairStyle.CornerCutSquare ? T("四角缺口", "Corner gap (px)") : T("中心间隙", "Center gap (px)");
-            bool dotOnly = result.Style == CrosshairStyle.Dot || result.Style == CrosshairStyle.Square;
+            bool noLines = result.Style == CrosshairStyle.Dot || result.Style == CrosshairStyle.Square;
             // Dot and square draw no lines, so line width and gap are off; rings have no gap. The
             // centre dot size applies only to the two styles that add a dot.
-            line.Enabled = !dotOnly; gap.Enabled = !dotOnly && result.Style != CrosshairStyle.Ring && result.Style != CrosshairStyle.RingDot;
+            line.Enabled = !noLines; gap.Enabled = !noLines && result.Style != CrosshairStyle.Ring && result.Style != CrosshairStyle.RingDot;
             dot.Enabled = result.Style == CrosshairStyle.CrossDot || result.Style == CrosshairStyle.RingDot;
             border.Enabled = outlineColor.Enabled = result.Outline;
             color.Text = draft.Color; outlineColor.Text = draft.OutlineColor;
@@ -255,8 +255,8 @@ namespace InputStitch {
                 // The on-screen copy takes its enabled and visible state from the preview checkbox
                 // alone, so turning the preview off hides the overlay without changing the saved
                 // flags.
-                var preview = result.Clone(); preview.Enabled = preview.Visible = livePreview.Checked;
-                screenPreview(preview);
+                var onScreen = result.Clone(); onScreen.Enabled = onScreen.Visible = livePreview.Checked;
+                screenPreview(onScreen);
             }
         }
 

@@ -45,7 +45,7 @@ namespace InputStitch
         private readonly IGamingDeviceDiscovery discovery;
         private readonly Func<int[]> deviceIndices;
         private readonly Func<int> ownUserIndex;
-        private readonly Func<bool> xboxConnected;
+        private readonly Func<bool> virtualConnected;
         private readonly Func<string> virtualType;
         private readonly Func<DateTime> clock;
         private readonly Func<long> topologyVersion;
@@ -57,13 +57,13 @@ namespace InputStitch
         private volatile DeviceInventorySnapshot current;
 
         internal DeviceIdentityService(string registryPath, IGamingDeviceDiscovery discovery, Func<int[]> deviceIndices, Func<int> ownUserIndex,
-            Func<bool> xboxConnected, Func<string> virtualType, Func<DateTime> clock, Func<long> topologyVersion, Func<IList<GamingDeviceDescriptor>> sdl3Devices)
+            Func<bool> virtualConnected, Func<string> virtualType, Func<DateTime> clock, Func<long> topologyVersion, Func<IList<GamingDeviceDescriptor>> sdl3Devices)
         {
             store = new AtomicXmlFileStore<DeviceRegistryFile>(registryPath);
             this.discovery = discovery;
             this.deviceIndices = deviceIndices;
             this.ownUserIndex = ownUserIndex;
-            this.xboxConnected = xboxConnected;
+            this.virtualConnected = virtualConnected;
             this.virtualType = virtualType;
             this.clock = clock;
             this.topologyVersion = topologyVersion;
@@ -108,7 +108,7 @@ namespace InputStitch
                     snapshot.DiscoveryStatus = "failed: " + ex.Message;
                 }
 
-                int own = xboxConnected() ? ownUserIndex() : -1;
+                int own = virtualConnected() ? ownUserIndex() : -1;
                 List<int> slots = (deviceIndices() ?? new int[0]).Where(i => i >= 0 && i < 4 && i != own).OrderBy(i => i).ToList();
                 List<GamingDeviceDescriptor> xusb = discovered.Where(d => d.Present && d.ProviderName == "xusb").ToList();
                 snapshot.XInputTopologyStable = xusb.Count == slots.Count;
@@ -141,7 +141,7 @@ namespace InputStitch
                 {
                     AddKnown(snapshot, device, DeviceInventoryRole.SdlController, -1);
                 }
-                if (xboxConnected())
+                if (virtualConnected())
                 {
                     snapshot.Items.Add(new DeviceInventoryItem
                     {

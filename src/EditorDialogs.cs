@@ -67,7 +67,7 @@ namespace InputStitch
         private bool busy;
         internal bool CompactWidth = true;
         private ToolTip uiToolTip;
-        private Control parent;
+        private Control hookedParent;
         private string[] measuredItems;
         private int[] measuredWidths;
         private Font measuredFont;
@@ -226,7 +226,7 @@ namespace InputStitch
             base.OnSizeChanged(e);
             FitWidth();
         }
-        private void OnLayout(object sender, LayoutEventArgs e)
+        private void Parent_Layout(object sender, LayoutEventArgs e)
         {
             FitWidth();
         }
@@ -236,10 +236,10 @@ namespace InputStitch
         /// </summary>
         protected override void OnParentChanged(EventArgs e)
         {
-            if (parent != null) parent.Layout -= OnLayout;
+            if (hookedParent != null) hookedParent.Layout -= Parent_Layout;
             base.OnParentChanged(e);
-            parent = Parent;
-            if (parent != null) parent.Layout += OnLayout;
+            hookedParent = Parent;
+            if (hookedParent != null) hookedParent.Layout += Parent_Layout;
             FitWidth();
         }
         /// <summary>
@@ -249,10 +249,10 @@ namespace InputStitch
         {
             if (disposing)
             {
-                if (parent != null)
+                if (hookedParent != null)
                 {
-                    parent.Layout -= OnLayout;
-                    parent = null;
+                    hookedParent.Layout -= Parent_Layout;
+                    hookedParent = null;
                 }
                 if (uiToolTip != null)
                 {

@@ -58,7 +58,7 @@ namespace InputStitch
                     // current backend alone.
                     if (!object.ReferenceEquals(GamepadOutput.backend, this.replacement)) return;
                     // A test must not leave a synthetic Connected backend active if its scope unwinds
-                    // through an assertion/exception. Restore the previous boundary before releasing.
+                    // through an assertion/exception. Restore the previous backend before releasing.
                     try { this.replacement.Disconnect(); } catch { }
                     GamepadOutput.backend = this.previous;
                 }

@@ -42,14 +42,14 @@ public partial class MainForm : Form
             sb.AppendLine((Localizer.IsEnglish ? "Controller takeover: " : "手柄接管：") + replacementState);
             int advancedRules = 0;
             if (config != null && config.Macros != null)
-                foreach (var mx in config.Macros)
-                    if (mx != null && (ActivatorModes.UsesAdvancedPolicy(mx) || (mx.Conditions != null && !mx.Conditions.IsEmpty)))
+                foreach (var macro in config.Macros)
+                    if (macro != null && (ActivatorModes.UsesAdvancedPolicy(macro) || (macro.Conditions != null && !macro.Conditions.IsEmpty)))
                         advancedRules++;
             sb.AppendLine((Localizer.IsEnglish ? "Activation rules: " : "激活规则：") + "configured=" + advancedRules + "; tracked=" + activatorEngine.TrackedCount);
             if (controlledReplacementHealthMonitor != null)
             {
-                var ch = controlledReplacementHealthMonitor.LastSnapshot;
-                sb.AppendLine((Localizer.IsEnglish ? "Takeover health: " : "接管健康监控：") + (controlledReplacementHealthMonitor.Monitoring ? (Localizer.IsEnglish ? "monitoring" : "监控中") : (Localizer.IsEnglish ? "inactive" : "未运行")) + "; " + (ch == null ? controlledReplacementHealthStatus : (ch.Healthy ? "OK: " : "FAIL: ") + ch.Reason) + "; failures=" + controlledReplacementHealthMonitor.ConsecutiveFailures);
+                var health = controlledReplacementHealthMonitor.LastSnapshot;
+                sb.AppendLine((Localizer.IsEnglish ? "Takeover health: " : "接管健康监控：") + (controlledReplacementHealthMonitor.Monitoring ? (Localizer.IsEnglish ? "monitoring" : "监控中") : (Localizer.IsEnglish ? "inactive" : "未运行")) + "; " + (health == null ? controlledReplacementHealthStatus : (health.Healthy ? "OK: " : "FAIL: ") + health.Reason) + "; failures=" + controlledReplacementHealthMonitor.ConsecutiveFailures);
             }
             if (replacementExpectedControllerSlots != null && replacementExpectedControllerSlots.Length > 0)
                 sb.AppendLine((Localizer.IsEnglish ? "Expected routed XInput sources: " : "预期被路由的 XInput 来源：") + string.Join(",", replacementExpectedControllerSlots));
@@ -158,8 +158,8 @@ public partial class MainForm : Form
             sb.AppendLine("ControlledReplacement: " + (controlledReplacement == null ? "unavailable" : controlledReplacement.State + "; " + controlledReplacement.LastMessage));
             if (controlledReplacementHealthMonitor != null)
             {
-                var ch2 = controlledReplacementHealthMonitor.LastSnapshot;
-                sb.AppendLine("TakeoverHealthMonitoring: " + (controlledReplacementHealthMonitor.Monitoring ? "active" : "inactive") + "; consecutiveFailures=" + controlledReplacementHealthMonitor.ConsecutiveFailures + "; last=" + (ch2 == null ? controlledReplacementHealthStatus : (ch2.Healthy ? "OK: " : "FAIL: ") + ch2.Reason));
+                var health = controlledReplacementHealthMonitor.LastSnapshot;
+                sb.AppendLine("TakeoverHealthMonitoring: " + (controlledReplacementHealthMonitor.Monitoring ? "active" : "inactive") + "; consecutiveFailures=" + controlledReplacementHealthMonitor.ConsecutiveFailures + "; last=" + (health == null ? controlledReplacementHealthStatus : (health.Healthy ? "OK: " : "FAIL: ") + health.Reason));
             }
             sb.AppendLine("ExpectedRoutedXInputSources: " + ((replacementExpectedControllerSlots == null || replacementExpectedControllerSlots.Length == 0) ? "none" : string.Join(",", replacementExpectedControllerSlots)));
             sb.AppendLine("ReplacementRecoveryWarning: " + (string.IsNullOrWhiteSpace(replacementRecoveryWarning) ? "none" : replacementRecoveryWarning));
@@ -178,8 +178,8 @@ public partial class MainForm : Form
             if (config != null && config.Macros != null)
                 for (int i = 0; i < config.Macros.Count; i++)
                 {
-                    var map = config.Macros[i];
-                    if (map != null && (ActivatorModes.UsesAdvancedPolicy(map) || (map.Conditions != null && !map.Conditions.IsEmpty))) sb.AppendLine("ActivationRule[" + i + "]: " + DescribeActivationRule(map));
+                    var macro = config.Macros[i];
+                    if (macro != null && (ActivatorModes.UsesAdvancedPolicy(macro) || (macro.Conditions != null && !macro.Conditions.IsEmpty))) sb.AppendLine("ActivationRule[" + i + "]: " + DescribeActivationRule(macro));
                 }
             sb.AppendLine("PanicTrigger: " + InputNames.FormatTrigger(config == null ? null : config.PanicTrigger));
             sb.AppendLine("GlobalTriggersSuspended: " + (manualTriggerSuspend ? Localizer.T("是") : Localizer.T("否")));

@@ -364,7 +364,7 @@ namespace InputStitch
             };
             toolsMenu.Items.Add(diagnosticsMenuItem);
             openConfigFolderMenuItem = new ToolStripMenuItem();
-            openConfigFolderMenuItem.Click += OpenConfigFolderButton_Click;
+            openConfigFolderMenuItem.Click += OpenConfigFolderMenuItem_Click;
             toolsMenu.Items.Add(openConfigFolderMenuItem);
             openLogMenuItem = new ToolStripMenuItem();
             openLogMenuItem.Click += delegate {

@@ -254,11 +254,11 @@ namespace InputStitch
                 MappingLayerDefinition layer = FindMappingLayer(MacroLayerId(macro));
                 if (layer != null && !layer.IsBase) detail += " · " + (string.IsNullOrWhiteSpace(layer.Name) ? layer.Id : layer.Name);
             }
-            Rectangle text = new Rectangle(e.Bounds.Left + 12, e.Bounds.Top + 8, e.Bounds.Width - 20, e.Font.Height + 4);
+            Rectangle textBounds = new Rectangle(e.Bounds.Left + 12, e.Bounds.Top + 8, e.Bounds.Width - 20, e.Font.Height + 4);
             using (Font bold = new Font(e.Font, FontStyle.Bold))
-                TextRenderer.DrawText(e.Graphics, macroList.Items[e.Index].ToString(), bold, text, macro != null && !macro.Enabled ? EditorTheme.Muted : EditorTheme.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-            text.Offset(0, e.Font.Height + 6);
-            TextRenderer.DrawText(e.Graphics, detail, e.Font, text, EditorTheme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(e.Graphics, macroList.Items[e.Index].ToString(), bold, textBounds, macro != null && !macro.Enabled ? EditorTheme.Muted : EditorTheme.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            textBounds.Offset(0, e.Font.Height + 6);
+            TextRenderer.DrawText(e.Graphics, detail, e.Font, textBounds, EditorTheme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
 
         /// <summary>
@@ -289,8 +289,8 @@ namespace InputStitch
         private void ShowLibraryMenu(object sender, EventArgs e)
         {
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add(new ToolStripMenuItem(EditorDialogs.T("导入宏…", "Import macros…"), null, ImportConfigButton_Click));
-            menu.Items.Add(new ToolStripMenuItem(EditorDialogs.T("导出宏…", "Export macros…"), null, ExportConfigButton_Click));
+            menu.Items.Add(new ToolStripMenuItem(EditorDialogs.T("导入宏…", "Import macros…"), null, ImportMacrosMenuItem_Click));
+            menu.Items.Add(new ToolStripMenuItem(EditorDialogs.T("导出宏…", "Export macros…"), null, ExportMacrosMenuItem_Click));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(new ToolStripMenuItem(EditorDialogs.T("保存配置方案…", "Save profile…"), null, SaveProfileButton_Click));
             menu.Items.Add(new ToolStripMenuItem(EditorDialogs.T("载入配置方案…", "Load profile…"), null, LoadProfileButton_Click));

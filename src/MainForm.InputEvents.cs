@@ -100,8 +100,8 @@ namespace InputStitch
             // A release is replayed only when the hook did not just report it, and only when
             // someone still considers the key down, either the fallback or the hook's physical
             // tracking. This avoids a release without a matching press and a doubled release.
-            bool releaseObserved = !globalReleaseObserved && (ownedFallbackDown || physicallyTrackedDown);
-            if (releaseObserved)
+            bool replayRelease = !globalReleaseObserved && (ownedFallbackDown || physicallyTrackedDown);
+            if (replayRelease)
             {
                 HandleTerminalInputReleased(BuildRawKeyboardInputEvent(raw));
                 Interlocked.Increment(ref rawKeyboardFallbackEdgeCount);
@@ -110,7 +110,7 @@ namespace InputStitch
 
             // Recovery waits until no key is held in Raw Input's view. Reinstalling the hook
             // mid-press would lose the matching up edge of the held key.
-            if (releaseObserved && rawKeyboardKeysDown.Count == 0)
+            if (replayRelease && rawKeyboardKeysDown.Count == 0)
             {
                 ScheduleInputHookRecovery("raw-keyboard-up-vk=" + vk);
             }
@@ -498,15 +498,15 @@ namespace InputStitch
             ObserveAdvancedConditionMisses(e);
             MacroTriggerTicket triggerTicket = null;
             MacroDefinition eligibleMacro;
-            bool unsuppressableAdvancedTrigger;
+            bool advancedActivatorTrigger;
             // Selecting the macro and queueing its ticket happen under one lock, so a concurrent
             // release or stop sees the pending trigger. Advanced-policy macros go to the activator
             // engine instead and get no ticket.
             lock (runLock)
             {
                 eligibleMacro = SelectEligibleTriggerMacro(e);
-                unsuppressableAdvancedTrigger = eligibleMacro != null && ActivatorModes.UsesAdvancedPolicy(eligibleMacro);
-                if (eligibleMacro != null && !unsuppressableAdvancedTrigger)
+                advancedActivatorTrigger = eligibleMacro != null && ActivatorModes.UsesAdvancedPolicy(eligibleMacro);
+                if (eligibleMacro != null && !advancedActivatorTrigger)
                 {
                     triggerTicket = runCoordinator.QueueTrigger(eligibleMacro);
                 }
@@ -516,7 +516,7 @@ namespace InputStitch
                 MacroDefinition m = eligibleMacro;
                 // A toggle press on an already running macro stops it inline. The ticket is
                 // completed at once because nothing is posted.
-                if (!unsuppressableAdvancedTrigger
+                if (!advancedActivatorTrigger
                     && m.RunMode == TriggerRunMode.Toggle
                     && IsMacroActuallyRunning(m))
                 {
@@ -535,7 +535,7 @@ namespace InputStitch
                 }
                 runtimeTrace.Add("trigger-accepted", "macro-index=" + config.Macros.IndexOf(m));
                 bool suppress = ModifierSafetyPolicy.ShouldSuppressTrigger(m);
-                if (unsuppressableAdvancedTrigger)
+                if (advancedActivatorTrigger)
                 {
                     ActivatorDecision decision = activatorEngine.OnDown(m, e, ResolveTriggerForPhysicalEvent(m.Trigger, e), IdleGamepadService.MonotonicMilliseconds(), true, true);
                     runtimeTrace.Add("activator-down", "macro-index=" + config.Macros.IndexOf(m) + "; mode=" + ActivatorModes.Normalize(m.Activator.Mode) + "; decision=" + (decision == null ? "wait" : decision.Kind.ToString()));
@@ -836,7 +836,7 @@ namespace InputStitch
             // Targets are collected under the lock, and the stop calls run after the lock is
             // released.
             List<MacroDefinition> stopParallel = new List<MacroDefinition>();
-            List<long> stopInversionRuns = new List<long>();
+            List<long> stopHoldControlledRuns = new List<long>();
             lock (runLock)
             {
                 foreach (KeyValuePair<MacroDefinition, HeldMappingRuntime> pair in activeParallelHeldMappings)
@@ -855,7 +855,7 @@ namespace InputStitch
                         && run.HoldTrigger != null
                         && ModifierSafetyPolicy.HoldTriggerReleasedByEvent(run.HoldTrigger, e))
                     {
-                        stopInversionRuns.Add(run.RunId);
+                        stopHoldControlledRuns.Add(run.RunId);
                     }
                 }
             }
@@ -863,7 +863,7 @@ namespace InputStitch
             {
                 StopParallelHeldMapping(macro, "terminal-release");
             }
-            foreach (long runId in stopInversionRuns)
+            foreach (long runId in stopHoldControlledRuns)
             {
                 StopMacroRun(runId, "terminal-release");
             }

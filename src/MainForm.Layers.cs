@@ -399,7 +399,7 @@ namespace InputStitch
 
         /// <summary>
         /// The first match in list order wins when several layers' conditions match. Callers hold
-        /// runLock despite the name.
+        /// runLock, as the name says.
         /// </summary>
         private MappingLayerDefinition FindMatchingContextLayer_NoLock()
         {
@@ -492,8 +492,8 @@ namespace InputStitch
                 if (IsMomentaryLayerHoldActive(activeMappingLayerId)) return false;
                 MappingLayerDefinition match = FindMatchingContextLayer_NoLock();
                 if (match == null) return false;
-                string m = match.IsBase ? "" : match.Id;
-                return string.Equals(m, activeMappingLayerId, StringComparison.OrdinalIgnoreCase);
+                string matchId = match.IsBase ? "" : match.Id;
+                return string.Equals(matchId, activeMappingLayerId, StringComparison.OrdinalIgnoreCase);
             }
         }
 

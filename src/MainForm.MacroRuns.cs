@@ -834,7 +834,7 @@ namespace InputStitch
             NormalizeMappingLayers(config);
             // The previous loadingUi value is restored instead of false, so a nested refresh does
             // not end an outer load early.
-            bool was = loadingUi;
+            bool wasLoading = loadingUi;
             loadingUi = true;
             try
             {
@@ -864,7 +864,7 @@ namespace InputStitch
                 for (int i = 0; shown != null && i < mappingLayerBox.Items.Count; i++)
                     if (string.Equals(((LayerChoice)mappingLayerBox.Items[i]).Id, MacroLayerId(shown), StringComparison.OrdinalIgnoreCase)) { mappingLayerBox.SelectedIndex = i; break; }
             }
-            finally { loadingUi = was; }
+            finally { loadingUi = wasLoading; }
         }
 
         private MappingLayerDefinition FindMappingLayer(string id)

@@ -163,9 +163,9 @@ namespace InputStitch
             // A null entry still gets a row, so list positions stay aligned with config.Macros.
             if (m == null) return Localizer.T("○ （空宏）");
             string mark = m.Enabled ? "● " : "○ ";
-            // When two macros share a trigger only one can consume it, so
-            // flag the conflicting (enabled) ones in the list.
-            if (m.Enabled && IsMacroTriggerConflicted(m))
+            // An enabled macro whose trigger collides with the emergency-stop trigger is flagged
+            // in the list.
+            if (m.Enabled && IsMacroPanicTriggerConflicted(m))
                 mark = "⚠ ";
             return mark + m.Name;
         }
@@ -645,7 +645,7 @@ namespace InputStitch
             UpdateRunButton();
         }
 
-        private void OpenConfigFolderButton_Click(object sender, EventArgs e)
+        private void OpenConfigFolderMenuItem_Click(object sender, EventArgs e)
         {
             try
             {
@@ -663,7 +663,7 @@ namespace InputStitch
         /// <summary>
         /// Pending name edits are committed and saved first, so the export reads current values.
         /// </summary>
-        private void ExportConfigButton_Click(object sender, EventArgs e)
+        private void ExportMacrosMenuItem_Click(object sender, EventArgs e)
         {
             CommitNameEdit();
             SaveConfig();
@@ -734,7 +734,7 @@ namespace InputStitch
             }
         }
 
-        private void ImportConfigButton_Click(object sender, EventArgs e)
+        private void ImportMacrosMenuItem_Click(object sender, EventArgs e)
         {
             bool oldPause = pauseHotkeys;
             pauseHotkeys = true;

@@ -94,7 +94,7 @@ namespace InputStitch
         /// True only for an enabled macro whose trigger collides with the emergency-stop trigger.
         /// Disabled macros are never reported.
         /// </summary>
-        private bool IsMacroTriggerConflicted(MacroDefinition macro)
+        private bool IsMacroPanicTriggerConflicted(MacroDefinition macro)
         {
             return macro != null && macro.Enabled && macro.Trigger != null &&
                 config.PanicTrigger != null && TriggersEqual(macro.Trigger, config.PanicTrigger);

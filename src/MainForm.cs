@@ -194,7 +194,7 @@ namespace InputStitch
         /// </summary>
         private InputEventInfo pendingModifierCapture;
         private MappingLayerDefinition layerSwitchCaptureTarget;
-        // Set by BeginStepCapture; invoked on the UI thread with the captured
+        // Set by BeginStepInputCapture; invoked on the UI thread with the captured
         // input.
         private Action<InputSpec> stepCaptureCallback;
         // Trigger-capture requester that wants a complete trigger back (key +

@@ -305,24 +305,24 @@ namespace InputStitch
                 // Lock-free add and remove: retry the compare-exchange until no other thread
                 // changed the delegate in between.
                 EventHandler current = disconnected;
-                EventHandler changed;
+                EventHandler expected;
                 do
                 {
-                    changed = current;
-                    EventHandler requested = (EventHandler)Delegate.Combine(changed, value);
-                    current = Interlocked.CompareExchange(ref disconnected, requested, changed);
-                } while (!ReferenceEquals(current, changed));
+                    expected = current;
+                    EventHandler requested = (EventHandler)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref disconnected, requested, expected);
+                } while (!ReferenceEquals(current, expected));
             }
             remove
             {
                 EventHandler current = disconnected;
-                EventHandler changed;
+                EventHandler expected;
                 do
                 {
-                    changed = current;
-                    EventHandler requested = (EventHandler)Delegate.Remove(changed, value);
-                    current = Interlocked.CompareExchange(ref disconnected, requested, changed);
-                } while (!ReferenceEquals(current, changed));
+                    expected = current;
+                    EventHandler requested = (EventHandler)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref disconnected, requested, expected);
+                } while (!ReferenceEquals(current, expected));
             }
         }
         internal NetworkPipeConnection(NamedPipeServerStream pipe, Process helper)

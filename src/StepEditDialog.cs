@@ -84,7 +84,7 @@ namespace InputStitch {
             captureButton.Click+=SelectVirtualKeyboardInput;
             recordButton=new EditorButton{Text=EditorDialogs.T("实际按键录入…","Press a key…"),AutoSize=true,MinimumSize=new Size(118,32),Margin=new Padding(0,0,0,4),Enabled=owner!=null};
             recordButton.AccessibleDescription=EditorDialogs.T("点击后，按下要使用的键盘键、鼠标按钮或滚轮；Esc 取消。","Click, then press a keyboard key, mouse button or wheel. Escape cancels.");
-            recordButton.Click+=CaptureButton_Click;
+            recordButton.Click+=RecordButton_Click;
             inputPanel.Controls.AddRange(new Control[]{inputText,captureButton,recordButton});root.Controls.Add(inputPanel,1,2);root.SetColumnSpan(inputPanel,2);
 
             gamepadLabel=new Label{Text="手柄控制：",Dock=DockStyle.Fill,MinimumSize=new Size(0,38),TextAlign=ContentAlignment.MiddleLeft};root.Controls.Add(gamepadLabel,0,3);
@@ -108,16 +108,16 @@ namespace InputStitch {
 
             holdLabel=new Label{Text="按住时长：",Dock=DockStyle.Fill,MinimumSize=new Size(0,36),TextAlign=ContentAlignment.MiddleLeft};root.Controls.Add(holdLabel,0,4);
             FlowLayoutPanel holdPanel=new FlowLayoutPanel();holdPanel.SuspendLayout();holdPanel.Dock=DockStyle.Fill;holdPanel.AutoSize=true;holdPanel.WrapContents=true;holdPanel.Margin=new Padding(0);
-            holdBox=new NumericUpDown();holdBox.Size=new Size(110,26);holdBox.Minimum=0;holdBox.Maximum=600000;holdBox.Value=30;holdBox.Margin=new Padding(3,4,6,6);holdPanel.Controls.Add(holdBox);Label one=new Label();one.Text="ms";one.AutoSize=true;one.Margin=new Padding(0,7,24,0);holdPanel.Controls.Add(one);
+            holdBox=new NumericUpDown();holdBox.Size=new Size(110,26);holdBox.Minimum=0;holdBox.Maximum=600000;holdBox.Value=30;holdBox.Margin=new Padding(3,4,6,6);holdPanel.Controls.Add(holdBox);Label holdUnit=new Label();holdUnit.Text="ms";holdUnit.AutoSize=true;holdUnit.Margin=new Padding(0,7,24,0);holdPanel.Controls.Add(holdUnit);
             randomDelayBox=new CheckBox();randomDelayBox.Text="随机步骤间隔";randomDelayBox.AutoSize=true;randomDelayBox.Margin=new Padding(0,6,0,0);randomDelayBox.CheckedChanged+=(s,e)=>UpdateDelayControls();holdPanel.Controls.Add(randomDelayBox);root.Controls.Add(holdPanel,1,4);root.SetColumnSpan(holdPanel,2);
 
             fixedDelayLabel=new Label{Text="步骤后间隔：",Dock=DockStyle.Fill,MinimumSize=new Size(0,36),TextAlign=ContentAlignment.MiddleLeft};root.Controls.Add(fixedDelayLabel,0,5);
             FlowLayoutPanel delayPanel=new FlowLayoutPanel();delayPanel.SuspendLayout();delayPanel.Dock=DockStyle.Fill;delayPanel.AutoSize=true;delayPanel.WrapContents=false;delayPanel.Margin=new Padding(0);
-            delayBox=new NumericUpDown();delayBox.Size=new Size(110,26);delayBox.Minimum=0;delayBox.Maximum=600000;delayBox.Value=50;delayBox.Margin=new Padding(3,4,6,6);delayPanel.Controls.Add(delayBox);Label two=new Label();two.Text="ms";two.AutoSize=true;two.Margin=new Padding(0,7,0,0);delayPanel.Controls.Add(two);root.Controls.Add(delayPanel,1,5);root.SetColumnSpan(delayPanel,2);
+            delayBox=new NumericUpDown();delayBox.Size=new Size(110,26);delayBox.Minimum=0;delayBox.Maximum=600000;delayBox.Value=50;delayBox.Margin=new Padding(3,4,6,6);delayPanel.Controls.Add(delayBox);Label delayUnit=new Label();delayUnit.Text="ms";delayUnit.AutoSize=true;delayUnit.Margin=new Padding(0,7,0,0);delayPanel.Controls.Add(delayUnit);root.Controls.Add(delayPanel,1,5);root.SetColumnSpan(delayPanel,2);
 
             randomDelayLabel=new Label{Text="随机范围：",Dock=DockStyle.Fill,MinimumSize=new Size(0,36),TextAlign=ContentAlignment.MiddleLeft};root.Controls.Add(randomDelayLabel,0,6);
             FlowLayoutPanel randomPanel=new FlowLayoutPanel();randomPanel.SuspendLayout();randomPanel.Dock=DockStyle.Fill;randomPanel.AutoSize=true;randomPanel.WrapContents=false;randomPanel.Margin=new Padding(0);
-            randomMinBox=new NumericUpDown();randomMinBox.Size=new Size(90,26);randomMinBox.Minimum=0;randomMinBox.Maximum=600000;randomMinBox.Value=45;randomMinBox.Margin=new Padding(3,4,6,6);randomPanel.Controls.Add(randomMinBox);Label dash=new Label();dash.Text="～";dash.AutoSize=true;dash.Margin=new Padding(0,7,6,0);randomPanel.Controls.Add(dash);randomMaxBox=new NumericUpDown();randomMaxBox.Size=new Size(90,26);randomMaxBox.Minimum=0;randomMaxBox.Maximum=600000;randomMaxBox.Value=60;randomMaxBox.Margin=new Padding(0,4,6,6);randomPanel.Controls.Add(randomMaxBox);Label three=new Label();three.Text="ms";three.AutoSize=true;three.Margin=new Padding(0,7,0,0);randomPanel.Controls.Add(three);root.Controls.Add(randomPanel,1,6);root.SetColumnSpan(randomPanel,2);
+            randomMinBox=new NumericUpDown();randomMinBox.Size=new Size(90,26);randomMinBox.Minimum=0;randomMinBox.Maximum=600000;randomMinBox.Value=45;randomMinBox.Margin=new Padding(3,4,6,6);randomPanel.Controls.Add(randomMinBox);Label dash=new Label();dash.Text="～";dash.AutoSize=true;dash.Margin=new Padding(0,7,6,0);randomPanel.Controls.Add(dash);randomMaxBox=new NumericUpDown();randomMaxBox.Size=new Size(90,26);randomMaxBox.Minimum=0;randomMaxBox.Maximum=600000;randomMaxBox.Value=60;randomMaxBox.Margin=new Padding(0,4,6,6);randomPanel.Controls.Add(randomMaxBox);Label rangeUnit=new Label();rangeUnit.Text="ms";rangeUnit.AutoSize=true;rangeUnit.Margin=new Padding(0,7,0,0);randomPanel.Controls.Add(rangeUnit);root.Controls.Add(randomPanel,1,6);root.SetColumnSpan(randomPanel,2);
 
             FlowLayoutPanel buttons=new FlowLayoutPanel();buttons.SuspendLayout();buttons.Dock=DockStyle.Fill;buttons.AutoSize=true;
             buttons.FlowDirection=FlowDirection.RightToLeft;buttons.WrapContents=false;buttons.Margin=new Padding(0,16,0,0);
@@ -224,7 +224,7 @@ namespace InputStitch {
         private void GamepadVectorChanged(object sender, EventArgs e) { if(loadingControls||selectedInput==null||selectedInput.Kind!=InputKind.Gamepad)return;int x,y;GamepadVector.ToCartesian((int)stickAngleBox.Value,(int)stickStrengthBox.Value,out x,out y);selectedInput.GamepadX=x;selectedInput.GamepadY=y;RefreshInputText(); }
         private void TriggerValueChanged(object sender, EventArgs e) { if(loadingControls||selectedInput==null||selectedInput.Kind!=InputKind.Gamepad)return;selectedInput.GamepadValue=(int)triggerValueBox.Value;RefreshInputText(); }
 
-        private void CaptureButton_Click(object sender, EventArgs e) {
+        private void RecordButton_Click(object sender, EventArgs e) {
             recordButton.Text=EditorDialogs.T("录入中 · Esc 取消","Listening · Esc cancels");
             recordButton.Enabled=false;
             // The callback can arrive after the dialog has closed, so it checks IsDisposed before
@@ -253,7 +253,7 @@ namespace InputStitch {
         /// Hold time applies only to Tap (index 0), and only to inputs InputSender reports as
         /// holdable. When no input is selected yet, the box stays enabled.
         /// </summary>
-        private void UpdateHoldEnabled() { bool held=actionBox.SelectedIndex==0;bool holdable=selectedInput==null||InputSender.IsHoldable(selectedInput);holdBox.Enabled=held&&holdable;holdLabel.Enabled=held&&holdable;UpdateStepPreview(); }
+        private void UpdateHoldEnabled() { bool tap=actionBox.SelectedIndex==0;bool holdable=selectedInput==null||InputSender.IsHoldable(selectedInput);holdBox.Enabled=tap&&holdable;holdLabel.Enabled=tap&&holdable;UpdateStepPreview(); }
         private void SelectVirtualKeyboardInput(object sender, EventArgs e) {
             if(ownerMain!=null)ownerMain.CancelCapture();
             // The keyboard dialog opens with the current chord. For a single non-gamepad input it

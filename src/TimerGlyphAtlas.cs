@@ -103,7 +103,7 @@ namespace InputStitch {
             // Loads the atlas as an image with white colour, default alpha and 100 percent size,
             // restored at the end.
             result.Append("<LI=\"").Append(FilePath).Append("\"><C=FFFFFF><A=0><S=100>");
-            float x=options.X,y=options.Y;var copy=0;
+            float x=options.X,y=options.Y;var layer=0;
             var elements=StringInfo.GetTextElementEnumerator(text??"");
             while(elements.MoveNext()) {
                 string value=elements.GetTextElement();
@@ -123,7 +123,7 @@ namespace InputStitch {
                 result.Append("<P=").Append(originX.ToString(CultureInfo.InvariantCulture)).Append(',')
                     .Append(originY.ToString(CultureInfo.InvariantCulture)).Append('>');
                 // Each glyph gets a fresh layer index so placements do not overwrite one another.
-                result.Append("<L").Append(copy++).Append('>');
+                result.Append("<L").Append(layer++).Append('>');
                 result.Append("<I=").Append(width/zoom).Append(',').Append(height/zoom).Append(',')
                     .Append(s.X-cropX).Append(',').Append(s.Y-cropY).Append(',')
                     .Append(width).Append(',').Append(height).Append('>');

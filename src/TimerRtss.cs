@@ -142,7 +142,7 @@ namespace InputStitch
    StringBuilder text=new StringBuilder();
    text.Append("<LI=\"").Append(filePath).Append("\"><C=FFFFFF><A=0><S=100>");
    float x=0;
-   int line=0,command=0;
+   int line=0,layer=0;
    // At most 8 lines are emitted. Glyphs beyond x 4096 or y 2048 are skipped, but the cursor still
    // advances past them.
    for(int part=0;part<options.Parts.Count&&line<8;part++)
@@ -172,7 +172,7 @@ namespace InputStitch
      int offsetX=destinationX-anchorX*zoom,offsetY=destinationY-anchorY*zoom;
      int outputWidth=(source.Width+offsetX+zoom-1)/zoom*zoom,outputHeight=(source.Height+offsetY+zoom-1)/zoom*zoom;
      text.Append("<P=").Append(anchorX.ToString(CultureInfo.InvariantCulture)).Append(',').Append(anchorY.ToString(CultureInfo.InvariantCulture)).Append("><L")
-      .Append(command++).Append("><I=").Append(outputWidth/zoom).Append(',').Append(outputHeight/zoom).Append(',')
+      .Append(layer++).Append("><I=").Append(outputWidth/zoom).Append(',').Append(outputHeight/zoom).Append(',')
       .Append(source.X-offsetX).Append(',').Append(source.Y-offsetY).Append(',').Append(outputWidth).Append(',').Append(outputHeight).Append('>');
      cursorX+=glyph.Advance+item.Style.LetterSpacing;
      x=originX+cursorX;
@@ -303,8 +303,8 @@ namespace InputStitch
       slot=-1;
       for(int candidate=1;candidate<count;candidate++)
       {
-       string available=ReadOwner(offset+candidate*size);
-       if(available.Length==0||IsStaleOwner(available)){slot=candidate;break;}
+       string occupant=ReadOwner(offset+candidate*size);
+       if(occupant.Length==0||IsStaleOwner(occupant)){slot=candidate;break;}
       }
       if(slot<0){Status="RtssNoSlot";return false;}
       byte[] identity=new byte[256];

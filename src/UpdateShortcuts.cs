@@ -31,8 +31,8 @@ internal static class UpdateShortcuts{
           // Renamed after saving, only when named like the old program file, and never over an
           // existing InputStitch.lnk.
           if(string.Equals(Path.GetFileNameWithoutExtension(p),Path.GetFileNameWithoutExtension(oldPath),StringComparison.OrdinalIgnoreCase)){
-            string refreshed=Path.Combine(Path.GetDirectoryName(p),"InputStitch.lnk");
-            if(!string.Equals(p,refreshed,StringComparison.OrdinalIgnoreCase)&&!File.Exists(refreshed))File.Move(p,refreshed);
+            string renamed=Path.Combine(Path.GetDirectoryName(p),"InputStitch.lnk");
+            if(!string.Equals(p,renamed,StringComparison.OrdinalIgnoreCase)&&!File.Exists(renamed))File.Move(p,renamed);
           }
         }catch(Exception e){AppLog.Write("Update shortcut could not be retargeted: "+p,e);}
         finally{if(l!=null&&Marshal.IsComObject(l))Marshal.FinalReleaseComObject(l);}
