@@ -269,10 +269,9 @@ namespace InputStitch
             ContextMenuStrip menu = new ContextMenuStrip();
             foreach (QuickTemplate template in QuickTemplate.All)
             {
-                QuickTemplate chosen = template;
                 ToolStripMenuItem item = new ToolStripMenuItem(template.Title);
                 item.ToolTipText = template.Description;
-                item.Click += delegate { QuickCreateMacro(chosen); };
+                item.Click += delegate { QuickCreateMacro(template); };
                 menu.Items.Add(item);
             }
             menu.Items.Add(new ToolStripSeparator());

@@ -148,8 +148,7 @@ namespace InputStitch
             hookRecoveryQueued = true;
             try
             {
-                MethodInvoker recover = null;
-                recover = delegate
+                MethodInvoker recover = delegate
                 {
                     // The flag is cleared first so that any early exit below still lets a later
                     // key-up queue another attempt.
@@ -322,7 +321,6 @@ namespace InputStitch
                 }
                 if (captureMode == CaptureMode.QuickTrigger)
                 {
-                    MethodInvoker quickTriggerInvoker = null;
                     Action<TriggerSpec> callback = quickTriggerCaptureCallback;
                     TriggerSpec captured = TriggerFromInputEvent(e);
                     // Capture state is cleared at once on this thread, so a second input arriving
@@ -331,7 +329,7 @@ namespace InputStitch
                     quickTriggerCaptureCallback = null;
                     try
                     {
-                        quickTriggerInvoker = delegate
+                        MethodInvoker quickTriggerInvoker = delegate
                         {
                             if (!recordingActive) { RefreshStatusForLanguage(); }
                             if (callback != null) { callback(captured); }
@@ -368,7 +366,6 @@ namespace InputStitch
                 }
                 if (captureMode == CaptureMode.Trigger)
                 {
-                    MethodInvoker triggerCaptureInvoker = null;
                     MacroDefinition macro = SelectedMacro;
                     if (macro != null)
                     {
@@ -380,7 +377,7 @@ namespace InputStitch
                         macro.Trigger = captured;
                         try
                         {
-                            triggerCaptureInvoker = delegate
+                            MethodInvoker triggerCaptureInvoker = delegate
                             {
                                 RefreshTriggerSelector();
                                 SaveConfig();
@@ -405,14 +402,13 @@ namespace InputStitch
                 }
                 if (captureMode == CaptureMode.LayerSwitch)
                 {
-                    MethodInvoker layerCaptureInvoker = null;
                     MappingLayerDefinition layer = layerSwitchCaptureTarget;
                     if (layer == null) { CancelCapture(); return true; }
                     TriggerSpec captured = TriggerFromInputEvent(e);
                     layer.SwitchTrigger = captured;
                     try
                     {
-                        layerCaptureInvoker = delegate { SaveConfig(); CancelCapture(); RefreshLayerChoiceLists(); SetStatusSafe((Localizer.IsEnglish ? "Layer switch shortcut saved: " : "映射层切换快捷键已保存：") + InputNames.FormatTrigger(captured)); };
+                        MethodInvoker layerCaptureInvoker = delegate { SaveConfig(); CancelCapture(); RefreshLayerChoiceLists(); SetStatusSafe((Localizer.IsEnglish ? "Layer switch shortcut saved: " : "映射层切换快捷键已保存：") + InputNames.FormatTrigger(captured)); };
                         BeginInvoke(layerCaptureInvoker);
                     }
                     catch { CancelCapture(); }
@@ -420,13 +416,12 @@ namespace InputStitch
                 }
                 if (captureMode == CaptureMode.StepInput)
                 {
-                    MethodInvoker stepCaptureInvoker = null;
                     Action<InputSpec> cb = stepCaptureCallback;
                     captureMode = CaptureMode.None;
                     stepCaptureCallback = null;
                     try
                     {
-                        stepCaptureInvoker = delegate
+                        MethodInvoker stepCaptureInvoker = delegate
                         {
                             if (!recordingActive) { RefreshStatusForLanguage(); }
                             if (cb != null) { cb(e.Input.Clone()); }

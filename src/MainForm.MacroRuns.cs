@@ -501,18 +501,13 @@ namespace InputStitch
 
         private void UpdateRunButtonSafe()
         {
-            MethodInvoker refreshRun = null;
             if (IsDisposed)
                 return;
             try
             {
                 if (InvokeRequired)
                 {
-                    if (refreshRun == null)
-                    {
-                        refreshRun = delegate { UpdateRunButton(); };
-                    }
-                    BeginInvoke((MethodInvoker)refreshRun);
+                    BeginInvoke((MethodInvoker)UpdateRunButton);
                 }
                 else
                 {

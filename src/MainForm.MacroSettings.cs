@@ -229,7 +229,7 @@ namespace InputStitch
                 infiniteBox.Checked = m.Infinite;
                 // The stored count is clamped into the box's range so that setting Value cannot
                 // throw. For example, with a range of 1-999, a stored 0 shows as 1.
-                decimal repeatValue = (decimal)m.RepeatCount;
+                decimal repeatValue = m.RepeatCount;
                 if (repeatValue < repeatBox.Minimum) repeatValue = repeatBox.Minimum;
                 if (repeatValue > repeatBox.Maximum) repeatValue = repeatBox.Maximum;
                 repeatBox.Value = repeatValue;

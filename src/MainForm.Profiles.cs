@@ -562,8 +562,7 @@ namespace InputStitch
             // Spreads new macros over five consecutive key codes. From the fifth macro onward
             // every new one gets the last code, so those triggers collide until the user changes
             // them.
-            int key = 0x77 + Math.Min(config.Macros.Count, 4);
-            macro.Trigger.VirtualKey = key;
+            macro.Trigger.VirtualKey = 0x77 + Math.Min(config.Macros.Count, 4);
             config.Macros.Add(macro);
             SaveConfig();
             RefreshMacroList(config.Macros.Count - 1);

@@ -209,18 +209,14 @@ namespace InputStitch
         /// </summary>
         private void DispatchPreparedActivator(ActivatorDecision decision)
         {
-            MethodInvoker marshalled = null;
             if (IsActivatorOwnWindowForeground() || !PreparedOutputReady(decision.Snapshot))
             {
                 try
                 {
-                    if (marshalled == null)
+                    MethodInvoker marshalled = () =>
                     {
-                        marshalled = () =>
-                        {
-                            AdmitPreparedActivator(decision, false);
-                        };
-                    }
+                        AdmitPreparedActivator(decision, false);
+                    };
                     BeginInvoke(marshalled);
                 }
                 catch
@@ -601,24 +597,20 @@ namespace InputStitch
                 // match with a conflict falls through to the network check and is not consumed.
                 if (command != 0 && TimerShortcutConflict(timer).Length == 0)
                 {
-                    MethodInvoker invoker = null;
                     try
                     {
-                        if (invoker == null)
+                        MethodInvoker invoker = () =>
                         {
-                            invoker = () =>
+                            // Every guard is checked again on the UI thread because state can
+                            // change between the hook callback and the moment the posted
+                            // delegate runs.
+                            if (shutdownStarted || IsDisposed || uiSafetyModalDepth > 0 ||
+                                uiSafetyPauseRequested || pauseHotkeys || !config.Timer.Enabled)
                             {
-                                // Every guard is checked again on the UI thread because state can
-                                // change between the hook callback and the moment the posted
-                                // delegate runs.
-                                if (shutdownStarted || IsDisposed || uiSafetyModalDepth > 0 ||
-                                    uiSafetyPauseRequested || pauseHotkeys || !config.Timer.Enabled)
-                                {
-                                    return;
-                                }
-                                ExecuteTimerControl(command);
-                            };
-                        }
+                                return;
+                            }
+                            ExecuteTimerControl(command);
+                        };
                         BeginInvoke(invoker);
                     }
                     catch (InvalidOperationException)

@@ -126,7 +126,7 @@ namespace InputStitch
             // When SDL3 input is enabled, XInput and SDL3 are combined behind one provider.
             // Otherwise XInput is used alone. The down and up handlers are attached to whichever
             // one is chosen.
-            gamepadInput = sdl3Input == null ? (IGamepadInputProvider)xinputProvider : new CompositeInputProvider(xinputProvider, sdl3Input);
+            gamepadInput = sdl3Input == null ? xinputProvider : new CompositeInputProvider(xinputProvider, sdl3Input);
             gamepadInput.InputDown = HandleControllerInputDown;
             gamepadInput.InputUp = HandleControllerInputUp;
             string deviceRegistryPath = AppPaths.DeviceRegistry;

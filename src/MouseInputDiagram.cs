@@ -54,7 +54,7 @@ internal sealed class MouseInputDiagram : Panel {
             if (handler != null) handler(kind);
         };
         positions.Add(button, new RectangleF(x, y, w, h));
-        Controls.Add((Control)button);
+        Controls.Add(button);
     }
 
     internal void SetSelection(InputKind? kind) {

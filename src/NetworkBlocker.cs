@@ -269,8 +269,7 @@ namespace InputStitch
                 // The secret is written only after the client process id matches.
                 NetworkPipeProtocol.Write(server, "HELLO\n" + secret, 10000);
                 NetworkPrivilegeHelper.RequireResponse(NetworkPipeProtocol.Read(server, 10000), "READY");
-                var connectionResult = new NetworkPipeConnection(server, process);
-                return connectionResult;
+                return new NetworkPipeConnection(server, process);
             }
             catch
             {

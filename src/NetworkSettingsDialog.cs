@@ -122,12 +122,11 @@ namespace InputStitch
             applicationLayout.Controls.Add(path, 0, 1);
             applicationLayout.Controls.Add(browse, 1, 1);
             Button addApplication = ToolFields.Button(T("添加程序…", "Add apps…"));
-            Button removeTarget = ToolFields.Button(T("移除", "Remove"));
-            removeApplication = removeTarget;
+            removeApplication = ToolFields.Button(T("移除", "Remove"));
             addApplication.Name = "networkAddApplications";
-            removeTarget.Name = "networkRemoveApplication";
+            removeApplication.Name = "networkRemoveApplication";
             addApplication.Click += delegate { ChooseApplications(true); };
-            removeTarget.Click += delegate {
+            removeApplication.Click += delegate {
                 int index = applications.SelectedIndex;
                 // Nothing selected means nothing to remove.
                 if (index < 0) return;
@@ -145,7 +144,7 @@ namespace InputStitch
             };
             count = ToolFields.Help("");
             FlowLayoutPanel editor = ToolFields.Flow(new Control[] {
-                addApplication, removeTarget, count });
+                addApplication, removeApplication, count });
             applicationLayout.Controls.Add(editor, 0, 2);
             applicationLayout.SetColumnSpan(editor, 2);
             applicationPanel.Controls.Add(applicationLayout);

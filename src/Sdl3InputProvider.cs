@@ -83,7 +83,7 @@ namespace InputStitch {
  // Edges are only computed against a real previous snapshot; the first snapshot after connect
  // seeds state silently.
  if(hadPrevious){CollectEdges(ref downs,ref ups,pair.Value,previous,current);CollectTriggerEdges(ref downs,ref ups,pair.Value,current);}
- else{const int TriggerThreshold=(int)Byte.MaxValue*80/100;leftTriggerDownByIndex[pair.Value]=current.LeftTrigger>=TriggerThreshold;rightTriggerDownByIndex[pair.Value]=current.RightTrigger>=TriggerThreshold;}
+ else{const int TriggerThreshold=byte.MaxValue*80/100;leftTriggerDownByIndex[pair.Value]=current.LeftTrigger>=TriggerThreshold;rightTriggerDownByIndex[pair.Value]=current.RightTrigger>=TriggerThreshold;}
  }
  if(enumerationSucceeded){
  // The status string is rebuilt only when the device count changes, avoiding a new string on every
@@ -149,14 +149,14 @@ namespace InputStitch {
  /// Rounds to nearest: 16383 is about half of 32767, so 16384 maps to 128. Zero or negative gives
  /// 0.
  /// </summary>
- internal static byte ScaleTrigger(short value){if(value<=0)return 0;if(value>=short.MaxValue)return 255;return (byte)(((int)value*255+16383)/short.MaxValue);}
+ internal static byte ScaleTrigger(short value){if(value<=0)return 0;if(value>=short.MaxValue)return 255;return (byte)((value*255+16383)/short.MaxValue);}
  private static bool Pressed(uint buttons,int index){return (buttons&(1u<<index))!=0;}
  /// <summary>
  /// Negating short.MinValue would overflow back to itself, so it is clamped to short.MaxValue; Y is
  /// flipped so up is positive.
  /// </summary>
  private static short InvertY(short value){return value==short.MinValue?short.MaxValue:(short)(-value);}
- private static bool IsControlDown(XInputPadState state,GamepadControl control){if(!state.Connected)return false;if(control==GamepadControl.LeftTrigger)return state.LeftTrigger>=(int)byte.MaxValue*80/100;if(control==GamepadControl.RightTrigger)return state.RightTrigger>=(int)byte.MaxValue*80/100;for(int i=0;i<EdgeControls.Length;i++)if(EdgeControls[i]==control)return (state.Buttons&EdgeMasks[i])!=0;return false;}
+ private static bool IsControlDown(XInputPadState state,GamepadControl control){if(!state.Connected)return false;if(control==GamepadControl.LeftTrigger)return state.LeftTrigger>=byte.MaxValue*80/100;if(control==GamepadControl.RightTrigger)return state.RightTrigger>=byte.MaxValue*80/100;for(int i=0;i<EdgeControls.Length;i++)if(EdgeControls[i]==control)return (state.Buttons&EdgeMasks[i])!=0;return false;}
  /// <summary>
  /// Indices start at FirstSyntheticIndex and the lowest free one is reused, so with devices on 4
  /// and 6 the next gets 5.

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Point=System.Drawing.Point;
 
 namespace InputStitch
 {

@@ -1,16 +1,8 @@
 using System;
 using System.Drawing;
-using Point=System.Drawing.Point;
 
 namespace InputStitch
 {
-using SysRect=System.Drawing.Rectangle;
-using GdiSize=System.Drawing.Size;
-using GdiFont=System.Drawing.Font;
-using GdiFontFamily=System.Drawing.FontFamily;
-using GdiFontStyle=System.Drawing.FontStyle;
-using GdiColor=System.Drawing.Color;
-
     internal static class TimerTextRenderer
     {
         /// <summary>

@@ -69,7 +69,7 @@ namespace InputStitch
             return new NumericUpDown
             {
                 Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)),
-                DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : (decimal)0.1, Width = 105,
+                DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : 0.1m, Width = 105,
                 AutoScaleMode = AutoScaleMode.None, Name = name
             };
         }
