@@ -104,7 +104,7 @@ namespace InputStitch
         private readonly object sync = new object();
         private readonly XInputPadState[] states = new XInputPadState[SlotCount];
         /// <summary>Which analog controls of each slot are pressed, in AnalogControls order.</summary>
-        private readonly bool[,] analogDown = new bool[SlotCount, 2];
+        private readonly bool[,] analogDown = new bool[SlotCount, AnalogControls.Length];
         private long topologyVersion;
         private bool disposed;
 

@@ -85,7 +85,7 @@ namespace InputStitch
             get { lock (Sync) return backend.OwnXboxUserIndex; }
         }
 
-        private static string preferredType = "Xbox360";
+        private static string preferredType = VirtualGamepadTypes.Xbox360;
 
         public static void Configure(string type)
         {

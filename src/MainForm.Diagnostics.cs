@@ -20,7 +20,7 @@ public partial class MainForm : Form
         string BuildRuntimeObservationText()
         {
             var sb = new StringBuilder();
-            sb.AppendLine("InputStitch 1.6.2");
+            sb.AppendLine("InputStitch " + AppInfo.Version);
             sb.AppendLine(Localizer.IsEnglish ? "Runtime observation" : "运行观察");
             sb.AppendLine(new string('-', 56));
             var activeLayer = FindMappingLayer(activeMappingLayerId);
@@ -140,7 +140,7 @@ public partial class MainForm : Form
         string BuildDiagnosticsText()
         {
             var sb = new StringBuilder();
-            sb.AppendLine("InputStitch 1.6.2");
+            sb.AppendLine("InputStitch " + AppInfo.Version);
             sb.AppendLine("ConfigFormat: " + (config == null ? "?" : config.FormatVersion));
             sb.AppendLine("ConfigPath: " + configPath);
             sb.AppendLine("DeviceRegistryPath: " + AppPaths.DeviceRegistry);

@@ -58,7 +58,7 @@ namespace InputStitch
         }
 
         private void ApplyLanguageToMainUi(bool userInitiated) {
-            Text = "InputStitch 1.6.2 - " + Localizer.T("键鼠与手柄宏工具");
+            Text = "InputStitch " + AppInfo.Version + " - " + Localizer.T("键鼠与手柄宏工具");
             if (toolsButton != null) {
                 toolsButton.AccessibleName = Localizer.T("设置");
             }
@@ -158,7 +158,7 @@ namespace InputStitch
         private void ChangeLanguage(string language) {
             // Any value other than "en-US", including null, becomes "zh-CN". Choosing the language
             // already in use does nothing, so the UI is not rebuilt and config is not saved.
-            string normalized = string.Equals(language, "en-US", StringComparison.OrdinalIgnoreCase) ? "en-US" : "zh-CN";
+            string normalized = string.Equals(language, Localizer.English, StringComparison.OrdinalIgnoreCase) ? Localizer.English : Localizer.Chinese;
             if (string.Equals(Localizer.Language, normalized, StringComparison.OrdinalIgnoreCase)) {
                 return;
             }
@@ -325,8 +325,8 @@ namespace InputStitch
             languageMenuItem = new ToolStripMenuItem();
             chineseLanguageMenuItem = new ToolStripMenuItem("简体中文");
             englishLanguageMenuItem = new ToolStripMenuItem("English");
-            chineseLanguageMenuItem.Click += delegate { ChangeLanguage("zh-CN"); };
-            englishLanguageMenuItem.Click += delegate { ChangeLanguage("en-US"); };
+            chineseLanguageMenuItem.Click += delegate { ChangeLanguage(Localizer.Chinese); };
+            englishLanguageMenuItem.Click += delegate { ChangeLanguage(Localizer.English); };
             languageMenuItem.DropDownItems.Add(chineseLanguageMenuItem);
             languageMenuItem.DropDownItems.Add(englishLanguageMenuItem);
             toolsMenu.Items.Add(languageMenuItem);
@@ -523,7 +523,7 @@ namespace InputStitch
                 }
                 // When the router is on, the output type is forced to "Xbox360" whatever the
                 // dialog chose. The same rule is applied again when config is written below.
-                string newGamepadType = newRouter ? "Xbox360" : dialog.SelectedGamepadType;
+                string newGamepadType = newRouter ? VirtualGamepadTypes.Xbox360 : dialog.SelectedGamepadType;
                 bool newVirtualOutputDisabled = VirtualGamepadTypes.IsDisabled(newGamepadType);
                 // Turning virtual output off stops the running runtime first;
                 // if that is declined, nothing is changed.
@@ -558,7 +558,7 @@ namespace InputStitch
                 // The type is recomputed from the stored router flag instead of reusing
                 // newGamepadType. That flag may have been forced back on by the failed takeover
                 // stop above.
-                config.GamepadDeviceType = config.GamepadRouterEnabled ? "Xbox360" : dialog.SelectedGamepadType;
+                config.GamepadDeviceType = config.GamepadRouterEnabled ? VirtualGamepadTypes.Xbox360 : dialog.SelectedGamepadType;
                 bool oldSdl3 = config.Sdl3InputEnabled;
                 config.Sdl3InputEnabled = dialog.Sdl3InputEnabled;
                 IdleGamepadOptions selectedIdleOptions = dialog.SelectedIdleOptions;

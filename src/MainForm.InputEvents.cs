@@ -28,10 +28,10 @@ namespace InputStitch
             // The mask packs the modifiers as bits: 1 is Ctrl, 2 is Shift, 4 is Alt and 8 is Win.
             // For example, a mask of 5 sets Ctrl and Alt.
             int modifiers = PhysicalInputState.GetModifierMask();
-            info.Ctrl = (modifiers & 1) != 0;
-            info.Shift = (modifiers & 2) != 0;
-            info.Alt = (modifiers & 4) != 0;
-            info.Win = (modifiers & 8) != 0;
+            info.Ctrl = (modifiers & ModifierSafetyPolicy.Ctrl) != 0;
+            info.Shift = (modifiers & ModifierSafetyPolicy.Shift) != 0;
+            info.Alt = (modifiers & ModifierSafetyPolicy.Alt) != 0;
+            info.Win = (modifiers & ModifierSafetyPolicy.Win) != 0;
             return info;
         }
 
@@ -140,7 +140,7 @@ namespace InputStitch
             }
             // This converts 5000 ms into Stopwatch ticks. With a 10 MHz frequency that is
             // 50,000,000 ticks. Math.Max keeps the value at least 1.
-            long cooldown = Math.Max(1L, (5000L * Stopwatch.Frequency) / 1000L);
+            long cooldown = Math.Max(1L, (HookRecoveryCooldownMilliseconds * Stopwatch.Frequency) / 1000L);
             // The cooldown starts when the attempt is queued, not when it finishes, so a burst of
             // key-ups within 5 s schedules only one recovery.
             Interlocked.Exchange(ref nextHookRecoveryAttemptTimestamp, nowTimestamp + cooldown);

@@ -203,7 +203,7 @@ namespace InputStitch
                 bool mayNeedReenumeration = NoteVirtualGamepadHotplugIfTargetRunning(wasConnected);
                 if (!startup || mayNeedReenumeration)
                 {
-                    string message = "虚拟手柄已连接：" + (GamepadOutput.ConnectedType == "DualShock4"
+                    string message = "虚拟手柄已连接：" + (GamepadOutput.ConnectedType == VirtualGamepadTypes.DualShock4
                         ? "PS4 / DualShock 4" : "Xbox 360");
                     if (mayNeedReenumeration)
                         message += VirtualGamepadHotplugWarningText();
@@ -691,7 +691,7 @@ namespace InputStitch
                 }
             });
             cleanup.Run("crosshair", DisposeCrosshair);
-            cleanup.Run(IdleOutputSourceId, delegate
+            cleanup.Run("idle-gamepad", delegate
             {
                 if (idleGamepad != null)
                 {

@@ -383,7 +383,7 @@ namespace InputStitch
                 config.UpdateMode = oldUpdateMode;
                 // When the router is enabled, the device type is forced to Xbox360 regardless of
                 // the previously saved type.
-                config.GamepadDeviceType = oldGamepadRouter ? "Xbox360" : oldGamepadType;
+                config.GamepadDeviceType = oldGamepadRouter ? VirtualGamepadTypes.Xbox360 : oldGamepadType;
                 config.GamepadRouterEnabled = oldGamepadRouter;
                 config.Sdl3InputEnabled = oldSdl3Input;
                 config.GamepadRouterSourcePolicy = oldRouterPolicy;
@@ -761,10 +761,10 @@ namespace InputStitch
             if (e.Input.Kind == InputKind.Keyboard)
             {
                 int modifierMask = ModifierSafetyPolicy.ModifierMaskForKey(e.Input.VirtualKey);
-                if ((modifierMask & 1) != 0) trigger.Ctrl = false;
-                if ((modifierMask & 2) != 0) trigger.Shift = false;
-                if ((modifierMask & 4) != 0) trigger.Alt = false;
-                if ((modifierMask & 8) != 0) trigger.Win = false;
+                if ((modifierMask & ModifierSafetyPolicy.Ctrl) != 0) trigger.Ctrl = false;
+                if ((modifierMask & ModifierSafetyPolicy.Shift) != 0) trigger.Shift = false;
+                if ((modifierMask & ModifierSafetyPolicy.Alt) != 0) trigger.Alt = false;
+                if ((modifierMask & ModifierSafetyPolicy.Win) != 0) trigger.Win = false;
             }
             return trigger;
         }

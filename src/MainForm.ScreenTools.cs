@@ -920,7 +920,7 @@ namespace InputStitch
         /// held on the virtual device.
         /// </summary>
         private static void ReleaseVirtualGamepad() { GamepadOutput.NeutralizeAll(); GamepadOutput.Disconnect(); }
-        private static void ConnectXbox360Gamepad() { GamepadOutput.Configure("Xbox360"); GamepadOutput.EnsureConnected("Xbox360"); }
+        private static void ConnectXbox360Gamepad() { GamepadOutput.Configure(VirtualGamepadTypes.Xbox360); GamepadOutput.EnsureConnected(VirtualGamepadTypes.Xbox360); }
         /// <summary>
         /// Polls before reading so the indices reflect the current device state rather than the
         /// last poll.

@@ -30,7 +30,7 @@ namespace InputStitch
             Disposed += OnMainFormDisposed;
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(96F, 96F);
-            Text = "InputStitch 1.6.2";
+            Text = "InputStitch " + AppInfo.Version;
             StartPosition = FormStartPosition.CenterScreen;
             Font = EditorTheme.BodyFont();
             MinimumSize = new Size(900, 600);
@@ -84,7 +84,7 @@ namespace InputStitch
             if (!string.IsNullOrWhiteSpace(replacementRecoveryWarning)) AppLog.Write("Controlled replacement recovery needs attention: " + replacementRecoveryWarning);
             Localizer.SetLanguage(config.Language);
             GamepadOutput.Configure(config.GamepadDeviceType);
-            Text = "InputStitch 1.6.2" + " - " + Localizer.T("键鼠与手柄宏工具");
+            Text = "InputStitch " + AppInfo.Version + " - " + Localizer.T("键鼠与手柄宏工具");
             EnsureDefaultMacro();
             BuildUi();
             BuildTrayIcon();
@@ -146,8 +146,9 @@ namespace InputStitch
             controlledReplacement = new ControlledReplacementCoordinator(deviceHidingBackend, IsGamepadRouterActive, GetOwnXboxUserIndex, ValidateControlledReplacementSourceHealth, ValidateControlledReplacementRuntimeSourceHealth, Application.ExecutablePath, replacementJournal);
             controlledTakeoverPipeline = new ControlledTakeoverPipeline(AcquireXInputSlot, GetOwnXboxUserIndex, PrepareControlledTakeoverForHiding, BeginReplacementForPaths);
             // With no replacement coordinator, the health probe reports OK, so the monitor never
-            // fails on a takeover that cannot exist.
-            controlledReplacementHealthMonitor = new ControlledReplacementHealthMonitor(IsControlledReplacementActive, ProbeControlledReplacementHealth, HandleControlledReplacementHealthFailure, RawKeyboardReleaseDedupMilliseconds, 2);
+            // fails on a takeover that cannot exist. The probe runs every second, and two failures
+            // in a row count as a failed takeover.
+            controlledReplacementHealthMonitor = new ControlledReplacementHealthMonitor(IsControlledReplacementActive, ProbeControlledReplacementHealth, HandleControlledReplacementHealthFailure, 1000, 2);
             // The gamepad input pipeline ticks every 10 ms. A failed tick is logged and does not
             // stop the scheduler.
             inputPipelineScheduler = new InputPipelineScheduler(10, TickGamepadInput, LogInputPipelineTickFailure);
@@ -199,21 +200,21 @@ namespace InputStitch
                 if (config.GamepadRouterEnabled) BeginInvoke((MethodInvoker)(() => EnsureGamepadRouterReady(true)));
                 if (!config.HasSeenWelcome)
                 {
-                    LocalizedMessageBox.Show(this, Localizer.T("欢迎使用 ") + "InputStitch 1.6.2." + "\r\n\r\n"
+                    LocalizedMessageBox.Show(this, Localizer.T("欢迎使用 ") + "InputStitch " + AppInfo.Version + "." + "\r\n\r\n"
                         + Localizer.T("默认紧急停止键：") + InputNames.FormatTrigger(config.PanicTrigger) + ".\r\n"
                         + Localizer.T("宏录制只记录键盘、鼠标按钮和滚轮，不记录鼠标移动。"), "InputStitch",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                     // A first run shows the welcome and marks this version's summary as seen, so
                     // the release summary is not also shown on the next start.
                     config.HasSeenWelcome = true;
-                    config.LastShownReleaseSummaryVersion = "1.6.2";
+                    config.LastShownReleaseSummaryVersion = AppInfo.Version;
                     SaveConfig();
                 }
                 else if (ShouldShowReleaseSummary(config))
                 {
                     LocalizedMessageBox.Show(this, BuildReleaseSummaryText(), Localizer.IsEnglish ? "What's new" : "版本更新",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    config.LastShownReleaseSummaryVersion = "1.6.2";
+                    config.LastShownReleaseSummaryVersion = AppInfo.Version;
                     SaveConfig();
                 }
                 if (!string.IsNullOrWhiteSpace(startupWarning))
@@ -235,7 +236,7 @@ namespace InputStitch
         private static bool ShouldShowReleaseSummary(MacroConfig value)
         {
             return value != null && value.HasSeenWelcome
-                && !String.Equals(value.LastShownReleaseSummaryVersion ?? "", "1.6.2", StringComparison.OrdinalIgnoreCase);
+                && !String.Equals(value.LastShownReleaseSummaryVersion ?? "", AppInfo.Version, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string BuildReleaseSummaryText()
@@ -249,7 +250,7 @@ namespace InputStitch
                     + "• 减少设备采样、宏执行和手柄路由的重复工作。\r\n"
                     + "• 取消失效的触发请求，改善停止和输入释放。\r\n"
                     + "• 修复无等待滚轮循环和退出清理问题，保留已有宏与设置。";
-            return (Localizer.IsEnglish ? "InputStitch has been updated to " : "InputStitch 已更新到 ") + "1.6.2." + "\r\n\r\n"
+            return (Localizer.IsEnglish ? "InputStitch has been updated to " : "InputStitch 已更新到 ") + AppInfo.Version + "." + "\r\n\r\n"
                 + body + "\r\n\r\n"
                 + (Localizer.IsEnglish ? "See GitHub Releases for the full notes." : "完整更新说明请查看 GitHub Releases。");
         }

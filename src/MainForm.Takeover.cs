@@ -205,10 +205,10 @@ namespace InputStitch
                 // Captured before EnsureConnected so a connection reused from before is not
                 // reported as a hot-plug.
                 bool wasConnectedBeforeRouterEnsure = GamepadOutput.IsConnected
-                    && string.Equals(GamepadOutput.ConnectedType, "Xbox360", StringComparison.OrdinalIgnoreCase);
-                config.GamepadDeviceType = "Xbox360";
-                GamepadOutput.Configure("Xbox360");
-                GamepadOutput.EnsureConnected("Xbox360");
+                    && string.Equals(GamepadOutput.ConnectedType, VirtualGamepadTypes.Xbox360, StringComparison.OrdinalIgnoreCase);
+                config.GamepadDeviceType = VirtualGamepadTypes.Xbox360;
+                GamepadOutput.Configure(VirtualGamepadTypes.Xbox360);
+                GamepadOutput.EnsureConnected(VirtualGamepadTypes.Xbox360);
                 bool virtualControllerHotplugWarning = NoteVirtualGamepadHotplugIfTargetRunning(wasConnectedBeforeRouterEnsure);
                 if (gamepadRouter != null) gamepadRouter.Configure(true);
 

@@ -216,9 +216,9 @@ namespace InputStitch
         public bool PauseMacroInRiskyUi = true;
         public TriggerSpec PanicTrigger = CreateDefaultPanicTrigger();
         public bool MinimizeToTray = true;
-        public string Language = "zh-CN";
+        public string Language = Localizer.Chinese;
         public string UpdateMode = "Automatic";
-        public string GamepadDeviceType = "Xbox360";
+        public string GamepadDeviceType = VirtualGamepadTypes.Xbox360;
         public bool Sdl3InputEnabled = true;
         public RouterSourcePolicyConfig GamepadRouterSourcePolicy = new RouterSourcePolicyConfig();
         public IdleGamepadOptions IdleGamepad = new IdleGamepadOptions();
@@ -348,29 +348,29 @@ namespace InputStitch
         public static bool VirtualKeysMatch(int expected, int actual)
         {
             return expected == actual
-                || (expected == 0x10 && (actual == 0xA0 || actual == 0xA1))
-                || (expected == 0x11 && (actual == 0xA2 || actual == 0xA3))
-                || (expected == 0x12 && (actual == 0xA4 || actual == 0xA5));
+                || (expected == VirtualKeys.VK_SHIFT && (actual == VirtualKeys.VK_LSHIFT || actual == VirtualKeys.VK_RSHIFT))
+                || (expected == VirtualKeys.VK_CONTROL && (actual == VirtualKeys.VK_LCONTROL || actual == VirtualKeys.VK_RCONTROL))
+                || (expected == VirtualKeys.VK_MENU && (actual == VirtualKeys.VK_LMENU || actual == VirtualKeys.VK_RMENU));
         }
 
         public static int ModifierMaskForKey(int vk)
         {
             switch (vk)
             {
-                case 0x11:
-                case 0xA2:
-                case 0xA3:
+                case VirtualKeys.VK_CONTROL:
+                case VirtualKeys.VK_LCONTROL:
+                case VirtualKeys.VK_RCONTROL:
                     return Ctrl;
-                case 0x10:
-                case 0xA0:
-                case 0xA1:
+                case VirtualKeys.VK_SHIFT:
+                case VirtualKeys.VK_LSHIFT:
+                case VirtualKeys.VK_RSHIFT:
                     return Shift;
-                case 0x12:
-                case 0xA4:
-                case 0xA5:
+                case VirtualKeys.VK_MENU:
+                case VirtualKeys.VK_LMENU:
+                case VirtualKeys.VK_RMENU:
                     return Alt;
-                case 0x5B:
-                case 0x5C:
+                case VirtualKeys.VK_LWIN:
+                case VirtualKeys.VK_RWIN:
                     return Win;
             }
             return 0;
@@ -582,10 +582,10 @@ namespace InputStitch
 
         public static bool IsModifierVirtualKey(int vk)
         {
-            return vk == 0xA2 || vk == 0xA3 || vk == 0x11
-                || vk == 0xA0 || vk == 0xA1 || vk == 0x10
-                || vk == 0xA4 || vk == 0xA5 || vk == 0x12
-                || vk == 0x5B || vk == 0x5C;
+            return vk == VirtualKeys.VK_LCONTROL || vk == VirtualKeys.VK_RCONTROL || vk == VirtualKeys.VK_CONTROL
+                || vk == VirtualKeys.VK_LSHIFT || vk == VirtualKeys.VK_RSHIFT || vk == VirtualKeys.VK_SHIFT
+                || vk == VirtualKeys.VK_LMENU || vk == VirtualKeys.VK_RMENU || vk == VirtualKeys.VK_MENU
+                || vk == VirtualKeys.VK_LWIN || vk == VirtualKeys.VK_RWIN;
         }
     }
 

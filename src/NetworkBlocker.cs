@@ -240,7 +240,7 @@ namespace InputStitch
                     // The parent id together with its start time in UTC ticks lets the helper tell
                     // this process apart from a later one that reuses the same id.
                     var info = new ProcessStartInfo(Assembly.GetExecutingAssembly().Location,
-                        "--inputstitch-network-helper " +
+                        NetworkPrivilegeHelper.Argument + " " +
                         current.Id.ToString(CultureInfo.InvariantCulture) + " " +
                         current.StartTime.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture) + " " +
                         prefix + " " + secret);

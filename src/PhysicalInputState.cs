@@ -43,10 +43,10 @@ namespace InputStitch
         public static int GetModifierMask()
         {
             int mask = 0;
-            if (IsDown(VirtualKeys.VK_CONTROL)) mask |= 1;
-            if (IsDown(VirtualKeys.VK_SHIFT)) mask |= 2;
-            if (IsDown(VirtualKeys.VK_MENU)) mask |= 4;
-            if (IsDown(VirtualKeys.VK_LWIN) || IsDown(VirtualKeys.VK_RWIN)) mask |= 8;
+            if (IsDown(VirtualKeys.VK_CONTROL)) mask |= ModifierSafetyPolicy.Ctrl;
+            if (IsDown(VirtualKeys.VK_SHIFT)) mask |= ModifierSafetyPolicy.Shift;
+            if (IsDown(VirtualKeys.VK_MENU)) mask |= ModifierSafetyPolicy.Alt;
+            if (IsDown(VirtualKeys.VK_LWIN) || IsDown(VirtualKeys.VK_RWIN)) mask |= ModifierSafetyPolicy.Win;
             return mask;
         }
         private static bool IsDown(int virtualKey)

@@ -28,7 +28,7 @@ namespace InputStitch {
  public Sdl3InputProvider(ISdl3Api api):this(api,true){}
  public Action<InputEventInfo> InputDown{get;set;}
  public Action<InputEventInfo> InputUp{get;set;}
- public string ProviderName{get{return "sdl3";}}
+ public string ProviderName{get{return Sdl3DeviceIdentity.ProviderName;}}
  public bool Available{get{lock(sync)return available;}}
  public string StatusSummary{get{lock(sync)return status;}}
  public long TopologyVersion{get{lock(sync)return topologyVersion;}}
