@@ -1,11 +1,3 @@
-using System.Linq.Expressions;
-using System.Xml.Serialization;
-using System.Windows.Forms;
-using Nefarius.ViGEm.Client;
-using Nefarius.ViGEm.Client.Targets;
-using Nefarius.ViGEm.Client.Targets.Xbox360;
-using Microsoft.Win32;
-
 namespace InputStitch
 {
     /// <summary>

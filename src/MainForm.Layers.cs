@@ -1,13 +1,6 @@
 using System;
 using System.Drawing;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Timers;
 using System.Windows.Forms;
 
 namespace InputStitch

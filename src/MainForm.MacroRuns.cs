@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO.Compression;
-using System.IO.Ports;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace InputStitch
 {

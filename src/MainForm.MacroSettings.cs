@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 using System.Diagnostics;
-using System.Linq;
-using WinForms = System.Windows.Forms;
 
 namespace InputStitch
 {

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Serialization;
-using Nefarius.ViGEm.Client.Targets.Xbox360;
 
 namespace InputStitch
 {

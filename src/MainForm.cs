@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading;
 using System.Windows.Forms;
-using Nefarius.ViGEm.Client;
 
 namespace InputStitch
 {
