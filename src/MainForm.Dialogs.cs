@@ -413,7 +413,7 @@ namespace InputStitch
                 return;
             }
             try {
-                // Do not synchronously block on queued settings updates.
+                // The disposal is queued, not waited for.
                 dispatcher.BeginInvoke((MethodInvoker)(() => {
                     if (!menu.IsDisposed) {
                         menu.Dispose();

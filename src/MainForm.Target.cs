@@ -68,8 +68,8 @@ namespace InputStitch
         }
 
         /// <summary>
-        /// Process names compare without case and with or without ".exe"; class and title are
-        /// compared only where the stored value has them.
+        /// Process names compare without case and with or without ".exe"; the class is compared
+        /// only where the stored value has one.
         /// </summary>
         private static bool IdentityMatches(TargetWindowIdentity identity, string process, string windowClass)
         {
