@@ -7,6 +7,8 @@ namespace InputStitch {
  /// </summary>
  internal const int FirstSyntheticIndex=4;
  internal const ushort MicrosoftVendorId=1118;
+ /// <summary>A trigger counts as down from 80 % of its travel.</summary>
+ private const int TriggerThreshold=byte.MaxValue*80/100;
  private readonly ISdl3Api api;private readonly bool suppressXboxFamily;
  private bool initialized;private bool available;private bool disposed;private long topologyVersion;private string readyStatus;
  private readonly object sync=new object();
@@ -83,7 +85,7 @@ namespace InputStitch {
  // Edges are only computed against a real previous snapshot; the first snapshot after connect
  // seeds state silently.
  if(hadPrevious){CollectEdges(ref downs,ref ups,pair.Value,previous,current);CollectTriggerEdges(ref downs,ref ups,pair.Value,current);}
- else{const int TriggerThreshold=byte.MaxValue*80/100;leftTriggerDownByIndex[pair.Value]=current.LeftTrigger>=TriggerThreshold;rightTriggerDownByIndex[pair.Value]=current.RightTrigger>=TriggerThreshold;}
+ else{leftTriggerDownByIndex[pair.Value]=current.LeftTrigger>=TriggerThreshold;rightTriggerDownByIndex[pair.Value]=current.RightTrigger>=TriggerThreshold;}
  }
  if(enumerationSucceeded){
  // The status string is rebuilt only when the device count changes, avoiding a new string on every
@@ -156,7 +158,7 @@ namespace InputStitch {
  /// flipped so up is positive.
  /// </summary>
  private static short InvertY(short value){return value==short.MinValue?short.MaxValue:(short)(-value);}
- private static bool IsControlDown(XInputPadState state,GamepadControl control){if(!state.Connected)return false;if(control==GamepadControl.LeftTrigger)return state.LeftTrigger>=byte.MaxValue*80/100;if(control==GamepadControl.RightTrigger)return state.RightTrigger>=byte.MaxValue*80/100;for(int i=0;i<EdgeControls.Length;i++)if(EdgeControls[i]==control)return (state.Buttons&EdgeMasks[i])!=0;return false;}
+ private static bool IsControlDown(XInputPadState state,GamepadControl control){if(!state.Connected)return false;if(control==GamepadControl.LeftTrigger)return state.LeftTrigger>=TriggerThreshold;if(control==GamepadControl.RightTrigger)return state.RightTrigger>=TriggerThreshold;for(int i=0;i<EdgeControls.Length;i++)if(EdgeControls[i]==control)return (state.Buttons&EdgeMasks[i])!=0;return false;}
  /// <summary>
  /// Indices start at FirstSyntheticIndex and the lowest free one is reused, so with devices on 4
  /// and 6 the next gets 5.
