@@ -249,7 +249,7 @@ public partial class MainForm : Form
                     GetOwnXboxUserIndex,
                     IsVirtualGamepadConnected,
                     GetConnectedGamepadType,
-                    () => config.GamepadRouterEnabled && gamepadRouter != null && gamepadRouter.Enabled && GamepadOutput.OwnXboxUserIndex >= 0 && (routerSourcePolicyEvaluator == null || routerSourcePolicyEvaluator.IsAllVisible),
+                    () => IsGamepadRouterActive() && (routerSourcePolicyEvaluator == null || routerSourcePolicyEvaluator.IsAllVisible),
                     IsControlledReplacementActive,
                     BeginControlledReplacement,
                     StopControlledReplacement))

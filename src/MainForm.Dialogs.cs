@@ -511,7 +511,7 @@ namespace InputStitch
                 // An active controller takeover requires the "AllVisible" policy. The whole dialog
                 // result is rejected here, before any config field changes, so settings never end
                 // up half applied.
-                if (controlledReplacement != null && controlledReplacement.Active &&
+                if (IsControlledReplacementActive() &&
                     !string.Equals(newRouterPolicy.Mode, "AllVisible",
                         StringComparison.OrdinalIgnoreCase)) {
                     LocalizedMessageBox.Show(this,
@@ -542,7 +542,7 @@ namespace InputStitch
                 // Turning the router off while takeover is active first tries to stop takeover. If
                 // that stop fails, the router is kept on, because the takeover still depends on
                 // merging.
-                if (!newRouter && controlledReplacement != null && controlledReplacement.Active) {
+                if (!newRouter && IsControlledReplacementActive()) {
                     ControlledReplacementResult stopResult = StopControlledReplacement();
                     if (stopResult.State == ControlledReplacementState.Failed) {
                         newRouter = true;

@@ -621,7 +621,7 @@ namespace InputStitch
                 }
             }
 
-            if (controlledReplacement != null && controlledReplacement.Active)
+            if (IsControlledReplacementActive())
             {
                 var replacementResult = StopControlledReplacement();
                 if (replacementResult.State == ControlledReplacementState.Failed)

@@ -306,7 +306,7 @@ namespace InputStitch
                     config.IdleGamepad.Enabled = false;
                     SaveConfig();
                 }
-                if (controlledReplacement != null && controlledReplacement.Active)
+                if (IsControlledReplacementActive())
                 {
                     ControlledReplacementResult restoreResult = StopControlledReplacement();
                     controlledReplacementUnsafe = restoreResult.State == ControlledReplacementState.Failed;

@@ -59,7 +59,7 @@ namespace InputStitch
             // Records which XInput slots are occupied right now, before anything is hidden. Every
             // early exit after this point resets it to empty so a failed attempt leaves no stale
             // expectation.
-            replacementExpectedControllerSlots = gamepadInput == null ? new int[0] : gamepadInput.ConnectedDeviceIndices();
+            replacementExpectedControllerSlots = GetConnectedGamepadIndices();
             if (replacementExpectedControllerSlots.Length == 0)
             {
                 return new ControlledReplacementResult
@@ -206,8 +206,7 @@ namespace InputStitch
                 bool wasConnectedBeforeRouterEnsure = GamepadOutput.IsConnected
                     && string.Equals(GamepadOutput.ConnectedType, VirtualGamepadTypes.Xbox360, StringComparison.OrdinalIgnoreCase);
                 config.GamepadDeviceType = VirtualGamepadTypes.Xbox360;
-                GamepadOutput.Configure(VirtualGamepadTypes.Xbox360);
-                GamepadOutput.EnsureConnected(VirtualGamepadTypes.Xbox360);
+                ConnectXbox360Gamepad();
                 bool virtualControllerHotplugWarning = NoteVirtualGamepadHotplugIfTargetRunning(wasConnectedBeforeRouterEnsure);
                 if (gamepadRouter != null) gamepadRouter.Configure(true);
 
